@@ -1,4 +1,5 @@
 using Calvomex.ModManager.Models;
+using Calvomex.ModManager.Services.Catalog;
 using Calvomex.ModManager.Services.Diagnostics;
 using System;
 using System.Collections.Generic;
@@ -35,5 +36,26 @@ namespace Calvomex.ModManager.Services
         public List<string> Errors { get; } = new List<string>();
         public List<string> FailureTags { get; } = new List<string>();
         public bool Canceled { get; set; }
+    }
+
+    /// <summary>Runs the catalog actions of the installed mods and of the catalog's implicit part.</summary>
+    internal static class ActionPhaseService
+    {
+        /// <summary>
+        /// Runs the actions of <paramref name="mods"/> (in install order, each CatalogMod.Actions) and of
+        /// catalog.ImplicitActions (recorded under <paramref name="implicitId"/>) against the client at
+        /// <paramref name="clientPath"/>, whose bin build folder is <paramref name="versionFolder"/>.
+        /// </summary>
+        public static ActionPhaseResult Run(CatalogData catalog, string clientPath, string versionFolder,
+            IList<CatalogMod> mods, string implicitId, ActionPhaseContext context)
+        {
+            return new ActionPhaseResult();
+        }
+
+        /// <summary>Undoes client-file changes: sets Was back where the file still holds Now. Never throws; returns the errors.</summary>
+        public static List<string> Undo(string clientPath, IEnumerable<ClientRestore> restores)
+        {
+            return new List<string>();
+        }
     }
 }

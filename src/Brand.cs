@@ -28,6 +28,10 @@ public static class Brand
     public const string BinDirName = "bin";
     public const string VersionFile = "game_info.xml";
     public const string LooseModExtension = "";
+    public const string Realm = "WW"; // the content id's realm for "no specific region"
+    public const string CurrentRealmFile = "";
+    public const string DownloadLogFile = "";
+    public const string DownloadLogField = "";
 
     public static readonly string[] ProcessPriorityExecutables = { "WorldOfWarships64.exe", "WorldOfWarships.exe" };
     public static readonly bool HasModsDir = false;

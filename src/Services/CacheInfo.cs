@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace Calvomex.ModManager.Services
 {
@@ -27,6 +28,22 @@ namespace Calvomex.ModManager.Services
             }
             catch (Exception ex) { Logger.Error("Cache scan failed", ex); }
             return n;
+        }
+
+        /// <summary>Deletes everything under the folder, skipping (and logging) files that are in use.</summary>
+        public static void ClearDirectory(string directory)
+        {
+            if (!Directory.Exists(directory)) return;
+            foreach (string f in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
+            {
+                try { File.Delete(f); }
+                catch (Exception ex) { Logger.Warn("Cannot delete " + f + ": " + ex.Message); }
+            }
+            foreach (string d in Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+            {
+                try { Directory.Delete(d); }
+                catch (Exception) { /* still holds a file in use */ }
+            }
         }
     }
 }

@@ -111,7 +111,7 @@ namespace Calvomex.ModManager.Services
 
 		public static bool IsClientRunning(string clientPath)
 		{
-			string processName = Path.GetFileNameWithoutExtension(Brand.GameExe);
+			string processName = Path.GetFileNameWithoutExtension(Brand.GameClientExe);
 			foreach (Process process in Process.GetProcessesByName(processName))
 			{
 				try
@@ -132,7 +132,7 @@ namespace Calvomex.ModManager.Services
 
 		public static bool CloseClient(string clientPath)
 		{
-			string processName = Path.GetFileNameWithoutExtension(Brand.GameExe);
+			string processName = Path.GetFileNameWithoutExtension(Brand.GameClientExe);
 			foreach (Process process in Process.GetProcessesByName(processName))
 			{
 				try
@@ -261,7 +261,7 @@ namespace Calvomex.ModManager.Services
 
 				// Without version.xml the version is taken from the res_mods path recorded in these files
 				string[] files = {
-					Brand.GameInfoFile, Brand.DownloadLogFile
+					Brand.ClientRootMarker, Brand.DownloadLogFile
 				};
 				foreach (string file in files.Where(n => !string.IsNullOrEmpty(n)).Distinct(StringComparer.OrdinalIgnoreCase))
 				{
@@ -359,7 +359,7 @@ namespace Calvomex.ModManager.Services
 						{
 							string realm = words[words.Length - 1].ToUpperInvariant();
 							// The game's short name is not a realm
-							if (realm != Brand.Short.ToUpperInvariant())
+							if (realm != Brand.GameId.ToUpperInvariant())
 							{
 								return realm;
 							}
@@ -373,7 +373,7 @@ namespace Calvomex.ModManager.Services
 
 			try
 			{
-				string gameInfo = Path.Combine(gamePath, Brand.GameInfoFile);
+				string gameInfo = Path.Combine(gamePath, Brand.ClientRootMarker);
 				if (!File.Exists(gameInfo))
 				{
 					return string.Empty;
@@ -429,7 +429,7 @@ namespace Calvomex.ModManager.Services
 				}
 				string full = Path.GetFullPath(path.Trim().TrimEnd('\\', '/'));
 				// A brand without game_info.xml is recognised by its executable alone
-				string witness = string.IsNullOrEmpty(Brand.GameInfoFile) ? Brand.GameExe : Brand.GameInfoFile;
+				string witness = string.IsNullOrEmpty(Brand.ClientRootMarker) ? Brand.GameClientExe : Brand.ClientRootMarker;
 				if (File.Exists(Path.Combine(full, witness)))
 				{
 					return IsOurGame(full) ? full : null;
@@ -445,15 +445,15 @@ namespace Calvomex.ModManager.Services
 		private static bool IsOurGame(string gamePath)
 		{
 			// Without a content ID every client counts as ours
-			if (string.IsNullOrEmpty(Brand.ContentId))
+			if (string.IsNullOrEmpty(Brand.ClientGameIdPrefix))
 			{
 				return true;
 			}
 			try
 			{
-				string gameInfo = Path.Combine(gamePath, Brand.GameInfoFile);
+				string gameInfo = Path.Combine(gamePath, Brand.ClientRootMarker);
 				string contentId = XDocument.Load(gameInfo).Descendants("id").FirstOrDefault()?.Value;
-				if (!string.IsNullOrWhiteSpace(contentId) && contentId.Trim().StartsWith(Brand.ContentId, StringComparison.OrdinalIgnoreCase))
+				if (!string.IsNullOrWhiteSpace(contentId) && contentId.Trim().StartsWith(Brand.ClientGameIdPrefix, StringComparison.OrdinalIgnoreCase))
 				{
 					return true;
 				}
@@ -468,7 +468,7 @@ namespace Calvomex.ModManager.Services
 		{
 			try
 			{
-				string direct = Path.Combine(gamePath, Brand.GameExe);
+				string direct = Path.Combine(gamePath, Brand.GameClientExe);
 				if (File.Exists(direct))
 				{
 					return direct;
@@ -482,7 +482,7 @@ namespace Calvomex.ModManager.Services
 
 				foreach (string binSubDir in Directory.GetDirectories(binDir))
 				{
-					string exe = Path.Combine(binSubDir, "bin64", Brand.GameExe);
+					string exe = Path.Combine(binSubDir, "bin64", Brand.GameClientExe);
 					if (File.Exists(exe))
 					{
 						return exe;
@@ -535,7 +535,7 @@ namespace Calvomex.ModManager.Services
 					{
 						continue;
 					}
-					string exe = Path.Combine(sub, "bin64", Brand.GameExe);
+					string exe = Path.Combine(sub, "bin64", Brand.GameClientExe);
 					if (!File.Exists(exe))
 					{
 						continue;
@@ -734,7 +734,7 @@ namespace Calvomex.ModManager.Services
 				{
 					return false;
 				}
-				return File.Exists(Path.Combine(dir, "bin64", Brand.GameExe));
+				return File.Exists(Path.Combine(dir, "bin64", Brand.GameClientExe));
 			}
 			catch
 			{
@@ -814,7 +814,7 @@ namespace Calvomex.ModManager.Services
 			{
 				string bin = ReadActiveBin(gamePath);
 				string exe = bin != null
-					? Path.Combine(gamePath, "bin", bin, "bin64", Brand.GameExe)
+					? Path.Combine(gamePath, "bin", bin, "bin64", Brand.GameClientExe)
 					: FindGameExe(gamePath);
 				if (exe == null || !File.Exists(exe))
 				{

@@ -18,7 +18,7 @@ public static class StatsService
             if (configuration?.Config?.Options == null) return Task.CompletedTask;
             if (!configuration.Config.Options.ShareStatistics) return Task.CompletedTask;
             if (_networkBlocked) return Task.CompletedTask;
-            if (string.IsNullOrEmpty(CredentialsStore.StatsMeasurementId)) return Task.CompletedTask;
+            if (string.IsNullOrEmpty(Brand.Ga4MeasurementId)) return Task.CompletedTask;
 
             var clientId = configuration.Config.Options.StatsClientId;
             if (string.IsNullOrEmpty(clientId))
@@ -44,7 +44,7 @@ public static class StatsService
             {
                 try
                 {
-                    var url = Endpoint + "?measurement_id=" + CredentialsStore.StatsMeasurementId + "&api_secret=" + CredentialsStore.StatsApiSecret;
+                    var url = Endpoint + "?measurement_id=" + Brand.Ga4MeasurementId + "&api_secret=" + Brand.Ga4ApiSecret;
                     var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
                     request.Method = "POST";
                     request.ContentType = "application/json";

@@ -203,7 +203,7 @@ public class DebugViewModel : ObservableObject
         UpdateSummary();
     }
 
-    private static bool IsError(Logger.LogEntry entry)
+    internal static bool IsError(Logger.LogEntry entry)
         => entry.Level == "ERROR" || entry.Stage is "FAIL" or "PATCHFAIL" or "PATCHGATE";
 
     // Stage names that belong to each filter, where the log's own words differ from its meaning.
@@ -327,4 +327,25 @@ public class DebugRows : System.Collections.ObjectModel.ObservableCollection<Deb
         OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
         OnCollectionChanged(change);
     }
+}
+
+/// <summary>One line of the debug log view: the log entry's text with the kind that colours it.</summary>
+public sealed class DebugRow
+{
+    public DebugRow(Logger.LogEntry entry)
+    {
+        Raw = entry.Raw ?? string.Empty;
+        Time = entry.Time ?? string.Empty;
+        Text = (string.IsNullOrEmpty(entry.Stage) ? "" : entry.Stage + "  ") + (entry.Text ?? string.Empty);
+        Kind = DebugViewModel.IsError(entry) ? "error"
+            : entry.Level == "WARN" || entry.Stage == "PATCHWARN" ? "warn"
+            : entry.Stage == "OK" ? "done"
+            : entry.Level == "STAGE" ? "step"
+            : "info";
+    }
+
+    public string Raw { get; }
+    public string Time { get; }
+    public string Text { get; }
+    public string Kind { get; }
 }

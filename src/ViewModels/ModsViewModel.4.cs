@@ -763,7 +763,7 @@ namespace Calvomex.ModManager.ViewModels
 
                 var cacheDir = CacheInfo.RootFor(_configuration.DataDirectory); // off the UI thread: the cache can hold hundreds of archives
                 long cacheSize = 0;
-                await Task.Run(() => cacheSize = CacheInfo.DirectorySize(cacheDir));
+                await Task.Run(() => cacheSize = CacheInfo.TotalBytes(_configuration.DataDirectory));
 
                 if (cacheShort && cacheSize >= missing)
                 {

@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using Calvomex.ModManager.Models;
+using Calvomex.ModManager.Services;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Calvomex.WoWsModManager.Tests;
+
+public class SettingsTests
+{
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "calvomex-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void SettingsSurviveARestart()
+    {
+        var dataDir = TempDir();
+        using var key = Registry.CurrentUser.CreateSubKey(@"Software\Calvomex\WoWsModManager");
+        key.SetValue("DataDir", dataDir);
+        try
+        {
+            var first = new ConfigurationService();
+            first.Load();
+            first.Config.Options.Theme = "Light";
+            first.Config.Options.UiScale = 1.25;
+            first.Config.Options.ShowAllCategories = true;
+            first.Config.Clients.Add(new ClientConfig { Path = @"C:\Games\World_of_Warships", IsActive = true, Source = "Manual" });
+            first.Save();
+
+            var second = new ConfigurationService();
+            second.Load();
+
+            Assert.Equal(dataDir, second.DataDirectory);
+            Assert.Equal("Light", second.Config.Options.Theme);
+            Assert.Equal(1.25, second.Config.Options.UiScale);
+            Assert.True(second.Config.Options.ShowAllCategories);
+            Assert.True(double.IsNaN(second.Config.Options.Left));
+            var client = Assert.Single(second.Config.Clients);
+            Assert.Equal(@"C:\Games\World_of_Warships", client.Path);
+            Assert.True(client.IsActive);
+        }
+        finally
+        {
+            key.DeleteValue("DataDir", false);
+        }
+    }
+
+    [Fact]
+    public void ExportedSettingsImportIntoAFreshConfigAndForeignFilesAreRefused()
+    {
+        var dir = TempDir();
+        var exported = new AppConfig { Language = "de-DE" };
+        exported.Options.Theme = "Light";
+        exported.Options.AccentChoice = "Green";
+        exported.Options.ModListStars = 420;
+        exported.Options.AutoUpdateIntervalMinutes = 15;
+        exported.Options.MinimizeToTray = true;
+        exported.CollapsedGroups.Add("sounds");
+        var path = Path.Combine(dir, "mine" + SettingsTransferService.FileExtension);
+        SettingsTransferService.Export(exported, path);
+
+        var fresh = new AppConfig();
+        Assert.True(SettingsTransferService.Import(fresh, path, out var game) > 0);
+        Assert.Equal("WoWs", game);
+        Assert.Equal("de-DE", fresh.Language);
+        Assert.Equal("Light", fresh.Options.Theme);
+        Assert.Equal("Green", fresh.Options.AccentChoice);
+        Assert.Equal(420, fresh.Options.ModListStars);
+        Assert.Equal(15, fresh.Options.AutoUpdateIntervalMinutes);
+        Assert.True(fresh.Options.MinimizeToTray);
+        Assert.Equal(new[] { "sounds" }, fresh.CollapsedGroups);
+
+        var foreign = Path.Combine(dir, "other.xml");
+        File.WriteAllText(foreign, "<Model Language=\"fr-FR\"><Options><Theme>Light</Theme></Options></Model>");
+        var untouched = new AppConfig();
+        Assert.Equal(-1, SettingsTransferService.Import(untouched, foreign, out _));
+        Assert.Equal("Dark", untouched.Options.Theme);
+        Assert.Equal("en-US", untouched.Language);
+    }
+}

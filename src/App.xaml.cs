@@ -229,6 +229,7 @@ namespace Calvomex.ModManager
 
             if (_cli.Headless)
             {
+                ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 await RunCommandLineInstallAsync();
                 return;
             }
@@ -620,7 +621,7 @@ namespace Calvomex.ModManager
                            .Where(value => !string.IsNullOrEmpty(value)),
                     StringComparer.OrdinalIgnoreCase);
 
-                string language = LocalizationService.ShortCodeFor(ResolveCliLanguage());
+                string language = ResolveCliLanguage();
                 var resolved = new List<string>();
                 var allMods = catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(m => FlattenCatalogMods(m));
                 foreach (CatalogMod mod in allMods)
@@ -1167,7 +1168,7 @@ namespace Calvomex.ModManager
                 {
                     ClientConfig activeClient = Configuration.Config.Clients.FirstOrDefault(c => c.IsActive);
                     if (activeClient != null)
-                        clientVersion = InstallService.DetectVersionFolder(activeClient.Path);
+                        clientVersion = GameClientService.DisplayVersion(activeClient.Path);
                 }
                 catch
                 {

@@ -264,7 +264,7 @@ namespace Calvomex.ModManager.Services
             File.Move(temp, target);
         }
 
-        private static void VerifySize(string temp, long expectedBytes, string displayName)
+        internal static void VerifySize(string temp, long expectedBytes, string displayName)
         {
             if (expectedBytes <= 0)
             {

@@ -194,7 +194,7 @@ namespace Calvomex.ModManager.Services
                 string classicRoot = Path.Combine(gamePath, "Calvomex_Modpack");
                 ImportCachedPackages(catalog, Path.Combine(classicRoot, "DL_cache"), result);
                 ImportCustomMods(Path.Combine(classicRoot, "Custom_mods"),
-                    Path.Combine(gamePath, "Calvomex_custom_mods"), result);
+                    InstallService.CustomModsPath(gamePath), result);
                 Logger.Info("Legacy download import: " + result.Packages +
                     " package(s), " + result.PackageBytes + " bytes, " +
                     result.CustomFiles + " custom file(s)");

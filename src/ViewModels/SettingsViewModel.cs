@@ -1221,7 +1221,7 @@ namespace Calvomex.ModManager.ViewModels
                         if (Brand.HasModsDir)
                             AddListing(archive, Path.Combine(clientPath, Brand.ModsRoot(modsVersion)), "folder_mods.txt");
                         AddListing(archive, Path.Combine(clientPath, Brand.ResModsRoot(modsVersion)), "folder_res_mods.txt");
-                        AddListing(archive, Path.Combine(clientPath, "Calvomex_custom_mods"), "folder_custom_mods.txt");
+                        AddListing(archive, InstallService.CustomModsPath(clientPath), "folder_custom_mods.txt");
 
                         var configsRoot = Brand.ResModsConfigsRoot(modsVersion);
                         if (!configsRoot.StartsWith(Brand.ResModsRoot(modsVersion) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))

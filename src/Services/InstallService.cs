@@ -2,7 +2,7 @@ using Calvomex.ModManager.Services.Archives;
 using Calvomex.ModManager.Services.Catalog;
 using Calvomex.ModManager.Services.Diagnostics;
 using SharpCompress.Archives;
-using SharpCompress.Readers;
+using IReader = SharpCompress.Readers.IReader;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -753,15 +753,15 @@ namespace Calvomex.ModManager.Services
             Action<InstallProgress> report, Func<bool> canceled, InstallResult result)
         {
             List<CatalogMod> mods = everything.Where(p => p.Mod != null && manifest.Find(p.Id) != null).Select(p => p.Mod).ToList();
-            if (mods.All(m => m.Actions.Count == 0) && _catalog.ImplicitActions.Count == 0 && removals.All(r => r.Restores.Count == 0))
+            if (mods.All(m => m.Actions.Count == 0) && _catalog.ImplicitActions.Count == 0)
                 return;
 
             var changedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string id in reinstalled.Concat(removals.Select(r => r.Id)))
             {
-                IEnumerable<CatalogAction> actions = id == ImplicitId ? _catalog.ImplicitActions
+                IEnumerable<CatalogAction> changed = id == ImplicitId ? _catalog.ImplicitActions
                     : AllMods(_catalog).Where(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase)).SelectMany(m => m.Actions);
-                foreach (CatalogAction action in actions)
+                foreach (CatalogAction action in changed)
                     changedKeys.Add(action.TargetKey());
             }
 
@@ -1001,7 +1001,7 @@ namespace Calvomex.ModManager.Services
                 Logger.Info("Unpacking with the managed decoder: " + SevenZipArchive.UnavailableReason);
             }
 
-            using (IArchive archive = ArchiveFactory.Open(archivePath, new ReaderOptions()))
+            using (IArchive archive = ArchiveFactory.Open(archivePath, new SharpCompress.Readers.ReaderOptions()))
             using (IReader reader = archive.ExtractAllEntries())
             {
                 while (reader.MoveToNextEntry())

@@ -837,7 +837,7 @@ namespace Calvomex.ModManager.Services
         /// <summary>Puts the package into the package cache (downloading or copying it when missing) and checks its size.</summary>
         private string FetchPackage(CatalogPackage package, Planned plan, int step, int steps, Action<InstallProgress> report, Func<bool> canceled)
         {
-            string target = CachePackagePath(_catalog, package) ?? throw new InvalidDataException("The package path leaves the cache: " + package.File);
+            string target = CachePackagePath(_catalog, package) ?? throw new InvalidOperationException("The package path leaves the cache: " + package.File);
             string file = Path.GetFileName(target);
             long expected = package.SizeKb * 1024L;
             void Say(string verb, InstallProgress info)
@@ -1002,20 +1002,44 @@ namespace Calvomex.ModManager.Services
             }
 
             using (IArchive archive = ArchiveFactory.Open(archivePath, new SharpCompress.Readers.ReaderOptions()))
-            using (IReader reader = archive.ExtractAllEntries())
             {
-                while (reader.MoveToNextEntry())
+                FileStream Open(SharpCompress.Common.IEntry entry)
                 {
                     if (canceled())
                         throw new OperationCanceledException("Unpacking stopped: " + Path.GetFileName(archivePath));
-                    if (reader.Entry.IsDirectory)
-                        continue;
-                    string target = targetFor(reader.Entry.Key);
+                    string target = entry.IsDirectory ? null : targetFor(entry.Key);
                     if (target == null)
-                        continue;
+                        return null;
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    using (FileStream stream = File.Create(target))
-                        reader.WriteEntryTo(stream);
+                    return File.Create(target);
+                }
+
+                // A solid archive is read front to back once; opening its entries one by one would decode it again for each.
+                if (archive.IsSolid || archive.Type == SharpCompress.Common.ArchiveType.SevenZip)
+                {
+                    using (IReader reader = archive.ExtractAllEntries())
+                    {
+                        while (reader.MoveToNextEntry())
+                        {
+                            using (FileStream stream = Open(reader.Entry))
+                            {
+                                if (stream != null)
+                                    reader.WriteEntryTo(stream);
+                            }
+                        }
+                    }
+                    return;
+                }
+
+                foreach (IArchiveEntry entry in archive.Entries)
+                {
+                    using (FileStream stream = Open(entry))
+                    {
+                        if (stream == null)
+                            continue;
+                        using (Stream input = entry.OpenEntryStream())
+                            input.CopyTo(stream);
+                    }
                 }
             }
         }

@@ -309,7 +309,7 @@ public class CatalogService
                 str1 = Path.GetDirectoryName(path) ?? path;
             else
                 str1 = path;
-            string str2 = str1.TrimEnd('\\') + "\\";
+            string str2 = str1.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (path1.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
                 return path1;
             Logger.Error("Catalog path points outside the mirror and was refused: " + relative + " -> " + path1, null);

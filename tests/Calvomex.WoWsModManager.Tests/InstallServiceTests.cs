@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Calvomex.ModManager.Services;
+using Calvomex.ModManager.Services.Catalog;
+using Xunit;
+
+namespace Calvomex.WoWsModManager.Tests;
+
+/// <summary>A temporary game folder (game_info.xml, bin/&lt;build&gt;/bin64 exe) and a catalog served from a local folder.</summary>
+internal sealed class TestGame
+{
+    public const string Build = "8674011";
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "calvomex-game-" + Guid.NewGuid().ToString("N"));
+    public readonly string Game;
+    public readonly string Source;
+    public readonly CatalogData Catalog;
+    private readonly CatalogGroup _group = new CatalogGroup { Id = "group" };
+
+    public TestGame()
+    {
+        Game = Path.Combine(Root, "World_of_Warships");
+        Source = Path.Combine(Root, "server");
+        Directory.CreateDirectory(Path.Combine(Game, "bin", Build, "bin64"));
+        File.WriteAllText(Path.Combine(Game, "game_info.xml"), "<protocol><game><id>WOWS.WW.PRODUCTION</id></game></protocol>");
+        File.WriteAllText(Path.Combine(Game, "bin", Build, "bin64", "WorldOfWarships64.exe"), "exe");
+        Catalog = new CatalogData { Source = Source, LocalCacheDirectory = Path.Combine(Root, ".Cache", "Server", "13.5") };
+        var category = new CatalogCategory { Id = "category" };
+        category.Groups.Add(_group);
+        Catalog.Categories.Add(category);
+    }
+
+    /// <summary>Adds a mod whose package (a zip made here) holds the given files, relative to res_mods.</summary>
+    public CatalogMod AddMod(string id, int sizeKb = 0, params string[] files)
+    {
+        var mod = new CatalogMod { Id = id, SizeKb = sizeKb };
+        _group.Mods.Add(mod);
+        SetPackage(mod, id + ".zip", files);
+        return mod;
+    }
+
+    public void SetPackage(CatalogMod mod, string name, params string[] files)
+    {
+        string path = Path.Combine(Source, "Packages", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (var archive = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+        {
+            foreach (string file in files)
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(file).Open());
+                writer.Write(mod.Id + " " + file);
+            }
+        }
+        mod.File = "Packages/" + name;
+    }
+
+    public string ResMods(string file) => Path.Combine(Game, "bin", Build, "res_mods", file);
+}
+
+public class InstallServiceTests
+{
+    [Fact]
+    public void ApplyInstallsRemovesAndUninstallAllClearsTheModFolder()
+    {
+        var game = new TestGame();
+        game.AddMod("crosshair", 0, "gui/crosshair/a.png");
+        game.AddMod("minimap", 0, "gui/minimap/b.xml");
+        var service = new InstallService(game.Catalog);
+
+        InstallResult first = service.Apply(game.Game, new[] { "crosshair", "minimap" }, false, null);
+
+        Assert.Empty(first.Errors);
+        Assert.Equal(2, first.Installed);
+        Assert.Equal("crosshair gui/crosshair/a.png", File.ReadAllText(game.ResMods("gui/crosshair/a.png")));
+        Assert.Equal(new[] { "crosshair", "minimap" }, InstallService.InstalledIds(game.Game).OrderBy(id => id));
+        Assert.Equal(0, service.Apply(game.Game, new[] { "crosshair", "minimap" }, false, null).Installed);
+
+        InstallResult second = service.Apply(game.Game, new[] { "minimap" }, false, null);
+
+        Assert.Equal(1, second.Removed);
+        Assert.False(File.Exists(game.ResMods("gui/crosshair/a.png")));
+        Assert.True(File.Exists(game.ResMods("gui/minimap/b.xml")));
+        Assert.Equal(new[] { "minimap" }, InstallService.InstalledIds(game.Game));
+
+        InstallService.UninstallAll(game.Game, null);
+
+        Assert.Empty(Directory.GetFiles(game.ResMods(""), "*", SearchOption.AllDirectories));
+        Assert.Empty(InstallService.InstalledIds(game.Game));
+    }
+
+    [Fact]
+    public void PackageOfTheWrongSizeFailsItsModAndWritesNothing()
+    {
+        var game = new TestGame();
+        game.AddMod("broken", 100, "gui/broken.png");
+
+        InstallResult result = new InstallService(game.Catalog).Apply(game.Game, new[] { "broken" }, false, null);
+
+        Assert.StartsWith("broken:", Assert.Single(result.Errors));
+        Assert.Contains("PACKAGE_MISMATCH", result.FailureTags);
+        Assert.Equal(0, result.Installed);
+        Assert.False(Directory.Exists(game.ResMods("")) && Directory.EnumerateFiles(game.ResMods(""), "*", SearchOption.AllDirectories).Any());
+        Assert.Empty(InstallService.InstalledIds(game.Game));
+    }
+
+    [Fact]
+    public void ResolveOutdatedListsAnInstalledModOnceItsPackageChanges()
+    {
+        var game = new TestGame();
+        CatalogMod mod = game.AddMod("ships", 0, "content/ships.txt");
+        new InstallService(game.Catalog).Apply(game.Game, new[] { "ships" }, false, null);
+
+        Assert.Empty(new InstallService().ResolveOutdated(game.Catalog, game.Game));
+
+        game.SetPackage(mod, "ships-2.zip", "content/ships.txt");
+
+        Assert.Same(mod, Assert.Single(new InstallService().ResolveOutdated(game.Catalog, game.Game)));
+    }
+
+    [Fact]
+    public void FromFolderRecognisesAGameFolderAndRefusesAnEmptyOne()
+    {
+        var game = new TestGame();
+        string empty = Path.Combine(game.Root, "empty");
+        Directory.CreateDirectory(empty);
+
+        var client = GameClientService.FromFolder(game.Game);
+
+        Assert.Equal(game.Game, client.Path);
+        Assert.Equal(TestGame.Build, client.Version);
+        Assert.Null(GameClientService.FromFolder(empty));
+    }
+}

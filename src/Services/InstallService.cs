@@ -727,9 +727,15 @@ namespace Calvomex.ModManager.Services
                     }
                 }
                 SortEntries(manifest, everything);
+                if (versionChanged)
+                {
+                    // What was not written into the new version folder is tried again on the next install.
+                    foreach (ModEntry entry in manifest.Mods.Where(m => !reinstalled.Contains(m.Id)))
+                        entry.Fingerprint = string.Empty;
+                }
 
                 if (!result.Canceled)
-                    RunActions(clientPath, version, everything, install, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
+                    RunActions(clientPath, version, everything, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
 
                 try
                 {
@@ -748,7 +754,7 @@ namespace Calvomex.ModManager.Services
             }
         }
 
-        private void RunActions(string clientPath, string version, List<Planned> everything, List<Planned> install, List<ModEntry> removals,
+        private void RunActions(string clientPath, string version, List<Planned> everything, List<ModEntry> removals,
             HashSet<string> reinstalled, HashSet<string> unpacked, Dictionary<string, int> unpackedOrders, Manifest old, Manifest manifest,
             Action<InstallProgress> report, Func<bool> canceled, InstallResult result)
         {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Calvomex.WoWsModManager.Tests;
 
 /// <summary>A temporary game folder (game_info.xml, bin/&lt;build&gt;/bin64 exe) and a catalog served from a local folder.</summary>
-internal sealed class TestGame
+internal sealed class TestGame : IDisposable
 {
     public const string Build = "8674011";
     public readonly string Root = Path.Combine(Path.GetTempPath(), "calvomex-game-" + Guid.NewGuid().ToString("N"));
@@ -56,6 +56,12 @@ internal sealed class TestGame
     }
 
     public string ResMods(string file) => Path.Combine(Game, "bin", Build, "res_mods", file);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Root, true); }
+        catch (IOException) { }
+    }
 }
 
 public class InstallServiceTests
@@ -63,7 +69,7 @@ public class InstallServiceTests
     [Fact]
     public void ApplyInstallsRemovesAndUninstallAllClearsTheModFolder()
     {
-        var game = new TestGame();
+        using var game = new TestGame();
         game.AddMod("crosshair", 0, "gui/crosshair/a.png");
         game.AddMod("minimap", 0, "gui/minimap/b.xml");
         var service = new InstallService(game.Catalog);
@@ -92,7 +98,7 @@ public class InstallServiceTests
     [Fact]
     public void PackageOfTheWrongSizeFailsItsModAndWritesNothing()
     {
-        var game = new TestGame();
+        using var game = new TestGame();
         game.AddMod("broken", 100, "gui/broken.png");
 
         InstallResult result = new InstallService(game.Catalog).Apply(game.Game, new[] { "broken" }, false, null);
@@ -107,7 +113,7 @@ public class InstallServiceTests
     [Fact]
     public void ResolveOutdatedListsAnInstalledModOnceItsPackageChanges()
     {
-        var game = new TestGame();
+        using var game = new TestGame();
         CatalogMod mod = game.AddMod("ships", 0, "content/ships.txt");
         new InstallService(game.Catalog).Apply(game.Game, new[] { "ships" }, false, null);
 
@@ -121,7 +127,7 @@ public class InstallServiceTests
     [Fact]
     public void FromFolderRecognisesAGameFolderAndRefusesAnEmptyOne()
     {
-        var game = new TestGame();
+        using var game = new TestGame();
         string empty = Path.Combine(game.Root, "empty");
         Directory.CreateDirectory(empty);
 

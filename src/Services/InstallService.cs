@@ -43,8 +43,8 @@ namespace Calvomex.ModManager.Services
     /// </summary>
     public class InstallService
     {
-        public const string ManifestFileName = "Calvomex_installed_mods.xml";
-        public const string CustomModsDirName = "Calvomex_custom_mods";
+        private const string ManifestFileName = "Calvomex_installed_mods.xml";
+        private const string CustomModsDirName = "Calvomex_custom_mods";
         private const string StagingDirName = "Calvomex_staging";
         private const string ImplicitId = "@implicit";
         private const string CustomId = "@custom";

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
+using Expression = Calvomex.ModManager.Services.Catalog.Expression;
 
 namespace Calvomex.ModManager.ViewModels
 {
@@ -64,7 +65,7 @@ namespace Calvomex.ModManager.ViewModels
                 var clientVersion = DetectActiveClientVersion();
                 CatalogData fresh = null;
                 var service = new CatalogService(_configuration);
-                await Task.Run(() => fresh = service.LoadCatalogAsync(clientVersion, allowPreview: false));
+                await Task.Run(() => fresh = service.LoadCatalog(clientVersion));
                 if (fresh != null)
                 {
                     ReplaceCatalog(fresh);

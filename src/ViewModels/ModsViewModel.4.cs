@@ -41,7 +41,7 @@ namespace Calvomex.ModManager.ViewModels
             }
 
             // Comparing an install against a missing list of installed mods would install everything.
-            if (ManifestUnreadable)
+            if (ManifestUnreadable && !ManifestOverridden)
             {
                 Logger.Info("Install blocked: the installed-mods list for this client cannot be read");
                 return;
@@ -212,7 +212,7 @@ namespace Calvomex.ModManager.ViewModels
                 _previewBusy = true;
                 try
                 {
-                    Task<bool> download = Task.Run(() => ok = CatalogService.DownloadMirrored(source, localBase, relative));
+                    Task<bool> download = Task.Run(() => ok = CatalogService.FetchPreviewFile(source, localBase, relative));
 
                     var winner = await Task.WhenAny(download, Task.Delay(400));
                     var announced = !ReferenceEquals(winner, download);
@@ -393,7 +393,7 @@ namespace Calvomex.ModManager.ViewModels
             }
 
             var closed = false;
-            await Task.Run(() => closed = GameClientService.KillClient(clientPath));
+            await Task.Run(() => closed = GameClientService.CloseClient(clientPath));
             return closed;
         }
 
@@ -573,13 +573,14 @@ namespace Calvomex.ModManager.ViewModels
             _searchListActive = false; // A fresh tree is back to browsing - the next search caches its own again
 
             Categories.Clear();
+            VisibleGroups.Clear(); // the category pick below then rebuilds the list in every mode
             BuildFromCatalog(catalog);
 
             SelectedCategory = Categories.FirstOrDefault(c => !c.IsUnavailable) ?? Categories.FirstOrDefault();
             SelectedMod = VisibleGroups.Where(g => g.BlockVisible).SelectMany(g => g.Mods)
                 .FirstOrDefault();
 
-            LoadInstalledState(restoreTicks != null ? SelectionSync.KeepAll : SelectionSync.FromManifest);
+            LoadInstalledState(restoreTicks != null ? SelectionSync.Keep : SelectionSync.FromManifest);
 
             if (restoreTicks != null)
             {

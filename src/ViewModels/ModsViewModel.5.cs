@@ -527,7 +527,7 @@ namespace Calvomex.ModManager.ViewModels
                 foreach (var flattened in catalog.Categories.SelectMany(c => c.Groups)
                              .SelectMany(g => g.Mods).SelectMany(FlattenCatalogMod))
                 {
-                    string key = flattened.Id + "|" + flattened.File;
+                    string key = flattened.Id + "|" + flattened.AllPackageKey();
                     if (!_configuration.Config.SeenPackages.Contains(key))
                         _configuration.Config.SeenPackages.Add(key);
                 }
@@ -569,8 +569,8 @@ namespace Calvomex.ModManager.ViewModels
                 category.Badge = category.Groups.SelectMany(g => g.Mods).SelectMany(Flatten).Count(m => m.IsNew);
             }
 
-            // Prune stale stamps whose mod id is no longer among the catalog's top-level mods.
-            var liveIds = new HashSet<string>(catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).Select(m => m.Id), StringComparer.OrdinalIgnoreCase);
+            // Prune stale stamps whose mod id is no longer among the catalog's mods.
+            var liveIds = new HashSet<string>(catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(FlattenCatalogMod).Select(m => m.Id), StringComparer.OrdinalIgnoreCase);
             if (_configuration.Config.SeenPackages.RemoveAll(k => !liveIds.Contains(k.Split('|')[0])) > 0)
                 _configuration.Save();
 

@@ -36,8 +36,7 @@ namespace Calvomex.ModManager.Services
                     hunks.Add(current);
                     continue;
                 }
-                if (current == null || current.Complete || line.StartsWith("---", StringComparison.Ordinal)
-                                      || line.StartsWith("+++", StringComparison.Ordinal))
+                if (current == null || current.Complete)
                     continue;
                 // An empty line inside a hunk is the unprefixed form of a blank context line.
                 if (line.Length == 0) { current.Before.Add(string.Empty); current.After.Add(string.Empty); continue; }

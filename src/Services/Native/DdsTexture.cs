@@ -148,7 +148,7 @@ namespace Calvomex.ModManager.Services.Native
                             alphaBits |= (ulong)raw[offset + 2 + i] << (i * 8);
                     }
 
-                    BuildColors(raw, offset + 8, colors);
+                    BuildColors(raw, offset + 8, colors, true);
                     colorBits = BitConverter.ToUInt32(raw, offset + 12);
 
                     for (var inner = 0; inner < 16; inner++)
@@ -205,9 +205,9 @@ namespace Calvomex.ModManager.Services.Native
         /// <summary>
         /// Expands the two endpoint colours into a palette of four entries.
         /// Returns whether the block uses four colour mode. Otherwise it uses three colours
-        /// plus transparent black.
+        /// plus transparent black. DXT3/DXT5 colour blocks always use four colours.
         /// </summary>
-        private static bool BuildColors(byte[] raw, int offset, byte[] colors)
+        private static bool BuildColors(byte[] raw, int offset, byte[] colors, bool alwaysFour = false)
         {
             var a = BitConverter.ToUInt16(raw, offset);
             var b = BitConverter.ToUInt16(raw, offset + 2);
@@ -215,7 +215,7 @@ namespace Calvomex.ModManager.Services.Native
             Rgb565(a, colors, 0);
             Rgb565(b, colors, 4);
 
-            if (a > b)
+            if (a > b || alwaysFour)
             {
                 for (var channel = 0; channel < 3; channel++)
                 {

@@ -201,12 +201,13 @@ namespace Calvomex.ModManager.Services.Native
             return table;
         }
 
-        // hashpjw, the hash gettext uses.
+        // hashpjw, the hash gettext uses, over the key up to its first NUL (a plural entry's msgid).
         private static uint HashString(byte[] value)
         {
             uint hash = 0;
             foreach (byte symbol in value ?? new byte[0])
             {
+                if (symbol == 0) break;
                 // Example: the single byte 0x41 hashes to 0x41. Bits reaching the top nibble are
                 // folded into bits 4 to 7 and then cleared, so the hash stays below 0x10000000
                 // after each byte.

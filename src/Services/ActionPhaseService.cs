@@ -51,10 +51,12 @@ namespace Calvomex.ModManager.Services
     /// <summary>Runs the catalog actions of the installed mods and of the catalog's implicit part.</summary>
     /// <remarks>
     /// Paths in the context and the result are relative to the game folder, built as Brand.ResModsRoot builds
-    /// them. RequiresAny/ExcludesAny are judged against the ids of <c>mods</c> (minus SkipModIds). A target key
-    /// runs when it is in ChangedTargetKeys, when one of its actions belongs to a mod in ReinstalledModIds, or
-    /// when its file is in UnpackedFiles; every action on it then runs, in Order. Every action is written so
-    /// that running it again on its own result changes nothing.
+    /// them. RequiresAny/ExcludesAny are judged against the ids of <c>mods</c> (minus SkipModIds). The actions
+    /// on one file run together, in Order, when one of their TargetKeys is in ChangedTargetKeys, one of them
+    /// belongs to a mod in ReinstalledModIds, or the file is in UnpackedFiles. A file in UnpackedOrders (every
+    /// file a package supplied, kept or unpacked now), a client file and a file IsTracked does not know are
+    /// changed in place; any other target is the actions' own output, made again from the game's copy and
+    /// recorded in WrittenByMod for the mods whose actions succeeded on it.
     /// RestoreByMod holds, for every mod that owns an action on a client file run now, the records of those
     /// files (possibly none): they replace the records stored for the same Path.
     /// </remarks>
@@ -97,12 +99,14 @@ namespace Calvomex.ModManager.Services
                 .Where(p => (p.Value.RequiresAny.Count == 0 || p.Value.RequiresAny.Any(selected.Contains))
                             && !p.Value.ExcludesAny.Any(selected.Contains));
 
-            foreach (var group in owned.GroupBy(p => p.Value.TargetKey(), StringComparer.OrdinalIgnoreCase))
+            var files = owned.GroupBy(p => RelativeTarget(versionFolder, p.Value, context.Values) ?? p.Value.TargetKey(),
+                StringComparer.OrdinalIgnoreCase);
+            foreach (var group in files)
             {
                 var actions = group.OrderBy(p => p.Value.Order).ToList();
                 string rel = RelativeTarget(versionFolder, actions[0].Value, context.Values);
-                if (!(context.ChangedTargetKeys?.Contains(group.Key) == true
-                      || actions.Any(p => context.ReinstalledModIds?.Contains(p.Key) == true)
+                if (!(actions.Any(p => context.ChangedTargetKeys?.Contains(p.Value.TargetKey()) == true
+                                       || context.ReinstalledModIds?.Contains(p.Key) == true)
                       || (rel != null && context.UnpackedFiles?.Contains(rel) == true)))
                     continue;
                 if (context.Canceled?.Invoke() == true)
@@ -111,7 +115,7 @@ namespace Calvomex.ModManager.Services
                     break;
                 }
 
-                context.Report?.Invoke(new InstallProgress { Text = labels.Patching + " " + (rel ?? group.Key), Finishing = true });
+                context.Report?.Invoke(new InstallProgress { Text = labels.Patching + " " + (rel == null ? ProcessPriority : Path.GetFileName(rel)), Finishing = true });
                 var ready = new List<KeyValuePair<string, CatalogAction>>();
                 foreach (var pair in actions)
                 {
@@ -268,8 +272,6 @@ namespace Calvomex.ModManager.Services
             string full = Path.Combine(clientPath, rel);
             int order = -1;
             bool supplied = context.UnpackedOrders != null && context.UnpackedOrders.TryGetValue(rel, out order);
-            // A client file, a file a mod's package supplied and a file the manager did not write are changed in
-            // place; any other target is the manager's own output and is made again from the game's copy.
             bool inPlace = client || (File.Exists(full) && (supplied || context.IsTracked?.Invoke(rel) != true));
             byte[] original = File.Exists(full) ? File.ReadAllBytes(full) : null;
             byte[] data = inPlace ? original : GameBase(clientPath, version, lead, context);
@@ -277,7 +279,7 @@ namespace Calvomex.ModManager.Services
 
             if (client)
             {
-                foreach (var owner in actions.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase))
+                foreach (var owner in actions.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase).Reverse())
                 {
                     Restores(result, owner);
                     if (data == null) continue;
@@ -289,7 +291,7 @@ namespace Calvomex.ModManager.Services
                 }
             }
 
-            bool any = false;
+            var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in actions)
             {
                 var action = pair.Value;
@@ -330,7 +332,7 @@ namespace Calvomex.ModManager.Services
                     }
 
                     data = next;
-                    any = true;
+                    done.Add(pair.Key);
                     Logger.Stage("PATCH", pair.Key + ": " + action.Type + " " + rel + (string.IsNullOrEmpty(action.Reason) ? string.Empty : " (" + action.Reason + ")"));
                 }
                 catch (Exception ex)
@@ -341,10 +343,10 @@ namespace Calvomex.ModManager.Services
 
             try
             {
-                if (any && (original == null || !original.SequenceEqual(data)))
+                if (done.Count > 0 && (original == null || !original.SequenceEqual(data)))
                     WriteAtomic(full, data);
-                if (!inPlace && any)
-                    foreach (var owner in actions.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase))
+                if (!inPlace && done.Count > 0)
+                    foreach (var owner in done)
                     {
                         if (!result.WrittenByMod.TryGetValue(owner, out var files)) result.WrittenByMod[owner] = files = new List<string>();
                         files.Add(rel);
@@ -546,7 +548,7 @@ namespace Calvomex.ModManager.Services
             XElement value;
             try { value = JsonElement(payload); }
             catch (XmlException) { value = new XElement("root", new XAttribute("type", "string"), payload); }
-            node.ReplaceAttributes(value.Attributes());
+            node.ReplaceAttributes(node.Attributes("item").Concat(value.Attributes()).ToList());
             node.ReplaceNodes(value.Nodes());
 
             using (var output = new MemoryStream())

@@ -229,11 +229,12 @@ namespace Calvomex.ModManager.Services
             return null;
         }
 
-        private static void Fail(ActionPhaseResult result, InstallLabels labels, IList<CatalogMod> mods, string owner, string target, Exception ex)
+        private static void Fail(ActionPhaseResult result, InstallLabels labels, IList<CatalogMod> mods, string owner, string target,
+            Exception ex, string tag = "PATCH_FAILED")
         {
             Logger.Stage("PATCHFAIL", owner + ": " + target + " - " + ex.Message);
             result.Errors.Add(owner + ": " + string.Format(labels.PatchFailed, Name(mods, owner), target, ex.Message));
-            result.FailureTags.Add("PATCH_FAILED");
+            result.FailureTags.Add(tag);
         }
 
         private static void RunPriority(List<KeyValuePair<string, CatalogAction>> actions, ActionPhaseContext context,
@@ -251,8 +252,7 @@ namespace Calvomex.ModManager.Services
                 }
                 catch (Exception ex)
                 {
-                    Fail(result, labels, mods, pair.Key, ProcessPriority, ex);
-                    result.FailureTags.Add(ErrorClassifier.Classify(ex));
+                    Fail(result, labels, mods, pair.Key, ProcessPriority, ex, ErrorClassifier.Classify(ex));
                 }
             }
         }
@@ -359,11 +359,8 @@ namespace Calvomex.ModManager.Services
             }
             catch (Exception ex)
             {
-                foreach (var owner in actions.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase))
-                {
-                    Fail(result, labels, mods, owner, rel, ex);
-                    result.FailureTags.Add(ErrorClassifier.Classify(ex));
-                }
+                foreach (var owner in done)
+                    Fail(result, labels, mods, owner, rel, ex, ErrorClassifier.Classify(ex));
             }
         }
 

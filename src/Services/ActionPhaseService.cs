@@ -442,12 +442,11 @@ namespace Calvomex.ModManager.Services
             return text.Substring(0, at) + payload + text.Substring(at + action.Match.Length);
         }
 
-        /// <summary>Inserts the Text or Value before or after (Where) the Anchor, or at the start or end of the file.</summary>
+        /// <summary>Inserts the Text or Value after the Anchor (before it when Where="before"); without an Anchor at the end (or start).</summary>
         private static string InsertFragment(string text, CatalogAction action, string payload)
         {
             if (text.Contains(payload)) return text;
-            bool before = string.Equals(action.Where, "before", StringComparison.OrdinalIgnoreCase)
-                          || string.Equals(action.Where, "start", StringComparison.OrdinalIgnoreCase);
+            bool before = string.Equals(action.Where, "before", StringComparison.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(action.Anchor)) return before ? payload + text : text + payload;
             var match = action.Regex ? new Regex(action.Anchor).Match(text) : null;
             int at = match != null ? (match.Success ? match.Index : -1) : text.IndexOf(action.Anchor, StringComparison.Ordinal);

@@ -53,12 +53,10 @@ namespace Calvomex.ModManager.Services
     /// Paths in the context and the result are relative to the game folder, built as Brand.ResModsRoot builds
     /// them. RequiresAny/ExcludesAny are judged against the ids of <c>mods</c> (minus SkipModIds). The actions
     /// on one file run together, in Order, when one of their TargetKeys is in ChangedTargetKeys, one of them
-    /// belongs to a mod in ReinstalledModIds, or the file is in UnpackedFiles. A file in UnpackedOrders (every
-    /// file a package supplied, kept or unpacked now), a client file and a file IsTracked does not know are
-    /// changed in place; any other target is the actions' own output, made again from the game's copy and
-    /// recorded in WrittenByMod for the mods whose actions succeeded on it.
-    /// RestoreByMod holds, for every mod that owns an action on a client file run now, the records of those
-    /// files (possibly none): they replace the records stored for the same Path.
+    /// belongs to a mod in ReinstalledModIds, or the file is in UnpackedFiles. A file that exists is changed in
+    /// place; a missing one is made from the game's copy and recorded in WrittenByMod for the mods whose
+    /// actions succeeded on it. RestoreByMod holds the whole list of records of every mod that owns an action
+    /// on a client file (or the process priority) run now.
     /// </remarks>
     internal static class ActionPhaseService
     {
@@ -99,6 +97,7 @@ namespace Calvomex.ModManager.Services
                 .Where(p => (p.Value.RequiresAny.Count == 0 || p.Value.RequiresAny.Any(selected.Contains))
                             && !p.Value.ExcludesAny.Any(selected.Contains));
 
+            var rerun = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var files = owned.GroupBy(p => RelativeTarget(versionFolder, p.Value, context.Values) ?? p.Value.TargetKey(),
                 StringComparer.OrdinalIgnoreCase);
             foreach (var group in files)
@@ -127,12 +126,18 @@ namespace Calvomex.ModManager.Services
                 }
 
                 if (ready.Count == 0) continue;
+                if (rel == null || IsClient(ready[0].Value))
+                    foreach (var pair in ready) rerun.Add(pair.Key + ">" + (rel ?? ProcessPriority));
                 if (string.Equals(ready[0].Value.Type, ProcessPriority, StringComparison.OrdinalIgnoreCase))
                     RunPriority(ready, context, result, labels, mods);
                 else
                     RunFile(catalog, clientPath, versionFolder, rel, ready, context, result, labels, mods);
             }
 
+            // The records of the files not run now stay as they were stored.
+            foreach (var pair in result.RestoreByMod)
+                pair.Value.InsertRange(0, (context.ExistingRestores?.Invoke(pair.Key) ?? new List<ClientRestore>())
+                    .Where(r => !rerun.Contains(pair.Key + ">" + r.Path)));
             return result;
         }
 
@@ -272,10 +277,9 @@ namespace Calvomex.ModManager.Services
             string full = Path.Combine(clientPath, rel);
             int order = -1;
             bool supplied = context.UnpackedOrders != null && context.UnpackedOrders.TryGetValue(rel, out order);
-            bool inPlace = client || (File.Exists(full) && (supplied || context.IsTracked?.Invoke(rel) != true));
             byte[] original = File.Exists(full) ? File.ReadAllBytes(full) : null;
-            byte[] data = inPlace ? original : GameBase(clientPath, version, lead, context);
-            if (!inPlace && data != null) Logger.Stage("PATCHBASE", rel + " from the game's copy");
+            byte[] data = original ?? (client ? null : GameBase(clientPath, version, lead, context));
+            if (original == null && data != null) Logger.Stage("PATCHBASE", rel + " from the game's copy");
 
             if (client)
             {
@@ -298,9 +302,10 @@ namespace Calvomex.ModManager.Services
                 try
                 {
                     if (data == null) throw new Failure("the file is missing");
-                    if (action.BaseOrder >= 0 && (!supplied || order != action.BaseOrder))
+                    // BaseOrder: the action is meant for the file as the mod with that install order supplies it.
+                    if (action.BaseOrder >= 0 && supplied && order != action.BaseOrder)
                     {
-                        Logger.Stage("PATCHSKIP", pair.Key + ": " + rel + " does not come from the mod with order " + action.BaseOrder);
+                        Logger.Stage("PATCHSKIP", pair.Key + ": " + rel + " comes from the mod with order " + order + ", not " + action.BaseOrder);
                         continue;
                     }
 
@@ -343,19 +348,15 @@ namespace Calvomex.ModManager.Services
 
             try
             {
-                if (done.Count > 0 && (original == null || !original.SequenceEqual(data)))
+                // A client file is written even when every action failed: the stored changes were taken out.
+                if ((done.Count > 0 || client) && data != null && (original == null || !original.SequenceEqual(data)))
                     WriteAtomic(full, data);
-                if (!inPlace && done.Count > 0)
+                if (original == null)
                     foreach (var owner in done)
                     {
                         if (!result.WrittenByMod.TryGetValue(owner, out var files)) result.WrittenByMod[owner] = files = new List<string>();
                         files.Add(rel);
                     }
-                else if (!inPlace && original != null)
-                {
-                    File.Delete(full);
-                    result.DeletedFiles.Add(rel);
-                }
             }
             catch (Exception ex)
             {

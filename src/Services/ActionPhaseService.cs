@@ -54,7 +54,8 @@ namespace Calvomex.ModManager.Services
     /// them. RequiresAny/ExcludesAny are judged against the ids of <c>mods</c> (minus SkipModIds). The actions
     /// on one file run together, in Order, when one of their TargetKeys is in ChangedTargetKeys, one of them
     /// belongs to a mod in ReinstalledModIds, or the file is in UnpackedFiles. A file that exists is changed in
-    /// place; a missing one is made from the game's copy and recorded in WrittenByMod for the mods whose
+    /// place (each action leaves its own result as it is when run again); a client file first has the changes
+    /// stored for those mods taken out, so its records keep the first Was. A missing one is made from the game's copy and recorded in WrittenByMod for the mods whose
     /// actions succeeded on it. RestoreByMod holds the whole list of records of every mod that owns an action
     /// on a client file (or the process priority) run now.
     /// </remarks>
@@ -571,7 +572,11 @@ namespace Calvomex.ModManager.Services
             var sprites = AtlasImage.ReadCoordinates(File.ReadAllBytes(File.Exists(modsXml) ? modsXml : gameXml));
             if (!sprites.TryGetValue(action.Path, out var sprite)) throw new Failure("the atlas has no sprite \"" + action.Path + "\"");
             var atlas = AtlasImage.Load(data);
-            var pixels = AtlasImage.LoadSprite(File.ReadAllBytes(Path.Combine(catalog.LocalCacheDirectory ?? string.Empty, Native(action.Image))), out int width, out int height);
+            string image = CatalogService.MirrorPathOrNull(catalog.LocalCacheDirectory, action.Image)
+                           ?? throw new Failure("the picture lies outside the catalog folder: " + action.Image);
+            if (!File.Exists(image) && !string.IsNullOrEmpty(catalog.Source))
+                CatalogService.EnsureLocalFile(catalog.Source, catalog.LocalCacheDirectory, action.Image);
+            var pixels = AtlasImage.LoadSprite(File.ReadAllBytes(image), out int width, out int height);
             atlas.Replace(sprite, pixels, width, height);
             return atlas.ToPng();
         }

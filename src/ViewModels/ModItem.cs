@@ -108,7 +108,8 @@ namespace Calvomex.ModManager.ViewModels
         public bool IsInstalled { get => _isInstalled; set => Set(ref _isInstalled, value); }
 
         /// <summary>Ticks the row (a heading is left unticked) and, where a choice below is needed and
-        /// none is made, the first available option, a radio one first. True when the branch ends up ticked.</summary>
+        /// none is made, the first available radio option (under a heading, else the first available row).
+        /// True when the branch ends up ticked.</summary>
         public bool SelectDefaultDescendant()
         {
             if (IsUnavailable) return false;
@@ -119,7 +120,7 @@ namespace Calvomex.ModManager.ViewModels
             if (needsChoice)
             {
                 ModItem next = Children.FirstOrDefault(child => child.IsRadio && !child.IsUnavailable)
-                               ?? Children.FirstOrDefault(child => !child.IsUnavailable);
+                               ?? (IsSubCategory ? Children.FirstOrDefault(child => !child.IsUnavailable) : null);
                 next?.SelectDefaultDescendant();
             }
             return IsBranchChecked;

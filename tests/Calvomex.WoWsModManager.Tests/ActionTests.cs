@@ -1,0 +1,32 @@
+using System.IO;
+using Calvomex.ModManager.Services;
+using Calvomex.ModManager.Services.Catalog;
+using Xunit;
+
+namespace Calvomex.WoWsModManager.Tests;
+
+public class ActionTests
+{
+    [Fact]
+    public void ClientDiffIsAppliedByInstallAndUndoneByUninstall()
+    {
+        using var game = new TestGame();
+        string prefs = Path.Combine(game.Game, "preferences.xml");
+        const string original = "<root>\r\n  <fov>70</fov>\r\n</root>\r\n";
+        File.WriteAllText(prefs, original);
+        Directory.CreateDirectory(game.Catalog.LocalCacheDirectory);
+        File.WriteAllText(Path.Combine(game.Catalog.LocalCacheDirectory, "fov.diff"),
+            "--- a\n+++ b\n@@ -1,3 +1,3 @@\n <root>\n-  <fov>70</fov>\n+  <fov>95</fov>\n </root>\n");
+        CatalogMod mod = game.AddMod("wide.fov", 0, "gui/fov.txt");
+        mod.Actions.Add(new CatalogAction { Type = "ApplyDiff", Scope = "Client", Target = "preferences.xml", Diff = "fov.diff" });
+
+        InstallResult result = new InstallService(game.Catalog).Apply(game.Game, new[] { "wide.fov" }, false, null);
+
+        Assert.Empty(result.Errors);
+        Assert.Equal("<root>\r\n  <fov>95</fov>\r\n</root>\r\n", File.ReadAllText(prefs));
+
+        InstallService.UninstallAll(game.Game, null);
+
+        Assert.Equal(original, File.ReadAllText(prefs));
+    }
+}

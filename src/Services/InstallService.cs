@@ -660,6 +660,8 @@ namespace Calvomex.ModManager.Services
                     }
                 }
                 install.RemoveAll(p => p.Failed);
+                if (result.Errors.Count > 0 && install.Count == 0 && removals.Count == 0 && !cleanInstall)
+                    return result; // nothing passed the checks: the game folder stays as it was
 
                 // Phase B: write onto the client.
                 var manifest = new Manifest { Version = version, Selection = selection };

@@ -100,14 +100,14 @@ public class InstallServiceTests
     {
         using var game = new TestGame();
         game.AddMod("broken", 100, "gui/broken.png");
+        string[] before = Directory.GetFileSystemEntries(game.Game, "*", SearchOption.AllDirectories);
 
         InstallResult result = new InstallService(game.Catalog).Apply(game.Game, new[] { "broken" }, false, null);
 
         Assert.StartsWith("broken:", Assert.Single(result.Errors));
         Assert.Contains("PACKAGE_MISMATCH", result.FailureTags);
         Assert.Equal(0, result.Installed);
-        Assert.False(Directory.Exists(game.ResMods("")) && Directory.EnumerateFiles(game.ResMods(""), "*", SearchOption.AllDirectories).Any());
-        Assert.Empty(InstallService.InstalledIds(game.Game));
+        Assert.Equal(before, Directory.GetFileSystemEntries(game.Game, "*", SearchOption.AllDirectories));
     }
 
     [Fact]

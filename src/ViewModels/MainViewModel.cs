@@ -56,6 +56,7 @@ public class MainViewModel : ObservableObject
             Mods.EnsureCatalogForActiveClient();
         };
         Settings.Debug = Debug;
+        Settings.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SettingsViewModel.SelectedSection)) OnPropertyChanged(nameof(IsUpdatesTabActive)); };
         Settings.RunMarkNewsRead = () => Mods.MarkAllNewSeen();
         Settings.RunApplyTestCatalog = _ => Mods.ReloadCatalogFromServer(loaded => Settings.ReportTestCatalog(loaded));
         Settings.AfterSettingsImported = () =>
@@ -92,7 +93,7 @@ public class MainViewModel : ObservableObject
         ShowModsCommand = new RelayCommand(_ => CurrentViewModel = Mods);
         ShowSettingsCommand = new RelayCommand(_ =>
         {
-            _viewModelBeforeSettings = CurrentViewModel;
+            if (CurrentViewModel != Settings) _viewModelBeforeSettings = CurrentViewModel;
             CurrentViewModel = Settings;
         });
         ShowUpdatesCommand = new RelayCommand(_ =>

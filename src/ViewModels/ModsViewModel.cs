@@ -430,6 +430,7 @@ namespace Calvomex.ModManager.ViewModels
                 if (Set(ref _activeClientPath, value))
                 {
                     LoadInstalledState(SelectionSync.FromManifest); // what is ticked belongs to one game folder, not to the app
+                    ResetSelectionHistory(); // the folder's own ticks are the start of its history, not a step to undo
                     UpdateGateState();
                     StartGameWatch();
                     RefreshGameRunning();

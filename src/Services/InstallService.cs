@@ -422,7 +422,8 @@ namespace Calvomex.ModManager.Services
                     {
                         string text = IsReservedId(mod.Id) ? string.Empty : mod.Id;
                         report?.Invoke(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 0 });
-                        foreach (string error in ActionPhaseService.Undo(clientPath, mod.Restores))
+                        List<string> errors = ActionPhaseService.Undo(clientPath, mod.Restores);
+                        foreach (string error in errors)
                             Logger.Warn("Uninstall: " + mod.Id + ": " + error);
 
                         List<FileEntry> kept = DeleteFiles(clientPath, mod.Files, () =>
@@ -434,8 +435,9 @@ namespace Calvomex.ModManager.Services
                                 report(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 100 });
                             }
                         });
-                        if (kept.Count > 0)
-                            left.Add(new ModEntry { Id = mod.Id, Fingerprint = string.Empty, Files = kept });
+                        // Changes that could not be undone stay listed, to be undone later.
+                        if (kept.Count > 0 || errors.Count > 0)
+                            left.Add(new ModEntry { Id = mod.Id, Fingerprint = string.Empty, Files = kept, Restores = errors.Count > 0 ? mod.Restores : new List<ClientRestore>() });
                     }
 
                     RemoveEmptyFolders(clientPath, manifest.Version);
@@ -613,15 +615,23 @@ namespace Calvomex.ModManager.Services
                 var wantedIds = new HashSet<string>(everything.Select(w => w.Id), StringComparer.OrdinalIgnoreCase);
                 List<ModEntry> removals = old.Mods.Where(m => !wantedIds.Contains(m.Id)).ToList();
 
-                // A kept mod whose files a removed or rewritten mod shares is written again.
-                var touched = new HashSet<string>(removals.Concat(install.Select(p => old.Find(p.Id)).Where(e => e != null))
-                    .SelectMany(e => e.Files).Select(f => Normalize(f.Path)), StringComparer.OrdinalIgnoreCase);
+                // A kept mod whose files a removed or rewritten mod shares or patches in place is written again.
+                List<ModEntry> changed = removals.Concat(install.Select(p => old.Find(p.Id)).Where(e => e != null)).ToList();
+                var touched = new HashSet<string>(changed.SelectMany(e => e.Files).Select(f => Normalize(f.Path)), StringComparer.OrdinalIgnoreCase);
+                foreach (CatalogAction action in all.Where(m => changed.Any(e => string.Equals(e.Id, m.Id, StringComparison.OrdinalIgnoreCase))).SelectMany(m => m.Actions))
+                {
+                    if (!string.IsNullOrEmpty(action.Target) && !string.Equals(action.Scope, ActionPhaseService.ClientScope, StringComparison.OrdinalIgnoreCase))
+                        touched.Add(Normalize(Path.Combine(Brand.ResModsRoot(version), action.Target)));
+                }
                 foreach (Planned plan in everything.Where(w => !w.Failed && !install.Contains(w)).ToList())
                 {
                     ModEntry entry = old.Find(plan.Id);
                     if (entry != null && entry.Files.Any(f => touched.Contains(Normalize(f.Path))))
                         install.Add(plan);
                 }
+                // Custom mods are written after the catalog mods, over them.
+                if (install.Count > 0 && everything.Contains(customPlan) && !install.Contains(customPlan))
+                    install.Add(customPlan);
                 install = everything.Where(install.Contains).ToList();
                 Logger.Stage("PLAN", install.Count + " to write, " + removals.Count + " to remove, " + (everything.Count - install.Count) + " kept");
 
@@ -682,7 +692,9 @@ namespace Calvomex.ModManager.Services
                 {
                     if (report != null)
                         Finishing(report, IsReservedId(removed.Id) ? Labels.Removing : Labels.Removing + " " + DisplayName(removed.Id));
-                    RemoveEntry(clientPath, removed);
+                    ModEntry left = RemoveEntry(clientPath, removed, result);
+                    if (left != null)
+                        manifest.Mods.Add(left);
                     if (!IsReservedId(removed.Id))
                         result.Removed++;
                     Logger.Stage("OK", "removed " + removed.Id);
@@ -738,6 +750,12 @@ namespace Calvomex.ModManager.Services
 
                 if (!result.Canceled)
                     RunActions(clientPath, version, everything, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
+                // A mod written before a cancel runs its actions next time; a mod that lost a file is written again.
+                foreach (ModEntry entry in manifest.Mods)
+                {
+                    if (reinstalled.Contains(entry.Id) ? result.Canceled : entry.Files.Any(f => !File.Exists(Path.Combine(clientPath, f.Path))))
+                        entry.Fingerprint = string.Empty;
+                }
 
                 try
                 {
@@ -902,6 +920,7 @@ namespace Calvomex.ModManager.Services
             {
                 var staged = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var order = new List<string>();
+                var kept = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < archives.Count; i++)
                 {
                     string baseRelative = plan.Id == CustomId ? Path.Combine(Brand.BinDirName, version)
@@ -922,7 +941,10 @@ namespace Calvomex.ModManager.Services
                             return null;
                         }
                         if (plan.Mod != null && IsKeptExisting(plan.Mod, key) && File.Exists(Path.Combine(clientPath, relative)))
+                        {
+                            kept.Add(relative);
                             return null;
+                        }
                         string path = Path.Combine(stage, relative);
                         if (!staged.ContainsKey(relative))
                             order.Add(relative);
@@ -942,9 +964,11 @@ namespace Calvomex.ModManager.Services
 
                 // The previous files go; the new ones take their place.
                 if (previous != null)
-                    DeleteFiles(clientPath, previous.Files.Where(f => !staged.ContainsKey(f.Path) && !others.Contains(Normalize(f.Path))).ToList(), null);
+                    DeleteFiles(clientPath, previous.Files.Where(f => !staged.ContainsKey(f.Path) && !kept.Contains(f.Path) && !others.Contains(Normalize(f.Path))).ToList(), null);
 
                 var entry = new ModEntry { Id = plan.Id, Fingerprint = plan.Fingerprint, Restores = previous?.Restores ?? new List<ClientRestore>() };
+                // A file kept as it was stays listed.
+                entry.Files.AddRange(previous?.Files.Where(f => kept.Contains(f.Path)) ?? Enumerable.Empty<FileEntry>());
                 foreach (string relative in order)
                 {
                     string target = Path.Combine(clientPath, relative);
@@ -1106,7 +1130,10 @@ namespace Calvomex.ModManager.Services
                 }
             }
             foreach (ModEntry entry in manifest.Mods)
-                entry.Files.RemoveAll(f => !File.Exists(Path.Combine(clientPath, f.Path)));
+            {
+                if (entry.Files.RemoveAll(f => !File.Exists(Path.Combine(clientPath, f.Path))) > 0)
+                    entry.Fingerprint = string.Empty;
+            }
             RemoveEmptyFolders(clientPath, version);
             if (failure != null)
             {
@@ -1116,17 +1143,24 @@ namespace Calvomex.ModManager.Services
             }
         }
 
-        private static void RemoveEntry(string clientPath, ModEntry entry)
+        /// <summary>Removes the entry's files and changes; returns what is left of it (to stay listed), or null.</summary>
+        private static ModEntry RemoveEntry(string clientPath, ModEntry entry, InstallResult result)
         {
-            foreach (string error in ActionPhaseService.Undo(clientPath, entry.Restores))
+            List<string> errors = ActionPhaseService.Undo(clientPath, entry.Restores);
+            List<ClientRestore> restores = errors.Count > 0 ? entry.Restores : new List<ClientRestore>();
+            Exception failure = null;
+            List<FileEntry> left = DeleteFiles(clientPath, entry.Files, null, ex => failure = failure ?? ex);
+            errors.AddRange(left.Select(file => "could not delete " + file.Path));
+            foreach (string error in errors)
                 Logger.Warn("Remove " + entry.Id + ": " + error);
-            List<FileEntry> left = DeleteFiles(clientPath, entry.Files, null);
-            foreach (FileEntry file in left)
-                Logger.Warn("Remove " + entry.Id + ": could not delete " + file.Path);
+            if (errors.Count == 0)
+                return null;
+            AddError(result, entry.Id, string.Join("; ", errors), ErrorClassifier.Classify(failure));
+            return new ModEntry { Id = entry.Id, Files = left, Restores = restores };
         }
 
         /// <summary>Deletes the files; returns those that could not be deleted.</summary>
-        private static List<FileEntry> DeleteFiles(string clientPath, List<FileEntry> files, Action deleted)
+        private static List<FileEntry> DeleteFiles(string clientPath, List<FileEntry> files, Action deleted, Action<Exception> failed = null)
         {
             var left = new List<FileEntry>();
             foreach (FileEntry file in files)
@@ -1144,6 +1178,7 @@ namespace Calvomex.ModManager.Services
                 {
                     Logger.Warn("Could not delete " + file.Path + ": " + ErrorClassifier.Describe(ex, Path.Combine(clientPath, file.Path)));
                     left.Add(file);
+                    failed?.Invoke(ex);
                 }
                 deleted?.Invoke();
             }

@@ -29,4 +29,22 @@ public class ActionTests
 
         Assert.Equal(original, File.ReadAllText(prefs));
     }
+
+    [Fact]
+    public void UntickingAnOptionTakesItsPatchOutOfAnotherModsFile()
+    {
+        using var game = new TestGame();
+        game.AddMod("hud", 0, "gui/hud.xml");
+        var option = new CatalogMod { Id = "hud.big" };
+        option.Actions.Add(new CatalogAction { Type = "ReplaceText", Target = "gui/hud.xml", Match = "hud gui", Value = "big gui" });
+        game.Catalog.Categories[0].Groups[0].Mods.Add(option);
+        var service = new InstallService(game.Catalog);
+
+        Assert.Empty(service.Apply(game.Game, new[] { "hud", "hud.big" }, false, null).Errors);
+        Assert.Equal("big gui/hud.xml", File.ReadAllText(game.ResMods("gui/hud.xml")));
+
+        Assert.Empty(service.Apply(game.Game, new[] { "hud" }, false, null).Errors);
+
+        Assert.Equal("hud gui/hud.xml", File.ReadAllText(game.ResMods("gui/hud.xml")));
+    }
 }

@@ -125,6 +125,22 @@ public class InstallServiceTests
     }
 
     [Fact]
+    public void CustomModFileStaysOverANewlyTickedCatalogMod()
+    {
+        using var game = new TestGame();
+        game.AddMod("hud", 0, "gui/hud.xml");
+        string custom = Path.Combine(InstallService.CustomModsPath(game.Game), "res_mods", "gui", "hud.xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(custom));
+        File.WriteAllText(custom, "mine");
+        var service = new InstallService(game.Catalog);
+        service.Apply(game.Game, new string[0], false, null);
+
+        Assert.Empty(service.Apply(game.Game, new[] { "hud" }, false, null).Errors);
+
+        Assert.Equal("mine", File.ReadAllText(game.ResMods("gui/hud.xml")));
+    }
+
+    [Fact]
     public void FromFolderRecognisesAGameFolderAndRefusesAnEmptyOne()
     {
         using var game = new TestGame();

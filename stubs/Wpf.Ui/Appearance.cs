@@ -8,7 +8,7 @@ using Wpf.Ui.Controls;
 
 namespace Wpf.Ui.Appearance
 {
-    public enum ApplicationTheme { Unknown, Dark, Light, HighContrast }
+    public enum ApplicationTheme { Dark, Light }
 
     public static class ApplicationThemeManager
     {
@@ -25,8 +25,6 @@ namespace Wpf.Ui.Appearance
                 merged.Remove(_current);
             _current = Palette.For(theme == ApplicationTheme.Light);
             merged.Insert(0, _current);
-            if (updateAccent)
-                ApplicationAccentColorManager.Apply(ApplicationAccentColorManager.GetColorizationColor(), theme, false);
         }
     }
 

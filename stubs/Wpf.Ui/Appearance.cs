@@ -12,7 +12,7 @@ namespace Wpf.Ui.Appearance
 
     public static class ApplicationThemeManager
     {
-        private static ResourceDictionary? _current;
+        private static ResourceDictionary _current;
 
         /// <summary>Swaps the Dark or Light palette into the application resources, first among the merged dictionaries.</summary>
         public static void Apply(ApplicationTheme theme, WindowBackdropType backdrop = WindowBackdropType.None, bool updateAccent = true)

@@ -180,12 +180,7 @@ namespace Calvomex.ModManager.Services
         private static string Name(IList<CatalogMod> mods, string id)
         {
             var mod = mods.FirstOrDefault(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
-            return mod == null ? id : DisplayName(mod);
-        }
-
-        private static string DisplayName(CatalogMod mod)
-        {
-            return CatalogData.PickLoc(mod.Locs, LocalizationService.CurrentCode)?.Name ?? mod.Id;
+            return mod == null ? id : InstallService.DisplayName(mod);
         }
 
         private static bool IsClient(CatalogAction action)

@@ -422,11 +422,7 @@ namespace Calvomex.ModManager.Services
                     {
                         string text = IsReservedId(mod.Id) ? string.Empty : mod.Id;
                         report?.Invoke(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 0 });
-                        List<string> errors = ActionPhaseService.Undo(clientPath, mod.Restores);
-                        foreach (string error in errors)
-                            Logger.Warn("Uninstall: " + mod.Id + ": " + error);
-
-                        List<FileEntry> kept = DeleteFiles(clientPath, mod.Files, () =>
+                        ModEntry kept = RemoveEntry(clientPath, mod, new InstallResult(), () =>
                         {
                             done++;
                             if (report != null && (Environment.TickCount - lastTick >= 100 || done == total))
@@ -435,9 +431,8 @@ namespace Calvomex.ModManager.Services
                                 report(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 100 });
                             }
                         });
-                        // Changes that could not be undone stay listed, to be undone later.
-                        if (kept.Count > 0 || errors.Count > 0)
-                            left.Add(new ModEntry { Id = mod.Id, Fingerprint = string.Empty, Files = kept, Restores = errors.Count > 0 ? mod.Restores : new List<ClientRestore>() });
+                        if (kept != null)
+                            left.Add(kept);
                     }
 
                     RemoveEmptyFolders(clientPath, manifest.Version);
@@ -791,7 +786,6 @@ namespace Calvomex.ModManager.Services
                     changedKeys.Add(action.TargetKey());
             }
 
-            var tracked = new HashSet<string>(manifest.Mods.SelectMany(m => m.Files).Select(f => Normalize(f.Path)), StringComparer.OrdinalIgnoreCase);
             var context = new ActionPhaseContext
             {
                 ChangedTargetKeys = changedKeys,
@@ -799,10 +793,8 @@ namespace Calvomex.ModManager.Services
                 UnpackedFiles = unpacked,
                 UnpackedOrders = unpackedOrders,
                 SkipModIds = new HashSet<string>(everything.Where(p => p.Failed).Select(p => p.Id), StringComparer.OrdinalIgnoreCase),
-                IsTracked = path => tracked.Contains(Normalize(path)),
                 ExistingRestores = id => (manifest.Find(id) ?? old.Find(id))?.Restores ?? new List<ClientRestore>(),
                 ReadAsset = ReadAsset,
-                Values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
                 Labels = Labels,
                 Report = report,
                 Canceled = canceled
@@ -831,9 +823,6 @@ namespace Calvomex.ModManager.Services
             }
             foreach (KeyValuePair<string, string> rebased in actions.RebasedClient)
                 Logger.Stage("PATCH", "client file " + rebased.Key + " changed by the game since, restore point rebased for " + rebased.Value);
-            var deleted = new HashSet<string>(actions.DeletedFiles.Select(f => Normalize(Path.IsPathRooted(f) ? Relative(clientPath, f) : f)), StringComparer.OrdinalIgnoreCase);
-            foreach (ModEntry entry in manifest.Mods)
-                entry.Files.RemoveAll(f => deleted.Contains(Normalize(f.Path)));
 
             // A mod whose actions failed is tried again on the next install.
             foreach (string error in actions.Errors)
@@ -935,7 +924,7 @@ namespace Calvomex.ModManager.Services
                             Logger.Warn("Archive entry outside the game folder skipped: " + key);
                             return null;
                         }
-                        if (plan.Id == CustomId && !CustomRoots().Any(r => relative.StartsWith(Path.Combine(Brand.BinDirName, version, r) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                        if (plan.Id == CustomId && !ModRoots(version).Any(r => relative.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                         {
                             Logger.Warn("Custom mod entry outside " + Brand.ResModsDirName + " skipped: " + key);
                             return null;
@@ -1144,12 +1133,12 @@ namespace Calvomex.ModManager.Services
         }
 
         /// <summary>Removes the entry's files and changes; returns what is left of it (to stay listed), or null.</summary>
-        private static ModEntry RemoveEntry(string clientPath, ModEntry entry, InstallResult result)
+        private static ModEntry RemoveEntry(string clientPath, ModEntry entry, InstallResult result, Action deleted = null)
         {
             List<string> errors = ActionPhaseService.Undo(clientPath, entry.Restores);
             List<ClientRestore> restores = errors.Count > 0 ? entry.Restores : new List<ClientRestore>();
             Exception failure = null;
-            List<FileEntry> left = DeleteFiles(clientPath, entry.Files, null, ex => failure = failure ?? ex);
+            List<FileEntry> left = DeleteFiles(clientPath, entry.Files, deleted, ex => failure = failure ?? ex);
             errors.AddRange(left.Select(file => "could not delete " + file.Path));
             foreach (string error in errors)
                 Logger.Warn("Remove " + entry.Id + ": " + error);
@@ -1250,7 +1239,7 @@ namespace Calvomex.ModManager.Services
             return mod != null ? DisplayName(mod) : id;
         }
 
-        private static string DisplayName(CatalogMod mod)
+        internal static string DisplayName(CatalogMod mod)
         {
             return CatalogData.PickLoc(mod.Locs, LocalizationService.CurrentCode)?.Name ?? mod.Id;
         }

@@ -132,7 +132,7 @@ namespace Calvomex.ModManager.ViewModels
             OnPropertyChanged(nameof(GroupContentVisible));
         }
 
-        public bool HasNew => Mods.Any(mod => Flatten(mod).Any(row => row.IsNew));
+        public bool HasNew => Mods.SelectMany(ModsViewModel.Flatten).Any(row => row.IsNew);
         public void NotifyNewBadge() => OnPropertyChanged(nameof(HasNew));
 
         /// <summary>Keeps the group's own state in step when rows are added or lifted out.</summary>
@@ -158,7 +158,5 @@ namespace Calvomex.ModManager.ViewModels
             else
                 foreach (ModItem mod in rows) mod.SelectDefaultDescendant();
         }
-
-        static IEnumerable<ModItem> Flatten(ModItem mod) => new[] { mod }.Concat(mod.Children.SelectMany(Flatten));
     }
 }

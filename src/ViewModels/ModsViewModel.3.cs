@@ -334,7 +334,7 @@ namespace Calvomex.ModManager.ViewModels
                 .SelectMany(Flatten);
         }
 
-        private static IEnumerable<ModItem> Flatten(ModItem mod)
+        internal static IEnumerable<ModItem> Flatten(ModItem mod)
         {
             // Pre-order recursion, so a parent is always yielded before its children. The query is
             // built anew on each enumeration and reflects the current tree.

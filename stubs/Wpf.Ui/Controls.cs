@@ -12,9 +12,9 @@ using System.Windows.Shell;
 
 namespace Wpf.Ui.Controls
 {
-    public enum WindowBackdropType { None, Auto, Mica, Acrylic, Tabbed }
+    public enum WindowBackdropType { None }
 
-    public enum ControlAppearance { Primary, Secondary, Info, Dark, Light, Danger, Success, Caution, Transparent }
+    public enum ControlAppearance { Primary, Secondary }
 
     /// <summary>A window without the system frame that stays resizable; the program draws its own title bar.</summary>
     public class FluentWindow : Window

@@ -13,9 +13,7 @@ namespace Wpf.Ui
             Add(dictionary, "ApplicationBackgroundColor", "ApplicationBackgroundBrush", light ? Color.FromRgb(0xFA, 0xFA, 0xFA) : Color.FromRgb(0x20, 0x20, 0x20));
             Add(dictionary, "TextFillColorPrimary", "TextFillColorPrimaryBrush", light ? Color.FromArgb(0xE4, 0, 0, 0) : Colors.White);
             Add(dictionary, "TextFillColorSecondary", "TextFillColorSecondaryBrush", light ? Color.FromArgb(0x9E, 0, 0, 0) : Color.FromArgb(0xC5, 0xFF, 0xFF, 0xFF));
-            Add(dictionary, "TextFillColorTertiary", "TextFillColorTertiaryBrush", light ? Color.FromArgb(0x72, 0, 0, 0) : Color.FromArgb(0x87, 0xFF, 0xFF, 0xFF));
             Add(dictionary, "ControlStrokeColorDefault", "ControlStrokeColorDefaultBrush", light ? Color.FromArgb(0x0F, 0, 0, 0) : Color.FromArgb(0x12, 0xFF, 0xFF, 0xFF));
-            Add(dictionary, "ControlFillColorDefault", "ControlFillColorDefaultBrush", light ? Color.FromArgb(0xB3, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x0F, 0xFF, 0xFF, 0xFF));
             return dictionary;
         }
 

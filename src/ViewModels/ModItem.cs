@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Calvomex.ModManager.Services;
 using Calvomex.ModManager.Services.Catalog;
+using Calvomex.ModManager.Services.Native;
 
 namespace Calvomex.ModManager.ViewModels
 {
@@ -27,6 +31,8 @@ namespace Calvomex.ModManager.ViewModels
         bool _previewDeferred;
         List<string> _previews = new List<string>();
         int _previewIndex;
+        string _ddsPath;
+        object _ddsImage; // the decoded DDS preview of _ddsPath
 
         public string Id { get; set; }
         public string Name { get => _name; set => Set(ref _name, value); }
@@ -221,8 +227,17 @@ namespace Calvomex.ModManager.ViewModels
             OnPropertyChanged(nameof(PreviewSource));
         }
 
+        static bool IsDds(string path) => path.EndsWith(".dds", StringComparison.OrdinalIgnoreCase);
+
         /// <summary>True while the current preview still has to be read from disk.</summary>
-        public bool PreviewNeedsDecode => CurrentPreviewPath != null && !PreviewImageCache.IsLoaded(CurrentPreviewPath);
+        public bool PreviewNeedsDecode
+        {
+            get
+            {
+                string path = CurrentPreviewPath;
+                return path != null && (IsDds(path) ? path != _ddsPath : !PreviewImageCache.IsLoaded(path));
+            }
+        }
 
         /// <summary>While true the image is not decoded: the pointer is still passing over rows.</summary>
         public bool PreviewDeferred
@@ -231,6 +246,37 @@ namespace Calvomex.ModManager.ViewModels
             set { if (Set(ref _previewDeferred, value)) OnPropertyChanged(nameof(PreviewSource)); }
         }
 
-        public ImageSource PreviewSource => PreviewDeferred ? null : PreviewImageCache.Get(CurrentPreviewPath);
+        public ImageSource PreviewSource
+        {
+            get
+            {
+                string path = CurrentPreviewPath;
+                if (PreviewDeferred || path == null) return null;
+                if (!IsDds(path)) return PreviewImageCache.Get(path);
+                if (path != _ddsPath)
+                {
+                    if (!File.Exists(path)) return null; // not there yet: read when the file arrives
+                    _ddsImage = LoadDds(path);
+                    _ddsPath = path;
+                }
+                return (ImageSource)_ddsImage;
+            }
+        }
+
+        static ImageSource LoadDds(string path)
+        {
+            try
+            {
+                byte[] pixels = DdsTexture.Decode(File.ReadAllBytes(path), out int width, out int height);
+                BitmapSource image = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
+                image.Freeze();
+                return image;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Failed to read the DDS preview " + path, ex);
+                return null;
+            }
+        }
     }
 }

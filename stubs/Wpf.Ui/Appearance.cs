@@ -30,7 +30,7 @@ namespace Wpf.Ui.Appearance
 
     public static class ApplicationAccentColorManager
     {
-        /// <summary>Writes SystemAccentColor and its Primary/Secondary shades (and brushes) to the top-level application resources.</summary>
+        /// <summary>Writes SystemAccentColor and its Primary/Secondary/Tertiary shades (and brushes) to the top-level application resources.</summary>
         public static void Apply(Color systemAccent, ApplicationTheme theme = ApplicationTheme.Light, bool systemGlassColor = false)
         {
             var resources = Application.Current?.Resources;
@@ -40,6 +40,7 @@ namespace Wpf.Ui.Appearance
             Write(resources, "SystemAccentColor", systemAccent);
             Write(resources, "SystemAccentColorPrimary", Shade(systemAccent, dark ? 0.15 : -0.1));
             Write(resources, "SystemAccentColorSecondary", Shade(systemAccent, dark ? 0.3 : -0.2));
+            Write(resources, "SystemAccentColorTertiary", Shade(systemAccent, dark ? 0.45 : -0.3));
         }
 
         /// <summary>The Windows accent colour (DWM colorization), or a plain blue where Windows does not say.</summary>

@@ -34,7 +34,7 @@ public class MainViewModel : ObservableObject
         Mods.GameVersion = Clients.ActiveClient?.DisplayVersion ?? Clients.ActiveClient?.Version ?? "?";
         Mods.GameRegion = Clients.ActiveClient?.Region;
         Mods.ActiveClientPath = Clients.ActiveClient?.Path;
-        Mods.UpdateGateState();
+        Mods.EnsureCatalogForActiveClient();
 
         Settings = new SettingsViewModel(configuration);
         Settings.GetPresetSnapshot = () => Mods.BuildPresetSnapshot();
@@ -54,6 +54,7 @@ public class MainViewModel : ObservableObject
             Mods.GameRegion = Clients.ActiveClient?.Region;
             Mods.ActiveClientPath = Clients.ActiveClient?.Path;
             Mods.EnsureCatalogForActiveClient();
+            Settings.RefreshCustomMods();
         };
         Settings.Debug = Debug;
         Settings.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SettingsViewModel.SelectedSection)) OnPropertyChanged(nameof(IsUpdatesTabActive)); };
@@ -63,7 +64,14 @@ public class MainViewModel : ObservableObject
         {
             // A direct config write bypasses the IsDarkTheme setter, so the theme is applied here.
             var dark = _configuration.Config.Options.Theme != "Light";
+            ThemeService.AccentChoice = _configuration.Config.Options.AccentChoice;
             ThemeService.Apply(dark);
+            UiScaleService.Apply(_configuration.Config.Options.UiScale);
+            ScrollBarAutoHide.Apply(_configuration.Config.Options.AutoHideScrollbars);
+            Mods.NotifyShowAllCategoriesChanged();
+            Mods.NotifySelectedPanelChanged();
+            Mods.NotifyCategoryNamesChanged();
+            Mods.NotifySearchModeChanged();
             _isDarkTheme = dark;
             OnPropertyChanged(nameof(IsDarkTheme));
 
@@ -88,12 +96,14 @@ public class MainViewModel : ObservableObject
         Settings.ShowSelectedPanelChanged += () => Mods.NotifySelectedPanelChanged();
         Settings.ShowAllCategoriesChanged += () => Mods.NotifyShowAllCategoriesChanged();
         Settings.SearchJumpModeChanged += () => Mods.NotifySearchModeChanged();
+        Mods.ToggleSelectedPanelCommand = new RelayCommand(_ => Settings.ShowSelectedPanel = !Settings.ShowSelectedPanel);
 
         ShowClientsCommand = new RelayCommand(_ => { Clients.RefreshCounts(); CurrentViewModel = Clients; });
         ShowModsCommand = new RelayCommand(_ => CurrentViewModel = Mods);
         ShowSettingsCommand = new RelayCommand(_ =>
         {
             if (CurrentViewModel != Settings) _viewModelBeforeSettings = CurrentViewModel;
+            Settings.RefreshCacheSize();
             CurrentViewModel = Settings;
         });
         ShowUpdatesCommand = new RelayCommand(_ =>
@@ -101,6 +111,7 @@ public class MainViewModel : ObservableObject
             // Navigate to the Updates tab inside Settings, preserving where the user came from.
             if (CurrentViewModel != Settings) _viewModelBeforeSettings = CurrentViewModel;
             Settings.SelectedSection = UpdatesSectionKey;
+            Settings.RefreshCacheSize();
             CurrentViewModel = Settings;
             OnPropertyChanged(nameof(IsUpdatesTabActive));
         });

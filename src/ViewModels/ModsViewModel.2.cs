@@ -447,7 +447,7 @@ namespace Calvomex.ModManager.ViewModels
 
         public string SelectedPanelHandleTip => IsSelectedPanelVisible ? Loc("Mods.HideSelectedPanel", "Hide the selected mods panel") : Loc("Mods.ShowSelectedPanel", "Show the selected mods panel");
 
-        public RelayCommand ToggleSelectedPanelCommand { get; }
+        public RelayCommand ToggleSelectedPanelCommand { get; set; }
         public RelayCommand ResetCommand { get; }
         public RelayCommand UndoCommand { get; }
         public RelayCommand RedoCommand { get; }

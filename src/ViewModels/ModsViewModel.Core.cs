@@ -58,12 +58,6 @@ namespace Calvomex.ModManager.ViewModels
             ShowOutdatedOnlyCommand = new RelayCommand(_ => OutdatedFilterActive = true);
             ShowAllModsCommand = new RelayCommand(_ => OutdatedFilterActive = false);
             InstallDespiteManifestCommand = new RelayCommand(_ => OverrideManifestBlock(), _ => CanOverrideManifest);
-            ToggleSelectedPanelCommand = new RelayCommand(_ =>
-            {
-                _configuration.Config.Options.ShowSelectedPanel = !_configuration.Config.Options.ShowSelectedPanel;
-                _configuration.Save();
-                NotifySelectedPanelChanged();
-            });
             ResetCommand = new RelayCommand(_ => ResetSelection(), _ => CanReset);
             UndoCommand = new RelayCommand(_ => StepHistory(-1), _ => CanUndo);
             RedoCommand = new RelayCommand(_ => StepHistory(1), _ => CanRedo);

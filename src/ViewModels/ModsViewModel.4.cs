@@ -589,6 +589,7 @@ namespace Calvomex.ModManager.ViewModels
 
             UpdateGateState();
             NotifyOffline();
+            OnPropertyChanged(nameof(IsCatalogMissing));
             RaisePendingChanged();
             ResetSelectionHistory();
             RefreshOutdatedAsync();

@@ -1,4 +1,3 @@
-using System.Xml.Serialization;
 using Calvomex.ModManager.Services;
 
 namespace Calvomex.ModManager.Models

@@ -30,17 +30,16 @@ namespace Wpf.Ui.Appearance
 
     public static class ApplicationAccentColorManager
     {
-        /// <summary>Writes SystemAccentColor and its Primary/Secondary/Tertiary shades (and brushes) to the top-level application resources.</summary>
+        /// <summary>Writes SystemAccentColor, its Primary shade (and brush) and its Secondary shade to the top-level application resources.</summary>
         public static void Apply(Color systemAccent, ApplicationTheme theme = ApplicationTheme.Light, bool systemGlassColor = false)
         {
             var resources = Application.Current?.Resources;
             if (resources == null)
                 return;
             bool dark = theme != ApplicationTheme.Light;
-            Write(resources, "SystemAccentColor", systemAccent);
+            resources["SystemAccentColor"] = systemAccent;
             Write(resources, "SystemAccentColorPrimary", Shade(systemAccent, dark ? 0.15 : -0.1));
-            Write(resources, "SystemAccentColorSecondary", Shade(systemAccent, dark ? 0.3 : -0.2));
-            Write(resources, "SystemAccentColorTertiary", Shade(systemAccent, dark ? 0.45 : -0.3));
+            resources["SystemAccentColorSecondary"] = Shade(systemAccent, dark ? 0.3 : -0.2);
         }
 
         /// <summary>The Windows accent colour (DWM colorization), or a plain blue where Windows does not say.</summary>

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shell;
 
 [assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui.Controls")]
-[assembly: XmlnsPrefix("http://schemas.lepo.co/wpfui/2022/xaml", "ui")]
 
 namespace Wpf.Ui.Controls
 {

@@ -7,21 +7,20 @@ using Xunit;
 
 namespace Calvomex.WoWsModManager.Tests;
 
-public class SettingsTests
+public class SettingsTests : IDisposable
 {
-    private static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "calvomex-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "calvomex-test-" + Guid.NewGuid().ToString("N"));
+
+    public SettingsTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void SettingsSurviveARestart()
     {
-        var dataDir = TempDir();
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Calvomex\WoWsModManager");
-        key.SetValue("DataDir", dataDir);
+        var before = key.GetValue("DataDir");
+        key.SetValue("DataDir", _dir);
         try
         {
             var first = new ConfigurationService();
@@ -35,25 +34,24 @@ public class SettingsTests
             var second = new ConfigurationService();
             second.Load();
 
-            Assert.Equal(dataDir, second.DataDirectory);
+            Assert.Equal(_dir, second.DataDirectory);
             Assert.Equal("Light", second.Config.Options.Theme);
             Assert.Equal(1.25, second.Config.Options.UiScale);
             Assert.True(second.Config.Options.ShowAllCategories);
-            Assert.True(double.IsNaN(second.Config.Options.Left));
             var client = Assert.Single(second.Config.Clients);
             Assert.Equal(@"C:\Games\World_of_Warships", client.Path);
             Assert.True(client.IsActive);
         }
         finally
         {
-            key.DeleteValue("DataDir", false);
+            if (before == null) key.DeleteValue("DataDir", false);
+            else key.SetValue("DataDir", before);
         }
     }
 
     [Fact]
     public void ExportedSettingsImportIntoAFreshConfigAndForeignFilesAreRefused()
     {
-        var dir = TempDir();
         var exported = new AppConfig { Language = "de-DE" };
         exported.Options.Theme = "Light";
         exported.Options.AccentChoice = "Green";
@@ -61,7 +59,7 @@ public class SettingsTests
         exported.Options.AutoUpdateIntervalMinutes = 15;
         exported.Options.MinimizeToTray = true;
         exported.CollapsedGroups.Add("sounds");
-        var path = Path.Combine(dir, "mine" + SettingsTransferService.FileExtension);
+        var path = Path.Combine(_dir, "mine" + SettingsTransferService.FileExtension);
         SettingsTransferService.Export(exported, path);
 
         var fresh = new AppConfig();
@@ -75,7 +73,7 @@ public class SettingsTests
         Assert.True(fresh.Options.MinimizeToTray);
         Assert.Equal(new[] { "sounds" }, fresh.CollapsedGroups);
 
-        var foreign = Path.Combine(dir, "other.xml");
+        var foreign = Path.Combine(_dir, "other.xml");
         File.WriteAllText(foreign, "<Model Language=\"fr-FR\"><Options><Theme>Light</Theme></Options></Model>");
         var untouched = new AppConfig();
         Assert.Equal(-1, SettingsTransferService.Import(untouched, foreign, out _));

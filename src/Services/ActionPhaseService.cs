@@ -99,12 +99,12 @@ namespace Calvomex.ModManager.Services
                             && !p.Value.ExcludesAny.Any(selected.Contains));
 
             var rerun = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var files = owned.GroupBy(p => RelativeTarget(versionFolder, p.Value, context.Values) ?? p.Value.TargetKey(),
+            var files = owned.GroupBy(p => RelativeTarget(versionFolder, p.Value) ?? p.Value.TargetKey(),
                 StringComparer.OrdinalIgnoreCase);
             foreach (var group in files)
             {
                 var actions = group.OrderBy(p => p.Value.Order).ToList();
-                string rel = RelativeTarget(versionFolder, actions[0].Value, context.Values);
+                string rel = RelativeTarget(versionFolder, actions[0].Value);
                 if (!(actions.Any(p => context.ChangedTargetKeys?.Contains(p.Value.TargetKey()) == true
                                        || context.ReinstalledModIds?.Contains(p.Key) == true)
                       || (rel != null && context.UnpackedFiles?.Contains(rel) == true)))
@@ -122,7 +122,7 @@ namespace Calvomex.ModManager.Services
                     string unknown = Unsupported(pair.Value, rel);
                     if (unknown == null) { ready.Add(pair); continue; }
                     Logger.Stage("PATCHSKIP", pair.Key + ": " + group.Key + " - not understood: " + unknown);
-                    result.Errors.Add(pair.Key + ": " + string.Format(labels.PatchUnsupported, Name(mods, pair.Key)));
+                    result.Errors.Add(pair.Key + ": " + string.Format(labels.PatchUnsupported, new InstallService(catalog).DisplayName(pair.Key)));
                     result.FailureTags.Add("PATCH_UNSUPPORTED");
                 }
 
@@ -130,9 +130,9 @@ namespace Calvomex.ModManager.Services
                 if (rel == null || IsClient(ready[0].Value))
                     foreach (var pair in ready) rerun.Add(pair.Key + ">" + (rel ?? ProcessPriority));
                 if (string.Equals(ready[0].Value.Type, ProcessPriority, StringComparison.OrdinalIgnoreCase))
-                    RunPriority(ready, context, result, labels, mods);
+                    RunPriority(catalog, ready, context, result, labels);
                 else
-                    RunFile(catalog, clientPath, versionFolder, rel, ready, context, result, labels, mods);
+                    RunFile(catalog, clientPath, versionFolder, rel, ready, context, result, labels);
             }
 
             // The records of the files not run now stay as they were stored.
@@ -177,12 +177,6 @@ namespace Calvomex.ModManager.Services
             return errors;
         }
 
-        private static string Name(IList<CatalogMod> mods, string id)
-        {
-            var mod = mods.FirstOrDefault(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
-            return mod == null ? id : InstallService.DisplayName(mod);
-        }
-
         private static bool IsClient(CatalogAction action)
         {
             return string.Equals(action.Scope, ClientScope, StringComparison.OrdinalIgnoreCase);
@@ -195,24 +189,17 @@ namespace Calvomex.ModManager.Services
         }
 
         /// <summary>The file an action changes, relative to the game folder; null for the process priority.</summary>
-        private static string RelativeTarget(string version, CatalogAction action, IDictionary<string, string> values)
+        private static string RelativeTarget(string version, CatalogAction action)
         {
             if (string.Equals(action.Type, ProcessPriority, StringComparison.OrdinalIgnoreCase)) return null;
             if (IsEngineConfig(action)) return Path.Combine(Brand.ResModsRoot(version), "engine_config.xml");
-            string target = Native(Fill(action.Target, values));
+            string target = Native(action.Target);
             return IsClient(action) ? target : Path.Combine(Brand.ResModsRoot(version), target);
         }
 
         private static string Native(string path)
         {
             return (path ?? string.Empty).Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
-        }
-
-        private static string Fill(string text, IDictionary<string, string> values)
-        {
-            if (string.IsNullOrEmpty(text) || values == null) return text;
-            foreach (var pair in values) text = text.Replace("{" + pair.Key + "}", pair.Value);
-            return text;
         }
 
         /// <summary>What this build does not understand in the action, or null.</summary>
@@ -230,16 +217,16 @@ namespace Calvomex.ModManager.Services
             return null;
         }
 
-        private static void Fail(ActionPhaseResult result, InstallLabels labels, IList<CatalogMod> mods, string owner, string target,
+        private static void Fail(ActionPhaseResult result, InstallLabels labels, CatalogData catalog, string owner, string target,
             Exception ex, string tag = "PATCH_FAILED")
         {
             Logger.Stage("PATCHFAIL", owner + ": " + target + " - " + ex.Message);
-            result.Errors.Add(owner + ": " + string.Format(labels.PatchFailed, Name(mods, owner), target, ex.Message));
+            result.Errors.Add(owner + ": " + string.Format(labels.PatchFailed, new InstallService(catalog).DisplayName(owner), target, ex.Message));
             result.FailureTags.Add(tag);
         }
 
-        private static void RunPriority(List<KeyValuePair<string, CatalogAction>> actions, ActionPhaseContext context,
-            ActionPhaseResult result, InstallLabels labels, IList<CatalogMod> mods)
+        private static void RunPriority(CatalogData catalog, List<KeyValuePair<string, CatalogAction>> actions, ActionPhaseContext context,
+            ActionPhaseResult result, InstallLabels labels)
         {
             foreach (var pair in actions)
             {
@@ -253,7 +240,7 @@ namespace Calvomex.ModManager.Services
                 }
                 catch (Exception ex)
                 {
-                    Fail(result, labels, mods, pair.Key, ProcessPriority, ex, ErrorClassifier.Classify(ex));
+                    Fail(result, labels, catalog, pair.Key, ProcessPriority, ex, ErrorClassifier.Classify(ex));
                 }
             }
         }
@@ -266,7 +253,7 @@ namespace Calvomex.ModManager.Services
 
         private static void RunFile(CatalogData catalog, string clientPath, string version, string rel,
             List<KeyValuePair<string, CatalogAction>> actions, ActionPhaseContext context, ActionPhaseResult result,
-            InstallLabels labels, IList<CatalogMod> mods)
+            InstallLabels labels)
         {
             var lead = actions[0].Value;
             bool client = IsClient(lead);
@@ -306,7 +293,7 @@ namespace Calvomex.ModManager.Services
                     }
 
                     string text = Decode(data);
-                    if (!Gate(clientPath, text, action, context.Values))
+                    if (!Gate(clientPath, text, action))
                     {
                         Logger.Stage("PATCHGATE", pair.Key + ": " + rel + " is not what the action expects");
                         result.Errors.Add(pair.Key + ": " + string.Format(labels.PatchGameChanged, action.Target));
@@ -338,7 +325,7 @@ namespace Calvomex.ModManager.Services
                 }
                 catch (Exception ex)
                 {
-                    Fail(result, labels, mods, pair.Key, action.Target, ex);
+                    Fail(result, labels, catalog, pair.Key, action.Target, ex);
                 }
             }
 
@@ -357,7 +344,7 @@ namespace Calvomex.ModManager.Services
             catch (Exception ex)
             {
                 foreach (var owner in done)
-                    Fail(result, labels, mods, owner, rel, ex, ErrorClassifier.Classify(ex));
+                    Fail(result, labels, catalog, owner, rel, ex, ErrorClassifier.Classify(ex));
             }
         }
 
@@ -367,16 +354,16 @@ namespace Calvomex.ModManager.Services
             if (!string.IsNullOrEmpty(lead.Base)) return Encode(context.ReadAsset(lead.Base), false);
             string source = IsEngineConfig(lead)
                 ? Brand.EngineConfigSource(version)
-                : Path.Combine(Brand.BinDirName, version, "res", Native(Fill(string.IsNullOrEmpty(lead.BaseFrom) ? lead.Target : lead.BaseFrom, context.Values)));
+                : Path.Combine(Brand.BinDirName, version, "res", Native(string.IsNullOrEmpty(lead.BaseFrom) ? lead.Target : lead.BaseFrom));
             string full = Path.Combine(clientPath, source);
             return File.Exists(full) ? File.ReadAllBytes(full) : null;
         }
 
         /// <summary>Expect: text the target must hold; ExpectFiles: files ('|' between them) the game folder must hold.</summary>
-        private static bool Gate(string clientPath, string text, CatalogAction action, IDictionary<string, string> values)
+        private static bool Gate(string clientPath, string text, CatalogAction action)
         {
             if (!string.IsNullOrEmpty(action.Expect) && !Found(text, action.Expect, action.Regex)) return false;
-            return (Fill(action.ExpectFiles, values) ?? string.Empty).Split('|').Select(f => f.Trim()).Where(f => f.Length > 0)
+            return (action.ExpectFiles ?? string.Empty).Split('|').Select(f => f.Trim()).Where(f => f.Length > 0)
                 .All(f => File.Exists(Path.Combine(clientPath, Native(f))));
         }
 
@@ -390,7 +377,7 @@ namespace Calvomex.ModManager.Services
         {
             if (string.Equals(action.Type, ReplaceTranslation, StringComparison.OrdinalIgnoreCase))
             {
-                var replaced = MoCatalog.Rewrite(data, new Dictionary<string, string> { { action.Match, Fill(action.Value, context.Values) } }, out int count);
+                var replaced = MoCatalog.Rewrite(data, new Dictionary<string, string> { { action.Match, action.Value } }, out int count);
                 if (count == 0) throw new Failure("no translation of \"" + action.Match + "\"");
                 return replaced;
             }
@@ -401,7 +388,7 @@ namespace Calvomex.ModManager.Services
             bool bom = HasBom(data);
             string text = Decode(data);
             string eol = text.Contains("\r\n") ? "\r\n" : "\n";
-            string payload = Fill(string.IsNullOrEmpty(action.Text) ? action.Value : action.Text, context.Values);
+            string payload = string.IsNullOrEmpty(action.Text) ? action.Value : action.Text;
             switch (action.Type.ToLowerInvariant())
             {
                 case "replacetext": text = ReplaceText(text, action, payload); break;

@@ -1233,7 +1233,7 @@ namespace Calvomex.ModManager.Services
             report?.Invoke(new InstallProgress { Text = text, Finishing = true, Percent = 100 });
         }
 
-        private string DisplayName(string id)
+        internal string DisplayName(string id)
         {
             CatalogMod mod = AllMods(_catalog).FirstOrDefault(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
             return mod != null ? DisplayName(mod) : id;
@@ -1260,17 +1260,7 @@ namespace Calvomex.ModManager.Services
 
         private static IEnumerable<CatalogMod> AllMods(CatalogData catalog)
         {
-            return catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(Flatten);
-        }
-
-        private static IEnumerable<CatalogMod> Flatten(CatalogMod mod)
-        {
-            yield return mod;
-            foreach (CatalogMod child in mod.Children)
-            {
-                foreach (CatalogMod descendant in Flatten(child))
-                    yield return descendant;
-            }
+            return catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(CatalogService.FlattenMods);
         }
 
         private static Dictionary<CatalogMod, CatalogMod> Parents(CatalogData catalog)

@@ -436,7 +436,7 @@ public class CatalogService
         Logger.Info("Preview mirror finished: " + fetched.ToString() + " of " + list.Count.ToString() + " file(s) in " + (DateTime.UtcNow - now).TotalSeconds.ToString("0.0", (IFormatProvider)CultureInfo.InvariantCulture) + "s");
     }
 
-    private static IEnumerable<CatalogMod> FlattenMods(CatalogMod mod)
+    internal static IEnumerable<CatalogMod> FlattenMods(CatalogMod mod)
     {
         yield return mod;
         foreach (CatalogMod child in mod.Children)

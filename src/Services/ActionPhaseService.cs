@@ -67,7 +67,7 @@ namespace Calvomex.ModManager.Services
         internal const string ReplaceTranslation = "ReplaceTranslation"; // Target .mo, Match msgid, Value translation
         internal const string ProcessPriority = "ProcessPriority";       // Value CpuPriorityClass of Brand.ProcessPriorityExecutables
         // The Scope of a patch on a file Brand.ClientPatchTargets names (relative to the game folder).
-        internal const string ClientScope = "Client";
+        private const string ClientScope = "Client";
 
         private static readonly HashSet<string> KnownAttributes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -189,7 +189,7 @@ namespace Calvomex.ModManager.Services
         }
 
         /// <summary>The file an action changes, relative to the game folder; null for the process priority.</summary>
-        private static string RelativeTarget(string version, CatalogAction action)
+        internal static string RelativeTarget(string version, CatalogAction action)
         {
             if (string.Equals(action.Type, ProcessPriority, StringComparison.OrdinalIgnoreCase)) return null;
             if (IsEngineConfig(action)) return Path.Combine(Brand.ResModsRoot(version), "engine_config.xml");

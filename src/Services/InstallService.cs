@@ -614,10 +614,7 @@ namespace Calvomex.ModManager.Services
                 List<ModEntry> changed = removals.Concat(install.Select(p => old.Find(p.Id)).Where(e => e != null)).ToList();
                 var touched = new HashSet<string>(changed.SelectMany(e => e.Files).Select(f => Normalize(f.Path)), StringComparer.OrdinalIgnoreCase);
                 foreach (CatalogAction action in all.Where(m => changed.Any(e => string.Equals(e.Id, m.Id, StringComparison.OrdinalIgnoreCase))).SelectMany(m => m.Actions))
-                {
-                    if (!string.IsNullOrEmpty(action.Target) && !string.Equals(action.Scope, ActionPhaseService.ClientScope, StringComparison.OrdinalIgnoreCase))
-                        touched.Add(Normalize(Path.Combine(Brand.ResModsRoot(version), action.Target)));
-                }
+                    touched.Add(Normalize(ActionPhaseService.RelativeTarget(version, action)));
                 foreach (Planned plan in everything.Where(w => !w.Failed && !install.Contains(w)).ToList())
                 {
                     ModEntry entry = old.Find(plan.Id);

@@ -47,4 +47,20 @@ public class ActionTests
 
         Assert.Equal("hud gui/hud.xml", File.ReadAllText(game.ResMods("gui/hud.xml")));
     }
+
+    [Fact]
+    public void UntickingAnEngineConfigXmlSetWritesTheOwningModsFileAgain()
+    {
+        using var game = new TestGame();
+        game.Contents["engine_config.xml"] = "<engine_config/>";
+        game.AddMod("camera", 0, "engine_config.xml");
+        game.AddMod("zoom").Actions.Add(new CatalogAction { Type = "XmlSet", Target = "EngineConfig", Path = "fov", Value = "110" });
+        var service = new InstallService(game.Catalog);
+        service.Apply(game.Game, new[] { "camera", "zoom" }, false, null);
+        Assert.Contains("110", File.ReadAllText(game.ResMods("engine_config.xml")));
+
+        Assert.Empty(service.Apply(game.Game, new[] { "camera" }, false, null).Errors);
+
+        Assert.Equal("<engine_config/>", File.ReadAllText(game.ResMods("engine_config.xml")));
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -17,6 +18,8 @@ internal sealed class TestGame : IDisposable
     public readonly string Source;
     public readonly CatalogData Catalog;
     private readonly CatalogGroup _group = new CatalogGroup { Id = "group" };
+    /// <summary>Package file contents by file name; other files hold "&lt;mod id&gt; &lt;file&gt;".</summary>
+    public readonly Dictionary<string, string> Contents = new Dictionary<string, string>();
 
     public TestGame()
     {
@@ -49,7 +52,7 @@ internal sealed class TestGame : IDisposable
             foreach (string file in files)
             {
                 using var writer = new StreamWriter(archive.CreateEntry(file).Open());
-                writer.Write(mod.Id + " " + file);
+                writer.Write(Contents.TryGetValue(file, out string text) ? text : mod.Id + " " + file);
             }
         }
         mod.File = "Packages/" + name;

@@ -418,7 +418,8 @@ namespace Calvomex.ModManager.Services
                     int done = 0;
                     int lastTick = Environment.TickCount;
                     var left = new List<ModEntry>();
-                    foreach (ModEntry mod in manifest.Mods)
+                    // Newest first: a later change to a client file can lie in the text an earlier one is found by.
+                    foreach (ModEntry mod in Enumerable.Reverse(manifest.Mods))
                     {
                         string text = IsReservedId(mod.Id) ? string.Empty : mod.Id;
                         report?.Invoke(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 0 });
@@ -432,7 +433,7 @@ namespace Calvomex.ModManager.Services
                             }
                         });
                         if (kept != null)
-                            left.Add(kept);
+                            left.Insert(0, kept);
                     }
 
                     RemoveEmptyFolders(clientPath, manifest.Version);
@@ -680,19 +681,35 @@ namespace Calvomex.ModManager.Services
                     CleanModFolders(clientPath, version, cleanConfigs, manifest, result);
                 }
 
-                foreach (ModEntry removed in removals)
+                // Changes to one client file are undone newest first (a later one can lie in the text an earlier one is
+                // found by): the removed mods go last to first, each after the later changes of kept mods to its files;
+                // the action run below makes those again.
+                var unpacked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var redone = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                int end = manifest.Mods.Count;
+                foreach (ModEntry removed in Enumerable.Reverse(removals))
                 {
                     if (report != null)
                         Finishing(report, IsReservedId(removed.Id) ? Labels.Removing : Labels.Removing + " " + DisplayName(removed.Id));
+                    List<string> files = removed.Restores.Where(r => !string.Equals(r.Type, ActionPhaseService.ProcessPriority, StringComparison.OrdinalIgnoreCase))
+                        .Select(r => r.Path).ToList();
+                    foreach (ModEntry kept in old.Mods.Skip(old.Mods.IndexOf(removed) + 1).Where(manifest.Mods.Contains).Reverse())
+                    {
+                        List<ClientRestore> later = kept.Restores.Where(r => files.Contains(r.Path, StringComparer.OrdinalIgnoreCase)).ToList();
+                        if (later.Count == 0 || ActionPhaseService.Undo(clientPath, later).Count > 0)
+                            continue;
+                        kept.Restores.RemoveAll(later.Contains);
+                        unpacked.UnionWith(later.Select(r => r.Path));
+                        redone.Add(kept.Id);
+                    }
                     ModEntry left = RemoveEntry(clientPath, removed, result);
                     if (left != null)
-                        manifest.Mods.Add(left);
+                        manifest.Mods.Insert(end, left);
                     if (!IsReservedId(removed.Id))
                         result.Removed++;
                     Logger.Stage("OK", "removed " + removed.Id);
                 }
 
-                var unpacked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var unpackedOrders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 var reinstalled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (Planned plan in install)
@@ -742,10 +759,11 @@ namespace Calvomex.ModManager.Services
 
                 if (!result.Canceled)
                     RunActions(clientPath, version, everything, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
-                // A mod written before a cancel runs its actions next time; a mod that lost a file is written again.
+                // A mod written before a cancel, or whose client changes were taken out above, runs its actions next time;
+                // a mod that lost a file is written again.
                 foreach (ModEntry entry in manifest.Mods)
                 {
-                    if (reinstalled.Contains(entry.Id) ? result.Canceled : entry.Files.Any(f => !File.Exists(Path.Combine(clientPath, f.Path))))
+                    if (reinstalled.Contains(entry.Id) || redone.Contains(entry.Id) ? result.Canceled : entry.Files.Any(f => !File.Exists(Path.Combine(clientPath, f.Path))))
                         entry.Fingerprint = string.Empty;
                 }
 

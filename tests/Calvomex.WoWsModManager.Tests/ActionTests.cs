@@ -49,6 +49,27 @@ public class ActionTests
     }
 
     [Fact]
+    public void TwoModsPatchingOneClientFileLeaveItAsItWasOnceUntickedAndUninstalled()
+    {
+        using var game = new TestGame();
+        string prefs = Path.Combine(game.Game, "preferences.xml");
+        File.WriteAllText(prefs, "<root>\r\n  <fov>70</fov>\r\n  <volume>5</volume>\r\n</root>\r\n");
+        byte[] original = File.ReadAllBytes(prefs);
+        game.AddMod("wide").Actions.Add(new CatalogAction { Type = "ReplaceText", Scope = "Client", Target = "preferences.xml", Match = "<fov>70", Value = "<fov>95" });
+        game.AddMod("loud").Actions.Add(new CatalogAction { Type = "ReplaceText", Scope = "Client", Target = "preferences.xml", Match = "<volume>5", Value = "<volume>9" });
+        var service = new InstallService(game.Catalog);
+        service.Apply(game.Game, new[] { "wide", "loud" }, false, null);
+
+        Assert.Empty(service.Apply(game.Game, new[] { "loud" }, false, null).Errors);
+        Assert.Equal("<root>\r\n  <fov>70</fov>\r\n  <volume>9</volume>\r\n</root>\r\n", File.ReadAllText(prefs));
+
+        service.Apply(game.Game, new[] { "wide", "loud" }, false, null);
+        InstallService.UninstallAll(game.Game, null);
+
+        Assert.Equal(original, File.ReadAllBytes(prefs));
+    }
+
+    [Fact]
     public void UntickingAnEngineConfigXmlSetWritesTheOwningModsFileAgain()
     {
         using var game = new TestGame();

@@ -49,7 +49,8 @@ namespace Calvomex.ModManager.Services
         private const string ImplicitId = "@implicit";
         private const string CustomId = "@custom";
 
-        // One install or uninstall at a time: the background update and a click can overlap.
+        // One install or uninstall at a time: the Clients page can remove a client's mods (UninstallAll, on a worker
+        // thread or the UI thread) while the Mods page installs into the same folder.
         private static readonly object RunLock = new object();
 
         private readonly CatalogData _catalog;
@@ -759,13 +760,9 @@ namespace Calvomex.ModManager.Services
 
                 if (!result.Canceled)
                     RunActions(clientPath, version, everything, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
-                // A mod written before a cancel, or whose client changes were taken out above, runs its actions next time;
-                // a mod that lost a file is written again.
-                foreach (ModEntry entry in manifest.Mods)
-                {
-                    if (reinstalled.Contains(entry.Id) || redone.Contains(entry.Id) ? result.Canceled : entry.Files.Any(f => !File.Exists(Path.Combine(clientPath, f.Path))))
-                        entry.Fingerprint = string.Empty;
-                }
+                // A mod written before a cancel, or whose client changes were taken out above, runs its actions next time.
+                foreach (ModEntry entry in manifest.Mods.Where(m => result.Canceled && (reinstalled.Contains(m.Id) || redone.Contains(m.Id))))
+                    entry.Fingerprint = string.Empty;
 
                 try
                 {
@@ -933,17 +930,7 @@ namespace Calvomex.ModManager.Services
                     Logger.Stage("EXTRACT", plan.Id + ": " + Path.GetFileName(archives[i]));
                     Extract(archives[i], key =>
                     {
-                        string relative = SafeRelative(clientPath, baseRelative, key);
-                        if (relative == null)
-                        {
-                            Logger.Warn("Archive entry outside the game folder skipped: " + key);
-                            return null;
-                        }
-                        if (plan.Id == CustomId && !ModRoots(version).Any(r => relative.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
-                        {
-                            Logger.Warn("Custom mod entry outside " + Brand.ResModsDirName + " skipped: " + key);
-                            return null;
-                        }
+                        string relative = Relative(clientPath, Path.Combine(clientPath, baseRelative, key.TrimStart('/', '\\')));
                         if (plan.Mod != null && IsKeptExisting(plan.Mod, key) && File.Exists(Path.Combine(clientPath, relative)))
                         {
                             kept.Add(relative);
@@ -1001,16 +988,6 @@ namespace Calvomex.ModManager.Services
         {
             string normalized = Normalize(key);
             return mod.KeepExisting.Any(k => string.Equals(Normalize(k), normalized, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>The entry's path relative to the game folder, or null when it would leave it.</summary>
-        private static string SafeRelative(string clientPath, string baseRelative, string key)
-        {
-            if (string.IsNullOrEmpty(key))
-                return null;
-            string root = Path.GetFullPath(clientPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(Path.Combine(root, baseRelative, key.TrimStart('/', '\\')));
-            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full.Substring(root.Length) : null;
         }
 
         /// <summary>Native 7-Zip for .7z when it loads, otherwise SharpCompress.</summary>

@@ -49,7 +49,8 @@ namespace Calvomex.ModManager.Services
         private const string ImplicitId = "@implicit";
         private const string CustomId = "@custom";
 
-        // One install or uninstall at a time: the background update and a click can overlap.
+        // One install or uninstall at a time: the Clients page can remove a client's mods (UninstallAll, on a worker
+        // thread or the UI thread) while the Mods page installs into the same folder.
         private static readonly object RunLock = new object();
 
         private readonly CatalogData _catalog;
@@ -418,7 +419,8 @@ namespace Calvomex.ModManager.Services
                     int done = 0;
                     int lastTick = Environment.TickCount;
                     var left = new List<ModEntry>();
-                    foreach (ModEntry mod in manifest.Mods)
+                    // Newest first: a later change to a client file can lie in the text an earlier one is found by.
+                    foreach (ModEntry mod in Enumerable.Reverse(manifest.Mods))
                     {
                         string text = IsReservedId(mod.Id) ? string.Empty : mod.Id;
                         report?.Invoke(new InstallProgress { Text = text, Done = done, Total = total, Percent = total > 0 ? done * 100.0 / total : 0 });
@@ -432,7 +434,7 @@ namespace Calvomex.ModManager.Services
                             }
                         });
                         if (kept != null)
-                            left.Add(kept);
+                            left.Insert(0, kept);
                     }
 
                     RemoveEmptyFolders(clientPath, manifest.Version);
@@ -614,10 +616,7 @@ namespace Calvomex.ModManager.Services
                 List<ModEntry> changed = removals.Concat(install.Select(p => old.Find(p.Id)).Where(e => e != null)).ToList();
                 var touched = new HashSet<string>(changed.SelectMany(e => e.Files).Select(f => Normalize(f.Path)), StringComparer.OrdinalIgnoreCase);
                 foreach (CatalogAction action in all.Where(m => changed.Any(e => string.Equals(e.Id, m.Id, StringComparison.OrdinalIgnoreCase))).SelectMany(m => m.Actions))
-                {
-                    if (!string.IsNullOrEmpty(action.Target) && !string.Equals(action.Scope, ActionPhaseService.ClientScope, StringComparison.OrdinalIgnoreCase))
-                        touched.Add(Normalize(Path.Combine(Brand.ResModsRoot(version), action.Target)));
-                }
+                    touched.Add(Normalize(ActionPhaseService.RelativeTarget(version, action)));
                 foreach (Planned plan in everything.Where(w => !w.Failed && !install.Contains(w)).ToList())
                 {
                     ModEntry entry = old.Find(plan.Id);
@@ -683,19 +682,35 @@ namespace Calvomex.ModManager.Services
                     CleanModFolders(clientPath, version, cleanConfigs, manifest, result);
                 }
 
-                foreach (ModEntry removed in removals)
+                // Changes to one client file are undone newest first (a later one can lie in the text an earlier one is
+                // found by): the removed mods go last to first, each after the later changes of kept mods to its files;
+                // the action run below makes those again.
+                var unpacked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var redone = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                int end = manifest.Mods.Count;
+                foreach (ModEntry removed in Enumerable.Reverse(removals))
                 {
                     if (report != null)
                         Finishing(report, IsReservedId(removed.Id) ? Labels.Removing : Labels.Removing + " " + DisplayName(removed.Id));
+                    List<string> files = removed.Restores.Where(r => !string.Equals(r.Type, ActionPhaseService.ProcessPriority, StringComparison.OrdinalIgnoreCase))
+                        .Select(r => r.Path).ToList();
+                    foreach (ModEntry kept in old.Mods.Skip(old.Mods.IndexOf(removed) + 1).Where(manifest.Mods.Contains).Reverse())
+                    {
+                        List<ClientRestore> later = kept.Restores.Where(r => files.Contains(r.Path, StringComparer.OrdinalIgnoreCase)).ToList();
+                        if (later.Count == 0 || ActionPhaseService.Undo(clientPath, later).Count > 0)
+                            continue;
+                        kept.Restores.RemoveAll(later.Contains);
+                        unpacked.UnionWith(later.Select(r => r.Path));
+                        redone.Add(kept.Id);
+                    }
                     ModEntry left = RemoveEntry(clientPath, removed, result);
                     if (left != null)
-                        manifest.Mods.Add(left);
+                        manifest.Mods.Insert(end, left);
                     if (!IsReservedId(removed.Id))
                         result.Removed++;
                     Logger.Stage("OK", "removed " + removed.Id);
                 }
 
-                var unpacked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var unpackedOrders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 var reinstalled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (Planned plan in install)
@@ -745,12 +760,9 @@ namespace Calvomex.ModManager.Services
 
                 if (!result.Canceled)
                     RunActions(clientPath, version, everything, removals, reinstalled, unpacked, unpackedOrders, old, manifest, report, canceled, result);
-                // A mod written before a cancel runs its actions next time; a mod that lost a file is written again.
-                foreach (ModEntry entry in manifest.Mods)
-                {
-                    if (reinstalled.Contains(entry.Id) ? result.Canceled : entry.Files.Any(f => !File.Exists(Path.Combine(clientPath, f.Path))))
-                        entry.Fingerprint = string.Empty;
-                }
+                // A mod written before a cancel, or whose client changes were taken out above, runs its actions next time.
+                foreach (ModEntry entry in manifest.Mods.Where(m => result.Canceled && (reinstalled.Contains(m.Id) || redone.Contains(m.Id))))
+                    entry.Fingerprint = string.Empty;
 
                 try
                 {
@@ -918,17 +930,7 @@ namespace Calvomex.ModManager.Services
                     Logger.Stage("EXTRACT", plan.Id + ": " + Path.GetFileName(archives[i]));
                     Extract(archives[i], key =>
                     {
-                        string relative = SafeRelative(clientPath, baseRelative, key);
-                        if (relative == null)
-                        {
-                            Logger.Warn("Archive entry outside the game folder skipped: " + key);
-                            return null;
-                        }
-                        if (plan.Id == CustomId && !ModRoots(version).Any(r => relative.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
-                        {
-                            Logger.Warn("Custom mod entry outside " + Brand.ResModsDirName + " skipped: " + key);
-                            return null;
-                        }
+                        string relative = Relative(clientPath, Path.Combine(clientPath, baseRelative, key.TrimStart('/', '\\')));
                         if (plan.Mod != null && IsKeptExisting(plan.Mod, key) && File.Exists(Path.Combine(clientPath, relative)))
                         {
                             kept.Add(relative);
@@ -986,16 +988,6 @@ namespace Calvomex.ModManager.Services
         {
             string normalized = Normalize(key);
             return mod.KeepExisting.Any(k => string.Equals(Normalize(k), normalized, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>The entry's path relative to the game folder, or null when it would leave it.</summary>
-        private static string SafeRelative(string clientPath, string baseRelative, string key)
-        {
-            if (string.IsNullOrEmpty(key))
-                return null;
-            string root = Path.GetFullPath(clientPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(Path.Combine(root, baseRelative, key.TrimStart('/', '\\')));
-            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full.Substring(root.Length) : null;
         }
 
         /// <summary>Native 7-Zip for .7z when it loads, otherwise SharpCompress.</summary>
@@ -1233,7 +1225,7 @@ namespace Calvomex.ModManager.Services
             report?.Invoke(new InstallProgress { Text = text, Finishing = true, Percent = 100 });
         }
 
-        private string DisplayName(string id)
+        internal string DisplayName(string id)
         {
             CatalogMod mod = AllMods(_catalog).FirstOrDefault(m => string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase));
             return mod != null ? DisplayName(mod) : id;
@@ -1260,17 +1252,7 @@ namespace Calvomex.ModManager.Services
 
         private static IEnumerable<CatalogMod> AllMods(CatalogData catalog)
         {
-            return catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(Flatten);
-        }
-
-        private static IEnumerable<CatalogMod> Flatten(CatalogMod mod)
-        {
-            yield return mod;
-            foreach (CatalogMod child in mod.Children)
-            {
-                foreach (CatalogMod descendant in Flatten(child))
-                    yield return descendant;
-            }
+            return catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(CatalogService.FlattenMods);
         }
 
         private static Dictionary<CatalogMod, CatalogMod> Parents(CatalogData catalog)

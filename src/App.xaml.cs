@@ -900,6 +900,8 @@ namespace Calvomex.ModManager
 
                 if (UpdateBlockedByOtherInstance(false))
                 {
+                    Configuration.Config.Options.FailedUpdateVersion = "";
+                    Configuration.Save();
                     splash.BeginPhase(TryFindResource("Update.OtherSessionShort") as string ?? "Update postponed - the app is open on another account");
                     await Task.Delay(2500);
                     return false;
@@ -1081,6 +1083,7 @@ namespace Calvomex.ModManager
                     {
                         XElement root = XDocument.Parse(rootText).Root;
                         catalog.SetupUrl = root?.Element("SetupUrl")?.Value?.Trim();
+                        catalog.SetupSha256 = root?.Element("SetupSha256")?.Value?.Trim();
                         catalog.AppVersion = root?.Element("AppVersion")?.Value?.Trim();
                     }
                     catch (Exception ex)

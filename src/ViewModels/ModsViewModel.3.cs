@@ -584,7 +584,7 @@ namespace Calvomex.ModManager.ViewModels
         {
             // Application.Current can be null, for example when no WPF application is running.
             System.Windows.Threading.Dispatcher? dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher is null || !dispatcher.CheckAccess())
+            if (dispatcher is not null && !dispatcher.CheckAccess())
             {
                 // Any queued pass is aborted before a new one is queued, so a burst of changes
                 // leaves at most one pass waiting at background priority.

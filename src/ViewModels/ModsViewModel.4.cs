@@ -270,10 +270,12 @@ namespace Calvomex.ModManager.ViewModels
                 return 0;
             }
 
+            IsBusy = true; // from here on no install can start beside this one
             await FetchCatalogAsync(); // fresh numbers, so a changed mod can be spotted
 
             if (_catalog == null)
             {
+                IsBusy = false;
                 return 0;
             }
 
@@ -767,7 +769,7 @@ namespace Calvomex.ModManager.ViewModels
                 long cacheSize = 0;
                 await Task.Run(() => cacheSize = CacheInfo.TotalBytes(_configuration.DataDirectory));
 
-                if (cacheShort && cacheSize >= missing)
+                if (cacheShort && !gameShort && cacheSize >= missing)
                 {
                     if (Views.AppDialog.Show(Application.Current.MainWindow,
                             string.Format(Loc("Mods.DiskShortClearCache", "Not enough free disk space for this installation (about {0} more is needed).\n\nClear the downloaded packages cache ({1}) and continue? The packages will be downloaded again when needed."),

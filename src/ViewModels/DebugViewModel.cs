@@ -232,6 +232,15 @@ public class DebugViewModel : ObservableObject
         var rows = _all.Where(Matches).Select(entry => new DebugRow(entry)).ToList();
         if (rows.Count > MaxRows) rows.RemoveRange(0, rows.Count - MaxRows);
         Rows.ReplaceAll(rows);
+        RestartMatches();
+    }
+
+    // The rows were replaced: the search starts again from its newest match.
+    private void RestartMatches()
+    {
+        _matchIndex = MatchCount - 1;
+        AnnounceMatches();
+        RequestJump();
     }
 
     // Cap what one window keeps in the collection (the file log keeps everything anyway).
@@ -252,6 +261,7 @@ public class DebugViewModel : ObservableObject
             : $"{(int)elapsed.TotalMinutes}m {elapsed.Seconds:00}s";
 
         var total = _all.Count(entry => entry.Sequence > _clearedBefore);
+        var matching = _all.Count(Matches);
 
         var parts = new List<string>
         {
@@ -259,9 +269,9 @@ public class DebugViewModel : ObservableObject
             Loc("Debug.SummaryDownloaded", "downloaded {0}").Replace("{0}", Downloader.FormatSize(Downloader.SessionBytes)),
         };
 
-        parts.Add(Rows.Count < total
+        parts.Add(Rows.Count < matching
             ? Loc("Debug.SummaryTrimmed", "showing the last {0} of {1} entries")
-                .Replace("{0}", Rows.Count.ToString()).Replace("{1}", total.ToString())
+                .Replace("{0}", Rows.Count.ToString()).Replace("{1}", matching.ToString())
             : Loc("Debug.SummaryEntries", "{0} entries").Replace("{0}", total.ToString()));
         if (ErrorCount > 0) parts.Add(Loc("Debug.SummaryErrors", "{0} error(s)").Replace("{0}", ErrorCount.ToString()));
 
@@ -272,6 +282,7 @@ public class DebugViewModel : ObservableObject
     {
         _clearedBefore = _lastSeen;
         Rows.Clear();
+        RestartMatches();
         ErrorCount = 0;
         UpdateSummary();
     }

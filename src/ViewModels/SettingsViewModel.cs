@@ -42,6 +42,7 @@ namespace Calvomex.ModManager.ViewModels
         private int _customModsMsgToken;
         private bool _settingsTransferDone;
         private string _settingsTransferResultText;
+        private int _settingsTransferToken;
         private bool _newsMarkedRead;
         private string _newsMarkResultText;
         private bool _markNewsRunning;
@@ -620,8 +621,10 @@ namespace Calvomex.ModManager.ViewModels
         {
             SettingsTransferResultText = text;
             SettingsTransferDone = true;
+            var token = ++_settingsTransferToken;
             await Task.Delay(6000);
-            SettingsTransferDone = false;
+            if (token == _settingsTransferToken)
+                SettingsTransferDone = false;
         }
 
         // ---- News ----

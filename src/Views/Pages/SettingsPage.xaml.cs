@@ -47,7 +47,12 @@ namespace Calvomex.ModManager.Views.Pages
                 }
                 AttachDebugLog();
             };
-            Loaded += (_, _) => AttachDebugLog();
+            Loaded += (_, _) =>
+            {
+                ThemeService.Applied -= OnThemeApplied;
+                ThemeService.Applied += OnThemeApplied;
+                AttachDebugLog();
+            };
             ThemeService.Applied += OnThemeApplied;
             Unloaded += (_, _) => ThemeService.Applied -= OnThemeApplied;
         }

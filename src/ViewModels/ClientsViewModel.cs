@@ -575,7 +575,7 @@ public class ClientsViewModel : ObservableObject
         if (_catalog == null || string.IsNullOrEmpty(modId))
             return modId;
 
-        string lang = _configuration.Config.Language;
+        string lang = LocalizationService.CurrentCode;
 
         foreach (CatalogCategory category in _catalog.Categories)
         {

@@ -171,7 +171,8 @@ public partial class AppDialog : System.Windows.Window
         }
         else if (e.Key == Key.Return)
         {
-            OnPrimary(sender, null);
+            if (SecondaryButton.IsKeyboardFocused) OnSecondary(sender, null);
+            else OnPrimary(sender, null);
             e.Handled = true;
         }
     }

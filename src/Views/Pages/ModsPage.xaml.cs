@@ -1044,6 +1044,9 @@ namespace Calvomex.ModManager.Views.Pages
                 {
                     _zoomWindow = null;
                     _zoomImage = null;
+                    PreviewImage.Visibility = Visibility.Visible;
+                    if (_viewModel != null)
+                        _viewModel.PropertyChanged -= OnViewModelPropertyChangedWhileZoomed;
                 }
             };
         }

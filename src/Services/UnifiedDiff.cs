@@ -111,7 +111,7 @@ namespace Calvomex.ModManager.Services
                 offset += (at - expected) + (hunk.After.Count - hunk.Before.Count);
                 hunksApplied++;
             }
-            if (hunksApplied == 0 && alreadyApplied == 0)
+            if (hunksApplied == 0 && alreadyApplied < hunks.Count)
                 throw new PatchException("not one of the " + hunks.Count +
                     " hunks matches the file - the patch does not belong to this game version");
             // A file whose every hunk is already on disk is a satisfied patch, not an

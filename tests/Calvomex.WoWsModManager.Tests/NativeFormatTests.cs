@@ -40,11 +40,12 @@ public class NativeFormatTests
     }
 
     [Fact]
-    public void DiffKeepsRemovedAndAddedLinesThatStartWithDashesOrPluses()
+    public void DiffKeepsDashedLinesAndRefusesAPatchWithOnlyOneHunkAlreadyPresent()
     {
         var patched = UnifiedDiff.Apply("a\n--b\nc\n", "--- x\n+++ x\n@@ -1,3 +1,3 @@\n a\n---b\n+++d\n c\n", out var applied, out _);
 
         Assert.Equal("a\n++d\nc\n", patched);
         Assert.Equal(1, applied);
+        Assert.Throws<UnifiedDiff.PatchException>(() => UnifiedDiff.Apply("a\nb\n", "@@ -1 +1 @@\n-x\n+a\n@@ -2 +2 @@\n-y\n+z\n", out _, out _));
     }
 }

@@ -128,6 +128,24 @@ public class InstallServiceTests
     }
 
     [Fact]
+    public void ResolveOutdatedListsAModOnceOnlyItsActionsAllFlagOrRequiresAnyChanges()
+    {
+        using var game = new TestGame();
+        CatalogMod mod = game.AddMod("hud", 0, "gui/hud.xml");
+        var action = new CatalogAction { Type = "ReplaceText", Target = "gui/hud.xml", Match = "hud", Value = "big" };
+        mod.Actions.Add(action);
+        var service = new InstallService(game.Catalog);
+        service.Apply(game.Game, new[] { "hud" }, false, null);
+
+        action.All = true;
+        Assert.Same(mod, Assert.Single(new InstallService().ResolveOutdated(game.Catalog, game.Game)));
+
+        service.Apply(game.Game, new[] { "hud" }, false, null);
+        action.RequiresAny.Add("hud");
+        Assert.Same(mod, Assert.Single(new InstallService().ResolveOutdated(game.Catalog, game.Game)));
+    }
+
+    [Fact]
     public void CustomModFileStaysOverANewlyTickedCatalogMod()
     {
         using var game = new TestGame();

@@ -141,10 +141,13 @@ namespace Calvomex.ModManager.Services.Catalog
                 From ?? string.Empty,
                 To ?? string.Empty,
                 Inner ? "1" : "0",
+                All ? "1" : "0",
                 Diff ?? string.Empty,
                 Base ?? string.Empty,
                 BaseFrom ?? string.Empty,
+                BaseOrder.ToString(CultureInfo.InvariantCulture),
                 Image ?? string.Empty,
+                string.Join("|", RequiresAny),
                 string.Join("|", ExcludesAny));
         }
 

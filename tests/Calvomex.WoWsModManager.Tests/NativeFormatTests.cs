@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using Calvomex.ModManager.Services;
+using Calvomex.ModManager.Services.Catalog;
 using Calvomex.ModManager.Services.Native;
 using Xunit;
 
@@ -26,6 +28,39 @@ public class NativeFormatTests
         var pixels = DdsTexture.Decode(raw, out _, out _);
 
         Assert.Equal(new byte[] { 170, 170, 170, 255 }, new[] { pixels[0], pixels[1], pixels[2], pixels[3] });
+    }
+
+    [Fact]
+    public void Uncompressed32BitTextureWithoutAlphaDecodesOpaque()
+    {
+        var raw = new byte[128 + 8];
+        BitConverter.GetBytes(0x20534444u).CopyTo(raw, 0);   // "DDS "
+        BitConverter.GetBytes(124u).CopyTo(raw, 4);
+        BitConverter.GetBytes(1u).CopyTo(raw, 12);           // height
+        BitConverter.GetBytes(1u).CopyTo(raw, 16);           // width
+        BitConverter.GetBytes(0x40u).CopyTo(raw, 80);        // RGB, no alpha
+        BitConverter.GetBytes(32u).CopyTo(raw, 88);
+        raw[128] = 1; raw[129] = 2; raw[130] = 3;            // B, G, R and a zero padding byte
+
+        var pixels = DdsTexture.Decode(raw, out _, out _);
+
+        Assert.Equal(new byte[] { 1, 2, 3, 255 }, pixels);
+    }
+
+    [Fact]
+    public void AtlasCoordinatesAreReadFromAttributes()
+    {
+        var xml = "<TextureAtlas><SubTexture name=\"flag\" x=\"1\" y=\"2\" width=\"3\" height=\"4\"/></TextureAtlas>";
+
+        var sprite = AtlasImage.ReadCoordinates(Encoding.UTF8.GetBytes(xml))["flag"];
+
+        Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { sprite.X, sprite.Y, sprite.Width, sprite.Height });
+    }
+
+    [Fact]
+    public void NotOverAnAndGroupIsWrittenBackInParentheses()
+    {
+        Assert.Equal("not (a and b)", Expression.ToText(Expression.Parse("not (a and b)")));
     }
 
     [Fact]

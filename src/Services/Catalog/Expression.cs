@@ -115,14 +115,14 @@ namespace Calvomex.ModManager.Services.Catalog
 
         /// <summary>
         /// Parenthesised groups leave no node in the tree, so parentheses are written back only
-        /// around a multi-id AnyNode under "and" or "not". For example, AllNode[AnyNode[a,b],
-        /// AnyNode[c]] becomes "(a b) and c".
+        /// around a multi-id AnyNode under "and" or "not", and around an AllNode under "not".
+        /// For example, AllNode[AnyNode[a,b], AnyNode[c]] becomes "(a b) and c".
         /// </summary>
         public static string ToText(ExprNode node) => node switch
         {
             null => string.Empty,
             AllNode all => string.Join(" and ", all.Parts.Select(part => part is AnyNode {Ids.Count: > 1} ? $"({ToText(part)})" : ToText(part))),
-            NotNode not => "not " + (not.Inner is AnyNode {Ids.Count: > 1} ? $"({ToText(not.Inner)})" : ToText(not.Inner)),
+            NotNode not => "not " + (not.Inner is AnyNode {Ids.Count: > 1} or AllNode ? $"({ToText(not.Inner)})" : ToText(not.Inner)),
             AnyNode any => string.Join(" ", any.Ids),
             _ => string.Empty
         };

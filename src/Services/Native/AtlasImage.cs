@@ -121,7 +121,8 @@ namespace Calvomex.ModManager.Services.Native
         /// <summary>
         /// Where each part sits on the atlas, keyed by its name.
         ///
-        /// Read from the SubTexture elements of the xml that goes with the atlas.
+        /// Read from the SubTexture elements of the xml that goes with the atlas, whose name and
+        /// coordinates are child elements or attributes.
         /// </summary>
         public static Dictionary<string, Sprite> ReadCoordinates(byte[] xml)
         {
@@ -167,7 +168,7 @@ namespace Calvomex.ModManager.Services.Native
         private static string Text(XElement parent, string name)
         {
             var element = parent.Element(name);
-            return element == null ? null : element.Value.Trim();
+            return element == null ? ((string)parent.Attribute(name))?.Trim() : element.Value.Trim();
         }
 
         private static bool TryNumber(XElement parent, string name, out int value)

@@ -20,6 +20,7 @@ namespace Calvomex.ModManager.Services.Native
         private const uint FourCcDxt5 = 0x35545844;
         private const uint FourCcDx10 = 0x30315844;
 
+        private const uint PixelFlagAlpha = 0x1;
         private const uint PixelFlagFourCc = 0x4;
         private const uint PixelFlagRgb = 0x40;
 
@@ -177,9 +178,11 @@ namespace Calvomex.ModManager.Services.Native
         {
             Require(raw, start, (long)width * height * 4, "uncompressed 32-bit");
             // A red mask of 0xFF and a blue mask of 0xFF0000 mean the bytes are stored R,G,B,A,
-            // so red and blue are swapped. Any other layout is taken to be B,G,R,A.
+            // so red and blue are swapped. Any other layout is taken to be B,G,R,A. Without the
+            // alpha flag the fourth byte is padding and every pixel is opaque.
             var straight = BitConverter.ToUInt32(raw, 92) == 0xFF
                 && BitConverter.ToUInt32(raw, 100) == 0xFF0000;
+            var hasAlpha = (BitConverter.ToUInt32(raw, 80) & PixelFlagAlpha) != 0;
 
             for (var i = 0; i < width * height; i++)
             {
@@ -198,7 +201,7 @@ namespace Calvomex.ModManager.Services.Native
                     pixels[target + 1] = raw[source + 1]; // G
                     pixels[target + 2] = raw[source + 2]; // R
                 }
-                pixels[target + 3] = raw[source + 3];     // A
+                pixels[target + 3] = hasAlpha ? raw[source + 3] : (byte)255; // A
             }
         }
 

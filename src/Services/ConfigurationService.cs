@@ -67,7 +67,14 @@ namespace Calvomex.ModManager.Services
         {
             try
             {
-                Directory.CreateDirectory(DataDirectory);
+                try
+                {
+                    Directory.CreateDirectory(DataDirectory);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn("Could not create the data folder " + DataDirectory + ": " + ex.Message);
+                }
 
                 // An account settings file is an explicit choice and wins over the machine
                 // path; without one the machine path stands and a folder that refuses the

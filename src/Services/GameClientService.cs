@@ -135,6 +135,13 @@ namespace Calvomex.ModManager.Services
 			string processName = Path.GetFileNameWithoutExtension(Brand.GameClientExe);
 			foreach (Process process in Process.GetProcessesByName(processName))
 			{
+				// Only the target client is closed; a process whose path cannot be read may be it
+				string path = null;
+				try { path = process.MainModule?.FileName; } catch { }
+				if (path != null && !path.StartsWith(clientPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+				{
+					continue;
+				}
 				try
 				{
 					process.CloseMainWindow();

@@ -460,9 +460,9 @@ namespace Calvomex.ModManager.Services
 			{
 				string gameInfo = Path.Combine(gamePath, Brand.ClientRootMarker);
 				string contentId = XDocument.Load(gameInfo).Descendants("id").FirstOrDefault()?.Value;
-				if (!string.IsNullOrWhiteSpace(contentId) && contentId.Trim().StartsWith(Brand.ClientGameIdPrefix, StringComparison.OrdinalIgnoreCase))
+				if (!string.IsNullOrWhiteSpace(contentId))
 				{
-					return true;
+					return contentId.Trim().StartsWith(Brand.ClientGameIdPrefix, StringComparison.OrdinalIgnoreCase);
 				}
 			}
 			catch

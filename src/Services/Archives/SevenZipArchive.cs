@@ -210,9 +210,10 @@ namespace Calvomex.ModManager.Services.Archives
             if (result != 0 || !(created is SevenZipInterop.IInArchive archive))
                 throw new InvalidDataException("7z handler could not be created (0x" + result.ToString("X8") + ")");
 
-            var stream = new InStreamWrapper(File.OpenRead(path));
+            InStreamWrapper stream = null;
             try
             {
+                stream = new InStreamWrapper(File.OpenRead(path));
                 // 1 << 15 is 32768, passed by ref to Open as maxCheckStartPosition.
                 ulong maxCheckStart = 1 << 15;
                 int openResult = archive.Open(stream, ref maxCheckStart, new OpenCallback());
@@ -223,7 +224,7 @@ namespace Calvomex.ModManager.Services.Archives
             }
             catch
             {
-                stream.Dispose();
+                stream?.Dispose();
                 Marshal.ReleaseComObject(archive);
                 throw;
             }

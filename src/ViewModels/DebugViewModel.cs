@@ -75,9 +75,7 @@ public class DebugViewModel : ObservableObject
             // Clearing a non-trivial search tells the view to reset.
             if (previous.Length >= MinSearch && _search.Length == 0) Cleared?.Invoke();
 
-            _matchIndex = MatchCount - 1;   // newest match, i.e. the last row containing it
-            AnnounceMatches();
-            RequestJump();
+            RestartMatches();
         }
     }
 
@@ -235,10 +233,10 @@ public class DebugViewModel : ObservableObject
         RestartMatches();
     }
 
-    // The rows were replaced: the search starts again from its newest match.
+    // A new search, or rows replaced under it: start again from the newest match.
     private void RestartMatches()
     {
-        _matchIndex = MatchCount - 1;
+        _matchIndex = MatchCount - 1;   // newest match, i.e. the last row containing it
         AnnounceMatches();
         RequestJump();
     }

@@ -293,7 +293,6 @@ namespace Calvomex.ModManager.ViewModels
                 PatchUnsupported = Loc("Mods.PatchUnsupported", "This option requires a newer version of the application: {0}"),
             };
 
-            IsBusy = true;
             ClearProgress();
             InstallStatus = Loc("Update.CheckingMods", "Checking for mod updates...");
 

@@ -10,15 +10,21 @@ namespace Calvomex.WoWsModManager.Tests;
 
 public class NativeFormatTests
 {
+    static byte[] Dds(uint side, uint pixelFlags, int payload)
+    {
+        var raw = new byte[128 + payload];
+        BitConverter.GetBytes(0x20534444u).CopyTo(raw, 0);   // "DDS "
+        BitConverter.GetBytes(124u).CopyTo(raw, 4);
+        BitConverter.GetBytes(side).CopyTo(raw, 12);         // height
+        BitConverter.GetBytes(side).CopyTo(raw, 16);         // width
+        BitConverter.GetBytes(pixelFlags).CopyTo(raw, 80);
+        return raw;
+    }
+
     [Fact]
     public void Dxt5BlockWithFirstEndpointNotGreaterUsesFourColours()
     {
-        var raw = new byte[128 + 16];
-        BitConverter.GetBytes(0x20534444u).CopyTo(raw, 0);   // "DDS "
-        BitConverter.GetBytes(124u).CopyTo(raw, 4);
-        BitConverter.GetBytes(4u).CopyTo(raw, 12);           // height
-        BitConverter.GetBytes(4u).CopyTo(raw, 16);           // width
-        BitConverter.GetBytes(4u).CopyTo(raw, 80);           // FourCC flag
+        var raw = Dds(4, 4, 16);                             // FourCC flag
         BitConverter.GetBytes(0x35545844u).CopyTo(raw, 84);  // DXT5
         raw[128] = raw[129] = 255;                           // opaque alpha block
         BitConverter.GetBytes((ushort)0x0000).CopyTo(raw, 136); // black <= white
@@ -33,12 +39,7 @@ public class NativeFormatTests
     [Fact]
     public void Uncompressed32BitTextureWithoutAlphaDecodesOpaque()
     {
-        var raw = new byte[128 + 8];
-        BitConverter.GetBytes(0x20534444u).CopyTo(raw, 0);   // "DDS "
-        BitConverter.GetBytes(124u).CopyTo(raw, 4);
-        BitConverter.GetBytes(1u).CopyTo(raw, 12);           // height
-        BitConverter.GetBytes(1u).CopyTo(raw, 16);           // width
-        BitConverter.GetBytes(0x40u).CopyTo(raw, 80);        // RGB, no alpha
+        var raw = Dds(1, 0x40, 8);                           // RGB, no alpha
         BitConverter.GetBytes(32u).CopyTo(raw, 88);
         raw[128] = 1; raw[129] = 2; raw[130] = 3;            // B, G, R and a zero padding byte
 

@@ -8,13 +8,11 @@ public class InverseBoolConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        bool flag = value is bool b && b;
-        return !flag;
+        return !(value is bool b && b);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        bool flag = value is bool b && b;
-        return !flag;
+        return !(value is bool b && b);
     }
 }

@@ -55,9 +55,8 @@ namespace Calvomex.ModManager.Views
             block.FontWeight = FontWeights.Bold;
             Brush highlight = null;
             object accentObj = Application.Current == null ? null : Application.Current.TryFindResource("CalvomexAccent");
-            if (accentObj is Color)
+            if (accentObj is Color accent)
             {
-                Color accent = (Color)accentObj;
                 highlight = new SolidColorBrush(Color.FromArgb(85, accent.R, accent.G, accent.B));
                 highlight.Freeze();
             }

@@ -70,10 +70,10 @@ namespace Wpf.Ui.Controls
         public TextBox()
         {
             var grid = new FrameworkElementFactory(typeof(Grid));
-            var text = new FrameworkElementFactory(typeof(ColumnDefinition));
+            var textColumn = new FrameworkElementFactory(typeof(ColumnDefinition));
             var clearColumn = new FrameworkElementFactory(typeof(ColumnDefinition));
             clearColumn.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            grid.AppendChild(text);
+            grid.AppendChild(textColumn);
             grid.AppendChild(clearColumn);
 
             var clear = new FrameworkElementFactory(typeof(System.Windows.Controls.Button));

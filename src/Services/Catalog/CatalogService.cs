@@ -50,34 +50,34 @@ public class CatalogService
         {
             if (progress != null)
                 progress("Splash.Reading", 5, 0, 0);
-            Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            bool reachable = this.TryReadRoot((IDictionary<string, string>)dictionary, out string legacyUrl);
+            Dictionary<string, string> cacheUrls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            bool reachable = this.TryReadRoot(cacheUrls, out string legacyUrl);
             UpdateCheckStamp.Record(this._configuration);
-            string cacheLocation = (string)null;
-            string gameVersion1 = (string)null;
-            List<string> source = dictionary.Keys.ToList<string>();
+            string cacheLocation = null;
+            string selectedVersion = null;
+            List<string> availableVersions = cacheUrls.Keys.ToList();
             string testCatalog = this._configuration.Config.Options.DeveloperMode ? (this._configuration.Config.Options.TestCatalog ?? string.Empty).Trim() : string.Empty;
             bool isDraft = testCatalog.Length > 0;
             if (reachable)
             {
-                if (dictionary.Count > 0)
+                if (cacheUrls.Count > 0)
                 {
-                    string str;
-                    if (isDraft && dictionary.TryGetValue(testCatalog, out str))
+                    string url;
+                    if (isDraft && cacheUrls.TryGetValue(testCatalog, out url))
                     {
-                        cacheLocation = str;
-                        gameVersion1 = testCatalog;
+                        cacheLocation = url;
+                        selectedVersion = testCatalog;
                         Logger.Info("Draft catalog requested: " + testCatalog);
                     }
-                    else if (gameVersion != null && dictionary.TryGetValue(gameVersion, out str))
+                    else if (gameVersion != null && cacheUrls.TryGetValue(gameVersion, out url))
                     {
-                        cacheLocation = str;
-                        gameVersion1 = gameVersion;
+                        cacheLocation = url;
+                        selectedVersion = gameVersion;
                     }
                     else
                     {
-                        gameVersion1 = source.OrderByDescending<string, Version>((Func<string, Version>)(v => Version.TryParse(v, out Version parsed) ? parsed : new Version(0, 0))).First<string>();
-                        cacheLocation = dictionary[gameVersion1];
+                        selectedVersion = availableVersions.OrderByDescending(v => Version.TryParse(v, out Version parsed) ? parsed : new Version(0, 0)).First();
+                        cacheLocation = cacheUrls[selectedVersion];
                     }
                 }
                 else
@@ -85,19 +85,19 @@ public class CatalogService
             }
             else
             {
-                List<string> stringList = this.LocalMirrorVersions();
-                source = stringList;
-                if (gameVersion != null && stringList.Any<string>((Func<string, bool>)(v => v.Equals(gameVersion, StringComparison.OrdinalIgnoreCase))))
-                    gameVersion1 = gameVersion;
-                else if (!File.Exists(Path.Combine(this.ServerMirrorRoot, "Configuration")) && stringList.Count > 0)
-                    gameVersion1 = stringList.OrderByDescending<string, Version>((Func<string, Version>)(v => Version.TryParse(v, out Version parsed) ? parsed : new Version(0, 0))).First<string>();
+                List<string> mirrorVersions = this.LocalMirrorVersions();
+                availableVersions = mirrorVersions;
+                if (gameVersion != null && mirrorVersions.Any(v => v.Equals(gameVersion, StringComparison.OrdinalIgnoreCase)))
+                    selectedVersion = gameVersion;
+                else if (!File.Exists(Path.Combine(this.ServerMirrorRoot, "Configuration")) && mirrorVersions.Count > 0)
+                    selectedVersion = mirrorVersions.OrderByDescending(v => Version.TryParse(v, out Version parsed) ? parsed : new Version(0, 0)).First();
             }
-            this._localDirectory = gameVersion1 == null ? this.ServerMirrorRoot : Path.Combine(this.ServerMirrorRoot, gameVersion1);
+            this._localDirectory = selectedVersion == null ? this.ServerMirrorRoot : Path.Combine(this.ServerMirrorRoot, selectedVersion);
             this._cacheLocation = cacheLocation;
             if (cacheLocation != null)
             {
                 Directory.CreateDirectory(this._localDirectory);
-                foreach (string relative in new string[4]
+                foreach (string relative in new[]
                 {
                     "Configuration",
                     "Localizations",
@@ -105,9 +105,9 @@ public class CatalogService
                     "Conflicts"
                 })
                     this.TryMirrorFile(cacheLocation, relative);
-                string shortCodeFor = LocalizationService.ShortCodeFor(this._configuration.Config.Language);
-                if (shortCodeFor != "en")
-                    this.TryMirrorFile(cacheLocation, "Updates_" + shortCodeFor);
+                string languageCode = LocalizationService.ShortCodeFor(this._configuration.Config.Language);
+                if (languageCode != "en")
+                    this.TryMirrorFile(cacheLocation, "Updates_" + languageCode);
             }
             if (progress != null)
                 progress("Splash.Reading", 15, 0, 0);
@@ -115,7 +115,7 @@ public class CatalogService
             if (!File.Exists(configurationPath))
             {
                 Logger.Info("Catalog: server unreachable and no local mirror - nothing to show");
-                return (CatalogData)null;
+                return null;
             }
             if (progress != null)
                 progress("Splash.Reading", 20, 0, 0);
@@ -128,78 +128,78 @@ public class CatalogService
             catalog.MessageId = this._messageId;
             foreach (KeyValuePair<string, string> messageText in this._messageTexts)
                 catalog.MessageTexts[messageText.Key] = messageText.Value;
-            catalog.GameVersion = gameVersion1;
-            catalog.IsDraft = isDraft && string.Equals(gameVersion1, testCatalog, StringComparison.OrdinalIgnoreCase);
-            catalog.AvailableVersions.AddRange((IEnumerable<string>)source);
-            Version version = ((IEnumerable<Version>)source.Select<string, Version>((Func<string, Version>)(entry =>
+            catalog.GameVersion = selectedVersion;
+            catalog.IsDraft = isDraft && string.Equals(selectedVersion, testCatalog, StringComparison.OrdinalIgnoreCase);
+            catalog.AvailableVersions.AddRange(availableVersions);
+            Version maxVersion = availableVersions.Select(entry =>
             {
-                return Version.TryParse(entry, out Version parsedEntry) ? parsedEntry : (Version)null;
-            })).Where<Version>((Func<Version, bool>)(parsed => parsed != (Version)null)).OrderByDescending<Version, Version>((Func<Version, Version>)(parsed => parsed))).FirstOrDefault<Version>();
-            GameClientService.MaxGameVersion = version != (Version)null ? version.ToString() : (string)null;
+                return Version.TryParse(entry, out Version parsedEntry) ? parsedEntry : null;
+            }).Where(parsed => parsed != null).OrderByDescending(parsed => parsed).FirstOrDefault();
+            GameClientService.MaxGameVersion = maxVersion != null ? maxVersion.ToString() : null;
             catalog.Offline = !reachable;
-            Logger.Info("Catalog loaded: " + catalog.Categories.Count.ToString() + " categories, " + catalog.Categories.SelectMany<CatalogCategory, CatalogGroup>((Func<CatalogCategory, IEnumerable<CatalogGroup>>)(c => c.Groups)).SelectMany<CatalogGroup, CatalogMod>((Func<CatalogGroup, IEnumerable<CatalogMod>>)(g => g.Mods)).Count<CatalogMod>().ToString() + " mods (game version: " + (gameVersion1 ?? "unversioned") + ", source: " + catalog.Source + ")");
+            Logger.Info("Catalog loaded: " + catalog.Categories.Count.ToString() + " categories, " + catalog.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).Count().ToString() + " mods (game version: " + (selectedVersion ?? "unversioned") + ", source: " + catalog.Source + ")");
             return catalog;
         }
         catch (Exception ex)
         {
             Logger.Error("Catalog load failed, using built-in demo catalog", ex);
-            return (CatalogData)null;
+            return null;
         }
     }
 
     private List<string> LocalMirrorVersions()
     {
-        List<string> stringList = new List<string>();
+        List<string> versions = new List<string>();
         try
         {
             if (!Directory.Exists(this.ServerMirrorRoot))
-                return stringList;
-            foreach (string path in Directory.GetDirectories(this.ServerMirrorRoot))
+                return versions;
+            foreach (string directory in Directory.GetDirectories(this.ServerMirrorRoot))
             {
-                string pathB = System.IO.Path.GetFileName(path);
-                if (Regex.IsMatch(pathB, "^\\d+(\\.\\d+){1,3}$") && File.Exists(Path.Combine(path, "Configuration")))
-                    stringList.Add(pathB);
+                string name = Path.GetFileName(directory);
+                if (Regex.IsMatch(name, "^\\d+(\\.\\d+){1,3}$") && File.Exists(Path.Combine(directory, "Configuration")))
+                    versions.Add(name);
             }
         }
         catch (Exception ex)
         {
             Logger.Error("Local mirror scan failed", ex);
         }
-        return stringList;
+        return versions;
     }
 
     private bool TryReadRoot(IDictionary<string, string> versions, out string legacyUrl)
     {
-        legacyUrl = (string)null;
+        legacyUrl = null;
         try
         {
-            string str = CatalogService.FetchText(Brand.RootConfigUrl);
-            if (str == null)
+            string xml = CatalogService.FetchText(Brand.RootConfigUrl);
+            if (xml == null)
                 return false;
-            System.Xml.Linq.XElement root = XDocument.Parse(str).Root;
-            this._setupUrl = root?.Element((XName)"SetupUrl")?.Value?.Trim();
-            this._setupSha256 = root?.Element((XName)"SetupSha256")?.Value?.Trim();
-            this._appVersion = root?.Element((XName)"AppVersion")?.Value?.Trim();
-            GameClientService.MaxGameBin = root?.Element((XName)"MaxGameBin")?.Value?.Trim();
-            this._messageId = (string)null;
+            XElement root = XDocument.Parse(xml).Root;
+            this._setupUrl = root?.Element("SetupUrl")?.Value?.Trim();
+            this._setupSha256 = root?.Element("SetupSha256")?.Value?.Trim();
+            this._appVersion = root?.Element("AppVersion")?.Value?.Trim();
+            GameClientService.MaxGameBin = root?.Element("MaxGameBin")?.Value?.Trim();
+            this._messageId = null;
             this._messageTexts.Clear();
-            XElement xelement = root?.Element((XName)"Message");
-            if (xelement != null)
+            XElement message = root?.Element("Message");
+            if (message != null)
             {
-                this._messageId = (string)xelement.Attribute((XName)"Id");
-                foreach (XElement element in xelement.Elements((XName)"Text"))
-                    this._messageTexts[(string)element.Attribute((XName)"Lang") ?? "en"] = element.Value;
-                if (this._messageTexts.Count == 0 && !string.IsNullOrWhiteSpace(xelement.Value))
-                    this._messageTexts["en"] = xelement.Value;
+                this._messageId = (string)message.Attribute("Id");
+                foreach (XElement element in message.Elements("Text"))
+                    this._messageTexts[(string)element.Attribute("Lang") ?? "en"] = element.Value;
+                if (this._messageTexts.Count == 0 && !string.IsNullOrWhiteSpace(message.Value))
+                    this._messageTexts["en"] = message.Value;
             }
-            string str1 = root?.Element((XName)"CacheUrl")?.Value?.Trim();
-            legacyUrl = string.IsNullOrEmpty(str1) ? (string)null : str1;
-            foreach (XElement element in root?.Elements((XName)"Cache") ?? Enumerable.Empty<XElement>())
+            string cacheUrl = root?.Element("CacheUrl")?.Value?.Trim();
+            legacyUrl = string.IsNullOrEmpty(cacheUrl) ? null : cacheUrl;
+            foreach (XElement element in root?.Elements("Cache") ?? Enumerable.Empty<XElement>())
             {
-                string key = (string)element.Attribute((XName)"Version");
-                string str2 = (string)element.Attribute((XName)"Url");
-                if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(str2))
-                    versions[key] = str2;
+                string version = (string)element.Attribute("Version");
+                string url = (string)element.Attribute("Url");
+                if (!string.IsNullOrEmpty(version) && !string.IsNullOrEmpty(url))
+                    versions[version] = url;
             }
             return true;
         }
@@ -218,7 +218,7 @@ public class CatalogService
     private static string FetchText(string location)
     {
         if (!CatalogService.IsHttp(location))
-            return File.Exists(location) ? File.ReadAllText(location) : (string)null;
+            return File.Exists(location) ? File.ReadAllText(location) : null;
         using (CatalogService.CompressedWebClient compressedWebClient = new CatalogService.CompressedWebClient())
         {
             compressedWebClient.Headers[HttpRequestHeader.UserAgent] = "Calvomex.WoWsModManager/" + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
@@ -228,12 +228,12 @@ public class CatalogService
 
     private static string PickUpdatesFile(string directory, string language)
     {
-        string shortCodeFor = LocalizationService.ShortCodeFor(language);
-        if (shortCodeFor != "en")
+        string languageCode = LocalizationService.ShortCodeFor(language);
+        if (languageCode != "en")
         {
-            string path2 = Path.Combine(directory, "Updates_" + shortCodeFor);
-            if (File.Exists(path2))
-                return path2;
+            string path = Path.Combine(directory, "Updates_" + languageCode);
+            if (File.Exists(path))
+                return path;
         }
         return Path.Combine(directory, "Updates");
     }
@@ -245,24 +245,24 @@ public class CatalogService
         {
             if (catalog == null || string.IsNullOrEmpty(catalog.LocalCacheDirectory))
                 return catalogUpdateEntryList;
-            string shortCodeFor = LocalizationService.ShortCodeFor(language);
+            string languageCode = LocalizationService.ShortCodeFor(language);
             if (!string.IsNullOrEmpty(catalog.Source) && catalog.Source != "local mirror")
             {
                 CatalogService.EnsureLocalFile(catalog.Source, catalog.LocalCacheDirectory, "Updates");
-                if (shortCodeFor != "en")
-                    CatalogService.EnsureLocalFile(catalog.Source, catalog.LocalCacheDirectory, "Updates_" + shortCodeFor);
+                if (languageCode != "en")
+                    CatalogService.EnsureLocalFile(catalog.Source, catalog.LocalCacheDirectory, "Updates_" + languageCode);
             }
-            string path2 = CatalogService.PickUpdatesFile(catalog.LocalCacheDirectory, language);
-            if (!File.Exists(path2))
+            string path = CatalogService.PickUpdatesFile(catalog.LocalCacheDirectory, language);
+            if (!File.Exists(path))
                 return catalogUpdateEntryList;
-            foreach (System.Xml.Linq.XElement element1 in XDocument.Load(path2).Root?.Elements((XName)"Entry") ?? Enumerable.Empty<XElement>())
+            foreach (XElement element in XDocument.Load(path).Root?.Elements("Entry") ?? Enumerable.Empty<XElement>())
             {
                 CatalogUpdateEntry catalogUpdateEntry = new CatalogUpdateEntry()
                 {
-                    Date = (string)element1.Attribute((XName)"Date") ?? string.Empty,
-                    Title = (string)element1.Attribute((XName)"Title") ?? string.Empty
+                    Date = (string)element.Attribute("Date") ?? string.Empty,
+                    Title = (string)element.Attribute("Title") ?? string.Empty
                 };
-                catalogUpdateEntry.Items.AddRange(element1.Elements((XName)"Item").Select<XElement, string>((Func<XElement, string>)(i => i.Value)));
+                catalogUpdateEntry.Items.AddRange(element.Elements("Item").Select(i => i.Value));
                 catalogUpdateEntryList.Add(catalogUpdateEntry);
             }
             Logger.Info("Changelog reloaded: " + catalogUpdateEntryList.Count.ToString() + " entries");
@@ -302,23 +302,23 @@ public class CatalogService
     {
         try
         {
-            string path1 = Path.GetFullPath(Path.Combine(localBase, relative.Replace('/', '\\')));
-            string path = Path.GetFullPath(localBase).TrimEnd('\\');
-            string str1;
-            if (!string.Equals(Path.GetFileName(path), "Server", StringComparison.OrdinalIgnoreCase))
-                str1 = Path.GetDirectoryName(path) ?? path;
+            string fullPath = Path.GetFullPath(Path.Combine(localBase, relative.Replace('/', '\\')));
+            string basePath = Path.GetFullPath(localBase).TrimEnd('\\');
+            string mirrorRoot;
+            if (!string.Equals(Path.GetFileName(basePath), "Server", StringComparison.OrdinalIgnoreCase))
+                mirrorRoot = Path.GetDirectoryName(basePath) ?? basePath;
             else
-                str1 = path;
-            string str2 = str1.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (path1.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
-                return path1;
-            Logger.Error("Catalog path points outside the mirror and was refused: " + relative + " -> " + path1, null);
-            return (string)null;
+                mirrorRoot = basePath;
+            string rootPrefix = mirrorRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (fullPath.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
+                return fullPath;
+            Logger.Error("Catalog path points outside the mirror and was refused: " + relative + " -> " + fullPath, null);
+            return null;
         }
         catch (Exception ex)
         {
             Logger.Error("Catalog path could not be resolved: " + relative, ex);
-            return (string)null;
+            return null;
         }
     }
 
@@ -329,7 +329,7 @@ public class CatalogService
             return false;
         try
         {
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(destination));
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
             string location = CatalogService.Combine(sourceBase, relative);
             if (CatalogService.IsHttp(location))
             {
@@ -401,7 +401,7 @@ public class CatalogService
         }
         else
         {
-            for (int millisecondsTimeout = 0; millisecondsTimeout < PreviewClaimWaitMs; millisecondsTimeout += 50)
+            for (int waitedMs = 0; waitedMs < PreviewClaimWaitMs; waitedMs += 50)
             {
                 Thread.Sleep(50);
                 if (!CatalogService.IsPreviewClaimed(path))
@@ -413,27 +413,27 @@ public class CatalogService
 
     private void MirrorPreviews(string cacheLocation, CatalogData data, Action arrived)
     {
-        List<string> list = data.Categories.SelectMany<CatalogCategory, CatalogGroup>((Func<CatalogCategory, IEnumerable<CatalogGroup>>)(c => c.Groups)).SelectMany<CatalogGroup, CatalogMod>((Func<CatalogGroup, IEnumerable<CatalogMod>>)(g => g.Mods)).SelectMany<CatalogMod, CatalogMod>((Func<CatalogMod, IEnumerable<CatalogMod>>)(m => CatalogService.FlattenMods(m))).SelectMany<CatalogMod, string>((Func<CatalogMod, IEnumerable<string>>)(m => m.Previews.Concat<string>((IEnumerable<string>)new string[1]
+        List<string> missing = data.Categories.SelectMany(c => c.Groups).SelectMany(g => g.Mods).SelectMany(m => CatalogService.FlattenMods(m)).SelectMany(m => m.Previews.Concat(new[]
         {
             m.Audio
-        }))).Where<string>((Func<string, bool>)(p => !string.IsNullOrEmpty(p))).Distinct<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase).Where<string>((Func<string, bool>)(p => !File.Exists(Path.GetFullPath(Path.Combine(this._localDirectory, p.Replace('/', '\\')))))).ToList<string>();
-        if (list.Count == 0)
+        })).Where(p => !string.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).Where(p => !File.Exists(Path.GetFullPath(Path.Combine(this._localDirectory, p.Replace('/', '\\'))))).ToList();
+        if (missing.Count == 0)
             return;
-        Logger.Info("Preview mirror: fetching " + list.Count.ToString() + " file(s)");
-        DateTime now = DateTime.UtcNow;
+        Logger.Info("Preview mirror: fetching " + missing.Count.ToString() + " file(s)");
+        DateTime started = DateTime.UtcNow;
         int fetched = 0;
-        Parallel.ForEach<string>((IEnumerable<string>)list, new ParallelOptions()
+        Parallel.ForEach(missing, new ParallelOptions()
         {
             MaxDegreeOfParallelism = 8
-        }, (Action<string>)(relative =>
+        }, relative =>
         {
             if (CatalogService.FetchPreviewFile(cacheLocation, this._localDirectory, relative))
                 Interlocked.Increment(ref fetched);
             else
                 Logger.Info("Catalog mirror skipped for " + relative);
             arrived?.Invoke();
-        }));
-        Logger.Info("Preview mirror finished: " + fetched.ToString() + " of " + list.Count.ToString() + " file(s) in " + (DateTime.UtcNow - now).TotalSeconds.ToString("0.0", (IFormatProvider)CultureInfo.InvariantCulture) + "s");
+        });
+        Logger.Info("Preview mirror finished: " + fetched.ToString() + " of " + missing.Count.ToString() + " file(s) in " + (DateTime.UtcNow - started).TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + "s");
     }
 
     internal static IEnumerable<CatalogMod> FlattenMods(CatalogMod mod)
@@ -446,172 +446,170 @@ public class CatalogService
         }
     }
 
-    private static CatalogMod ParseMod(System.Xml.Linq.XElement modElement, Func<string, List<CatalogLoc>> locsFor)
+    private static CatalogMod ParseMod(XElement modElement, Func<string, List<CatalogLoc>> locsFor)
     {
-        List<string> list = ((string)modElement.Attribute((XName)"Preview") ?? string.Empty).Split('|').Select<string, string>((Func<string, string>)(p => p.Trim())).Where<string>((Func<string, bool>)(p => p.Length > 0)).ToList<string>();
-        CatalogMod catalogMod1 = new CatalogMod()
+        List<string> previews = ((string)modElement.Attribute("Preview") ?? string.Empty).Split('|').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
+        CatalogMod catalogMod = new CatalogMod()
         {
-            Id = (string)modElement.Attribute((XName)"Id"),
-            Legacy = (string)modElement.Attribute((XName)"Legacy"),
-            Author = (string)modElement.Attribute((XName)"Author") ?? string.Empty,
-            AuthorUrl = (string)modElement.Attribute((XName)"AuthorUrl") ?? string.Empty,
-            UnpackTo = (string)modElement.Attribute((XName)"UnpackTo") ?? string.Empty,
-            SizeKb = ((int?)modElement.Attribute((XName)"SizeKb")).GetValueOrDefault(),
-            File = (string)modElement.Attribute((XName)"File") ?? string.Empty,
-            Preview = list.FirstOrDefault<string>() ?? string.Empty,
-            Movie = (string)modElement.Attribute((XName)"Movie") ?? string.Empty,
-            Audio = (string)modElement.Attribute((XName)"Audio") ?? string.Empty,
-            Enabled = ((bool?)modElement.Attribute((XName)"Enabled")).GetValueOrDefault(true),
-            InstallOrder = ((int?)modElement.Attribute((XName)"InstallOrder")).GetValueOrDefault(int.MaxValue),
-            DisabledReason = (string)modElement.Attribute((XName)"DisabledReason"),
-            DisabledReasonPl = (string)modElement.Attribute((XName)"DisabledReasonPl"),
-            New = ((bool?)modElement.Attribute((XName)"New")).GetValueOrDefault(),
-            Radio = (bool?)modElement.Attribute((XName)"Radio"),
-            RequireRadio = ((bool?)modElement.Attribute((XName)"RequireRadio")).GetValueOrDefault(),
-            SelectionContainer = ((bool?)modElement.Attribute((XName)"SelectionContainer")).GetValueOrDefault(),
-            AffectsPackages = ((bool?)modElement.Attribute((XName)"AffectsPackages")).GetValueOrDefault(),
-            VersionFile = (string)modElement.Attribute((XName)"VersionFile") ?? string.Empty
+            Id = (string)modElement.Attribute("Id"),
+            Legacy = (string)modElement.Attribute("Legacy"),
+            Author = (string)modElement.Attribute("Author") ?? string.Empty,
+            AuthorUrl = (string)modElement.Attribute("AuthorUrl") ?? string.Empty,
+            UnpackTo = (string)modElement.Attribute("UnpackTo") ?? string.Empty,
+            SizeKb = ((int?)modElement.Attribute("SizeKb")).GetValueOrDefault(),
+            File = (string)modElement.Attribute("File") ?? string.Empty,
+            Preview = previews.FirstOrDefault() ?? string.Empty,
+            Movie = (string)modElement.Attribute("Movie") ?? string.Empty,
+            Audio = (string)modElement.Attribute("Audio") ?? string.Empty,
+            Enabled = ((bool?)modElement.Attribute("Enabled")).GetValueOrDefault(true),
+            InstallOrder = ((int?)modElement.Attribute("InstallOrder")).GetValueOrDefault(int.MaxValue),
+            DisabledReason = (string)modElement.Attribute("DisabledReason"),
+            DisabledReasonPl = (string)modElement.Attribute("DisabledReasonPl"),
+            New = ((bool?)modElement.Attribute("New")).GetValueOrDefault(),
+            Radio = (bool?)modElement.Attribute("Radio"),
+            RequireRadio = ((bool?)modElement.Attribute("RequireRadio")).GetValueOrDefault(),
+            SelectionContainer = ((bool?)modElement.Attribute("SelectionContainer")).GetValueOrDefault(),
+            AffectsPackages = ((bool?)modElement.Attribute("AffectsPackages")).GetValueOrDefault(),
+            VersionFile = (string)modElement.Attribute("VersionFile") ?? string.Empty
         };
-        CatalogMod catalogMod = catalogMod1;
-        catalogMod.Previews.AddRange((IEnumerable<string>)list);
-        catalogMod.Locs.AddRange((IEnumerable<CatalogLoc>)locsFor(catalogMod.Id));
-        catalogMod.KeepExisting.AddRange(CatalogService.SplitIds((string)modElement.Attribute((XName)"KeepExisting")));
-        foreach (System.Xml.Linq.XElement element in modElement.Elements((XName)"Package"))
+        catalogMod.Previews.AddRange(previews);
+        catalogMod.Locs.AddRange(locsFor(catalogMod.Id));
+        catalogMod.KeepExisting.AddRange(CatalogService.SplitIds((string)modElement.Attribute("KeepExisting")));
+        foreach (XElement element in modElement.Elements("Package"))
         {
             CatalogPackage catalogPackage = new CatalogPackage()
             {
-                File = (string)element.Attribute((XName)"File") ?? string.Empty,
-                SizeKb = ((int?)element.Attribute((XName)"SizeKb")).GetValueOrDefault(),
-                UnpackTo = (string)element.Attribute((XName)"UnpackTo") ?? string.Empty,
-                Choice = (string)element.Attribute((XName)"Choice") ?? string.Empty,
-                Language = (string)element.Attribute((XName)"Language") ?? string.Empty
+                File = (string)element.Attribute("File") ?? string.Empty,
+                SizeKb = ((int?)element.Attribute("SizeKb")).GetValueOrDefault(),
+                UnpackTo = (string)element.Attribute("UnpackTo") ?? string.Empty,
+                Choice = (string)element.Attribute("Choice") ?? string.Empty,
+                Language = (string)element.Attribute("Language") ?? string.Empty
             };
-            catalogPackage.Requires.AddRange(CatalogService.SplitIds((string)element.Attribute((XName)"Requires")));
-            catalogPackage.Excludes.AddRange(CatalogService.SplitIds((string)element.Attribute((XName)"Excludes")));
-            foreach (string str in ((string)element.Attribute((XName)"RequiresAny") ?? string.Empty).Split(';'))
+            catalogPackage.Requires.AddRange(CatalogService.SplitIds((string)element.Attribute("Requires")));
+            catalogPackage.Excludes.AddRange(CatalogService.SplitIds((string)element.Attribute("Excludes")));
+            foreach (string alternatives in ((string)element.Attribute("RequiresAny") ?? string.Empty).Split(';'))
             {
-                List<string> ids = CatalogService.SplitIds(str).ToList<string>();
+                List<string> ids = CatalogService.SplitIds(alternatives).ToList();
                 if (ids.Count > 0)
                     catalogPackage.RequiresAny.Add(ids);
             }
             catalogMod.Packages.Add(catalogPackage);
         }
-        foreach (System.Xml.Linq.XElement element in modElement.Elements((XName)"Action"))
+        foreach (XElement element in modElement.Elements("Action"))
             catalogMod.Actions.Add(CatalogService.ParseAction(element));
-        foreach (System.Xml.Linq.XElement child in modElement.Elements((XName)"Mod"))
+        foreach (XElement child in modElement.Elements("Mod"))
             catalogMod.Children.Add(CatalogService.ParseMod(child, locsFor));
         return catalogMod;
     }
 
-    private static CatalogAction ParseAction(System.Xml.Linq.XElement actionElement)
+    private static CatalogAction ParseAction(XElement actionElement)
     {
         CatalogAction catalogAction = new CatalogAction()
         {
-            Type = (string)actionElement.Attribute((XName)"Type") ?? string.Empty,
-            Target = (string)actionElement.Attribute((XName)"Target") ?? string.Empty,
-            Path = (string)actionElement.Attribute((XName)"Path") ?? string.Empty,
-            Value = (string)actionElement.Attribute((XName)"Value") ?? string.Empty,
-            Scope = (string)actionElement.Attribute((XName)"Scope") ?? string.Empty,
-            Expect = (string)actionElement.Attribute((XName)"Expect") ?? string.Empty,
-            ExpectFiles = (string)actionElement.Attribute((XName)"ExpectFiles") ?? string.Empty,
-            Reason = (string)actionElement.Attribute((XName)"Reason") ?? string.Empty,
-            Order = ((int?)actionElement.Attribute((XName)"Order")).GetValueOrDefault(100),
-            Eol = (string)actionElement.Attribute((XName)"Eol") ?? string.Empty,
-            Regex = ((bool?)actionElement.Attribute((XName)"Regex")).GetValueOrDefault(),
-            All = ((bool?)actionElement.Attribute((XName)"All")).GetValueOrDefault(),
-            Match = (string)actionElement.Attribute((XName)"Match") ?? string.Empty,
-            Anchor = (string)actionElement.Attribute((XName)"Anchor") ?? string.Empty,
-            Where = (string)actionElement.Attribute((XName)"Where") ?? string.Empty,
-            Select = (string)actionElement.Attribute((XName)"Select") ?? string.Empty,
-            If = (string)actionElement.Attribute((XName)"If") ?? string.Empty,
-            From = (string)actionElement.Attribute((XName)"From") ?? string.Empty,
-            To = (string)actionElement.Attribute((XName)"To") ?? string.Empty,
-            Inner = ((bool?)actionElement.Attribute((XName)"Inner")).GetValueOrDefault(true),
-            Diff = (string)actionElement.Attribute((XName)"Diff") ?? string.Empty,
-            Image = (string)actionElement.Attribute((XName)"Image") ?? string.Empty,
-            Base = (string)actionElement.Attribute((XName)"Base") ?? string.Empty,
-            BaseFrom = (string)actionElement.Attribute((XName)"BaseFrom") ?? string.Empty,
-            BaseOrder = ((int?)actionElement.Attribute((XName)"BaseOrder")).GetValueOrDefault(-1),
-            Text = (string)actionElement.Element((XName)"Text") ?? string.Empty
+            Type = (string)actionElement.Attribute("Type") ?? string.Empty,
+            Target = (string)actionElement.Attribute("Target") ?? string.Empty,
+            Path = (string)actionElement.Attribute("Path") ?? string.Empty,
+            Value = (string)actionElement.Attribute("Value") ?? string.Empty,
+            Scope = (string)actionElement.Attribute("Scope") ?? string.Empty,
+            Expect = (string)actionElement.Attribute("Expect") ?? string.Empty,
+            ExpectFiles = (string)actionElement.Attribute("ExpectFiles") ?? string.Empty,
+            Reason = (string)actionElement.Attribute("Reason") ?? string.Empty,
+            Order = ((int?)actionElement.Attribute("Order")).GetValueOrDefault(CatalogAction.DefaultOrder),
+            Eol = (string)actionElement.Attribute("Eol") ?? string.Empty,
+            Regex = ((bool?)actionElement.Attribute("Regex")).GetValueOrDefault(),
+            All = ((bool?)actionElement.Attribute("All")).GetValueOrDefault(),
+            Match = (string)actionElement.Attribute("Match") ?? string.Empty,
+            Anchor = (string)actionElement.Attribute("Anchor") ?? string.Empty,
+            Where = (string)actionElement.Attribute("Where") ?? string.Empty,
+            Select = (string)actionElement.Attribute("Select") ?? string.Empty,
+            If = (string)actionElement.Attribute("If") ?? string.Empty,
+            From = (string)actionElement.Attribute("From") ?? string.Empty,
+            To = (string)actionElement.Attribute("To") ?? string.Empty,
+            Inner = ((bool?)actionElement.Attribute("Inner")).GetValueOrDefault(true),
+            Diff = (string)actionElement.Attribute("Diff") ?? string.Empty,
+            Image = (string)actionElement.Attribute("Image") ?? string.Empty,
+            Base = (string)actionElement.Attribute("Base") ?? string.Empty,
+            BaseFrom = (string)actionElement.Attribute("BaseFrom") ?? string.Empty,
+            BaseOrder = ((int?)actionElement.Attribute("BaseOrder")).GetValueOrDefault(-1),
+            Text = (string)actionElement.Element("Text") ?? string.Empty
         };
-        catalogAction.RequiresAny.AddRange(CatalogService.SplitIds((string)actionElement.Attribute((XName)"RequiresAny")));
-        catalogAction.ExcludesAny.AddRange(CatalogService.SplitIds((string)actionElement.Attribute((XName)"ExcludesAny")));
-        foreach (System.Xml.Linq.XAttribute attribute in actionElement.Attributes())
+        catalogAction.RequiresAny.AddRange(CatalogService.SplitIds((string)actionElement.Attribute("RequiresAny")));
+        catalogAction.ExcludesAny.AddRange(CatalogService.SplitIds((string)actionElement.Attribute("ExcludesAny")));
+        foreach (XAttribute attribute in actionElement.Attributes())
             catalogAction.AttributeNames.Add(attribute.Name.LocalName);
         return catalogAction;
     }
 
     private static IEnumerable<string> SplitIds(string value)
     {
-        return (value ?? string.Empty).Split('|').Select<string, string>((Func<string, string>)(id => id.Trim())).Where<string>((Func<string, bool>)(id => id.Length > 0));
+        return (value ?? string.Empty).Split('|').Select(id => id.Trim()).Where(id => id.Length > 0);
     }
 
     private CatalogData ParseCatalog(string configurationPath)
     {
         CatalogData catalog = new CatalogData();
         XElement root = XDocument.Load(configurationPath).Root ?? throw new InvalidDataException("Empty Configuration");
-        catalog.ContentVersion = (string)root.Attribute((XName)"ContentVersion") ?? "?";
-        Dictionary<string, List<CatalogLoc>> locByItem = new Dictionary<string, List<CatalogLoc>>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        catalog.ContentVersion = (string)root.Attribute("ContentVersion") ?? "?";
+        Dictionary<string, List<CatalogLoc>> locByItem = new Dictionary<string, List<CatalogLoc>>(StringComparer.OrdinalIgnoreCase);
         List<CatalogLoc> LocsFor(string id) => locByItem.TryGetValue(id, out List<CatalogLoc> locs) ? locs : new List<CatalogLoc>();
-        string path1 = Path.Combine(this._localDirectory, "Localizations");
-        if (File.Exists(path1))
+        string localizationsPath = Path.Combine(this._localDirectory, "Localizations");
+        if (File.Exists(localizationsPath))
         {
-            foreach (XElement element in XDocument.Load(path1).Root?.Elements((XName)"Item") ?? Enumerable.Empty<XElement>())
+            foreach (XElement element in XDocument.Load(localizationsPath).Root?.Elements("Item") ?? Enumerable.Empty<XElement>())
             {
-                string key = (string)element.Attribute((XName)"Id");
+                string key = (string)element.Attribute("Id");
                 if (key != null)
                 {
-                    List<CatalogLoc> catalogLocList = element.Elements((XName)"Loc").Select<XElement, CatalogLoc>((Func<XElement, CatalogLoc>)(l => new CatalogLoc()
+                    locByItem[key] = element.Elements("Loc").Select(l => new CatalogLoc()
                     {
-                        Lang = (string)l.Attribute((XName)"Lang"),
-                        Name = (string)l.Attribute((XName)"Name"),
-                        Description = (string)l.Attribute((XName)"Description")
-                    })).ToList<CatalogLoc>();
-                    locByItem[key] = catalogLocList;
+                        Lang = (string)l.Attribute("Lang"),
+                        Name = (string)l.Attribute("Name"),
+                        Description = (string)l.Attribute("Description")
+                    }).ToList();
                 }
             }
         }
-        foreach (XElement element1 in root.Elements((XName)"Implicit").Elements<XElement>((XName)"Package"))
+        foreach (XElement packageElement in root.Elements("Implicit").Elements("Package"))
         {
             CatalogPackage catalogPackage = new CatalogPackage()
             {
-                File = (string)element1.Attribute((XName)"File") ?? string.Empty,
-                SizeKb = ((int?)element1.Attribute((XName)"SizeKb")).GetValueOrDefault(),
-                UnpackTo = (string)element1.Attribute((XName)"UnpackTo") ?? string.Empty
+                File = (string)packageElement.Attribute("File") ?? string.Empty,
+                SizeKb = ((int?)packageElement.Attribute("SizeKb")).GetValueOrDefault(),
+                UnpackTo = (string)packageElement.Attribute("UnpackTo") ?? string.Empty
             };
-            catalogPackage.Requires.AddRange(CatalogService.SplitIds((string)element1.Attribute((XName)"Requires")));
-            catalogPackage.Excludes.AddRange(CatalogService.SplitIds((string)element1.Attribute((XName)"Excludes")));
-            foreach (string str in ((string)element1.Attribute((XName)"RequiresAny") ?? string.Empty).Split(';'))
+            catalogPackage.Requires.AddRange(CatalogService.SplitIds((string)packageElement.Attribute("Requires")));
+            catalogPackage.Excludes.AddRange(CatalogService.SplitIds((string)packageElement.Attribute("Excludes")));
+            foreach (string alternatives in ((string)packageElement.Attribute("RequiresAny") ?? string.Empty).Split(';'))
             {
-                List<string> list = CatalogService.SplitIds(str).ToList<string>();
-                if (list.Count > 0)
-                    catalogPackage.RequiresAny.Add(list);
+                List<string> ids = CatalogService.SplitIds(alternatives).ToList();
+                if (ids.Count > 0)
+                    catalogPackage.RequiresAny.Add(ids);
             }
             catalog.Implicit.Add(catalogPackage);
         }
-        foreach (XElement element in root.Elements((XName)"Implicit").Elements<XElement>((XName)"Action"))
+        foreach (XElement element in root.Elements("Implicit").Elements("Action"))
             catalog.ImplicitActions.Add(CatalogService.ParseAction(element));
-        foreach (XElement element2 in root.Elements((XName)"Category"))
+        foreach (XElement categoryElement in root.Elements("Category"))
         {
             CatalogCategory category = new CatalogCategory()
             {
-                Id = (string)element2.Attribute((XName)"Id"),
-                Icon = (string)element2.Attribute((XName)"Icon") ?? "E712",
-                Enabled = ((bool?)element2.Attribute((XName)"Enabled")).GetValueOrDefault(true),
-                DesktopShortcut = ((bool?)element2.Attribute((XName)"DesktopShortcut")).GetValueOrDefault()
+                Id = (string)categoryElement.Attribute("Id"),
+                Icon = (string)categoryElement.Attribute("Icon") ?? "E712",
+                Enabled = ((bool?)categoryElement.Attribute("Enabled")).GetValueOrDefault(true),
+                DesktopShortcut = ((bool?)categoryElement.Attribute("DesktopShortcut")).GetValueOrDefault()
             };
-            category.Locs.AddRange((IEnumerable<CatalogLoc>)LocsFor(category.Id));
-            foreach (XElement element3 in element2.Elements((XName)"Group"))
+            category.Locs.AddRange(LocsFor(category.Id));
+            foreach (XElement groupElement in categoryElement.Elements("Group"))
             {
                 CatalogGroup group = new CatalogGroup()
                 {
-                    Id = (string)element3.Attribute((XName)"Id"),
-                    Exclusive = ((bool?)element3.Attribute((XName)"Exclusive")).GetValueOrDefault(),
-                    Enabled = ((bool?)element3.Attribute((XName)"Enabled")).GetValueOrDefault(true)
+                    Id = (string)groupElement.Attribute("Id"),
+                    Exclusive = ((bool?)groupElement.Attribute("Exclusive")).GetValueOrDefault(),
+                    Enabled = ((bool?)groupElement.Attribute("Enabled")).GetValueOrDefault(true)
                 };
-                group.Locs.AddRange((IEnumerable<CatalogLoc>)LocsFor(group.Id));
-                foreach (XElement element4 in element3.Elements((XName)"Mod"))
-                    group.Mods.Add(CatalogService.ParseMod(element4, new Func<string, List<CatalogLoc>>(LocsFor)));
+                group.Locs.AddRange(LocsFor(group.Id));
+                foreach (XElement modElement in groupElement.Elements("Mod"))
+                    group.Mods.Add(CatalogService.ParseMod(modElement, LocsFor));
                 category.Groups.Add(group);
             }
             catalog.Categories.Add(category);
@@ -619,14 +617,14 @@ public class CatalogService
         string path = CatalogService.PickUpdatesFile(this._localDirectory, this._configuration.Config.Language);
         if (File.Exists(path))
         {
-            foreach (XElement element in XDocument.Load(path).Root?.Elements((XName)"Entry") ?? Enumerable.Empty<XElement>())
+            foreach (XElement element in XDocument.Load(path).Root?.Elements("Entry") ?? Enumerable.Empty<XElement>())
             {
                 CatalogUpdateEntry catalogUpdateEntry = new CatalogUpdateEntry()
                 {
-                    Date = (string)element.Attribute((XName)"Date") ?? string.Empty,
-                    Title = (string)element.Attribute((XName)"Title") ?? string.Empty
+                    Date = (string)element.Attribute("Date") ?? string.Empty,
+                    Title = (string)element.Attribute("Title") ?? string.Empty
                 };
-                catalogUpdateEntry.Items.AddRange(element.Elements((XName)"Item").Select<XElement, string>((Func<XElement, string>)(i => i.Value)));
+                catalogUpdateEntry.Items.AddRange(element.Elements("Item").Select(i => i.Value));
                 catalog.Updates.Add(catalogUpdateEntry);
             }
         }
@@ -639,18 +637,18 @@ public class CatalogService
         string path = Path.Combine(this._localDirectory, "Conflicts");
         if (!File.Exists(path))
             return;
-        int num = 0;
+        int unreadable = 0;
         try
         {
-            foreach (XElement element in XDocument.Load(path).Root?.Elements((XName)"Rule") ?? Enumerable.Empty<XElement>())
+            foreach (XElement element in XDocument.Load(path).Root?.Elements("Rule") ?? Enumerable.Empty<XElement>())
             {
                 CatalogConflictRule catalogConflictRule = new CatalogConflictRule()
                 {
-                    When = ((string)element.Attribute((XName)"When") ?? string.Empty).Trim(),
-                    Drop = ((string)element.Attribute((XName)"Drop") ?? string.Empty).Trim(),
-                    Source = (string)element.Attribute((XName)"Src") ?? string.Empty,
-                    Enabled = ((bool?)element.Attribute((XName)"Enabled")).GetValueOrDefault(true),
-                    Note = (string)element.Attribute((XName)"Note")
+                    When = ((string)element.Attribute("When") ?? string.Empty).Trim(),
+                    Drop = ((string)element.Attribute("Drop") ?? string.Empty).Trim(),
+                    Source = (string)element.Attribute("Src") ?? string.Empty,
+                    Enabled = ((bool?)element.Attribute("Enabled")).GetValueOrDefault(true),
+                    Note = (string)element.Attribute("Note")
                 };
                 if (catalogConflictRule.When.Length != 0 && catalogConflictRule.Drop.Length != 0)
                 {
@@ -660,14 +658,14 @@ public class CatalogService
                     }
                     catch (Exception ex)
                     {
-                        ++num;
+                        ++unreadable;
                         Logger.Error("Conflict rule " + catalogConflictRule.Source + " ignored, its condition does not parse: " + catalogConflictRule.When, ex);
                         continue;
                     }
                     data.Conflicts.Add(catalogConflictRule);
                 }
             }
-            Logger.Info("Conflict rules: " + data.Conflicts.Count<CatalogConflictRule>((Func<CatalogConflictRule, bool>)(rule => rule.Enabled)).ToString() + " live, " + data.Conflicts.Count<CatalogConflictRule>((Func<CatalogConflictRule, bool>)(rule => !rule.Enabled)).ToString() + " kept for the record" + (num > 0 ? ", " + num.ToString() + " unreadable" : string.Empty));
+            Logger.Info("Conflict rules: " + data.Conflicts.Count(rule => rule.Enabled).ToString() + " live, " + data.Conflicts.Count(rule => !rule.Enabled).ToString() + " kept for the record" + (unreadable > 0 ? ", " + unreadable.ToString() + " unreadable" : string.Empty));
         }
         catch (Exception ex)
         {

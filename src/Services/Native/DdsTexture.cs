@@ -257,13 +257,13 @@ namespace Calvomex.ModManager.Services.Native
 
         private static void Rgb565(ushort packed, byte[] colors, int at)
         {
-            var blue = (packed >> 11) & 0x1F;
+            var red = (packed >> 11) & 0x1F;
             var green = (packed >> 5) & 0x3F;
-            var red = packed & 0x1F;
+            var blue = packed & 0x1F;
 
-            colors[at] = (byte)((red << 3) | (red >> 2));
+            colors[at] = (byte)((blue << 3) | (blue >> 2));
             colors[at + 1] = (byte)((green << 2) | (green >> 4));
-            colors[at + 2] = (byte)((blue << 3) | (blue >> 2));
+            colors[at + 2] = (byte)((red << 3) | (red >> 2));
             colors[at + 3] = 255;
         }
 

@@ -80,11 +80,7 @@ namespace Calvomex.ModManager.Services.Native
             var imageSource = DdsTexture.LooksLikeDds(raw) ? null : Decode(raw);
             if (imageSource == null)
             {
-                int imgWidth, imgHeight;
-                var ddsPixels = DdsTexture.Decode(raw, out imgWidth, out imgHeight);
-                width = imgWidth;
-                height = imgHeight;
-                return ddsPixels;
+                return DdsTexture.Decode(raw, out width, out height);
             }
 
             var frame = new FormatConvertedBitmap(imageSource, System.Windows.Media.PixelFormats.Bgra32, null, 0);

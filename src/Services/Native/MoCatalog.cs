@@ -129,9 +129,9 @@ namespace Calvomex.ModManager.Services.Native
 
             // The four tables have a fixed size, so each one's start is known before a byte of text
             // is written, which lets the strings be written in place.
-            int originalSizes = HeaderBytes;
-            int translatedSizes = originalSizes + count * 8;
-            int hashTableAt = translatedSizes + count * 8;
+            int originalTable = HeaderBytes;
+            int translatedTable = originalTable + count * 8;
+            int hashTableAt = translatedTable + count * 8;
             // Example with 2 entries and hashSize 3: the original table starts at 28, the
             // translated table at 44, the hash table at 60 and the text at 72.
             int textAt = hashTableAt + hashSize * 4;
@@ -147,8 +147,8 @@ namespace Calvomex.ModManager.Services.Native
             // Revision 0. Offset 20 holds the hash size and offset 24 its start.
             PutWord(output, 4, 0);
             PutWord(output, 8, (uint)count);
-            PutWord(output, 12, (uint)originalSizes);
-            PutWord(output, 16, (uint)translatedSizes);
+            PutWord(output, 12, (uint)originalTable);
+            PutWord(output, 16, (uint)translatedTable);
             PutWord(output, 20, (uint)hashSize);
             PutWord(output, 24, (uint)hashTableAt);
 
@@ -156,9 +156,9 @@ namespace Calvomex.ModManager.Services.Native
             // finishes exactly at output.Length.
             int cursor = textAt;
             for (int index = 0; index < count; index++)
-                cursor = Emit(output, sorted[index].Key, originalSizes + index * 8, cursor);
+                cursor = Emit(output, sorted[index].Key, originalTable + index * 8, cursor);
             for (int index = 0; index < count; index++)
-                cursor = Emit(output, sorted[index].Value, translatedSizes + index * 8, cursor);
+                cursor = Emit(output, sorted[index].Value, translatedTable + index * 8, cursor);
 
             for (int slot = 0; slot < hashSize; slot++)
                 PutWord(output, hashTableAt + slot * 4, hashTable[slot]);

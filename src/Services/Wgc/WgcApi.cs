@@ -148,8 +148,7 @@ namespace Calvomex.ModManager.Services.Wgc
                     var prepareCode = binding_WGCApiPrepare(ref requirements);
                     Logger.Stage("WGC", "Prepare(UserLoggedIn, mandatory=no) -> " + Describe(prepareCode));
 
-                    LoginInfo login;
-                    login = default(LoginInfo);
+                    LoginInfo login = default(LoginInfo);
                     var loginCode = binding_WGCApiGetLoginInfo(ref login);
                     Logger.Stage("WGC", "GetLoginInfo -> " + Describe(loginCode));
 
@@ -227,7 +226,7 @@ namespace Calvomex.ModManager.Services.Wgc
             }
             finally
             {
-                SetDllDirectory((string)null);
+                SetDllDirectory(null);
             }
         }
 
@@ -271,8 +270,8 @@ namespace Calvomex.ModManager.Services.Wgc
                     + "  (informational only)");
 
                 int fromWgc = 0;
-                var launched = binding_WGCApiIsLaunchedFromWgc(ref fromWgc);
-                Logger.Stage("WGC", "IsLaunchedFromWgc -> " + Describe(launched) + ", fromWgc=" + fromWgc
+                var fromWgcCode = binding_WGCApiIsLaunchedFromWgc(ref fromWgc);
+                Logger.Stage("WGC", "IsLaunchedFromWgc -> " + Describe(fromWgcCode) + ", fromWgc=" + fromWgc
                     + "  (informational only)");
             }
             catch (Exception ex)

@@ -345,10 +345,10 @@ namespace Calvomex.ModManager.Services
         /// <summary>The archives in the custom mods folder: every file outside its mod folders except README.txt.</summary>
         public static IEnumerable<CustomModFile> ListCustomMods(string clientPath)
         {
-            var list = new List<CustomModFile>();
+            var mods = new List<CustomModFile>();
             string folder = CustomModsPath(clientPath);
             if (!Directory.Exists(folder))
-                return list;
+                return mods;
 
             List<string> roots = CustomRoots().Select(r => Path.Combine(folder, r) + Path.DirectorySeparatorChar).ToList();
             foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
@@ -357,9 +357,9 @@ namespace Calvomex.ModManager.Services
                     continue;
                 if (Path.GetFileName(file).Equals("README.txt", StringComparison.OrdinalIgnoreCase))
                     continue;
-                list.Add(new CustomModFile { RelativePath = Relative(folder, file), FullPath = file, SizeBytes = new FileInfo(file).Length });
+                mods.Add(new CustomModFile { RelativePath = Relative(folder, file), FullPath = file, SizeBytes = new FileInfo(file).Length });
             }
-            return list.OrderBy(f => f.RelativePath, StringComparer.OrdinalIgnoreCase).ToList();
+            return mods.OrderBy(f => f.RelativePath, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>Where a package is kept once downloaded: inside the catalog's local cache. Null when no safe place exists.</summary>

@@ -247,8 +247,8 @@ namespace Calvomex.ModManager.Services
 
         private static List<ClientRestore> Restores(ActionPhaseResult result, string owner)
         {
-            if (!result.RestoreByMod.TryGetValue(owner, out var list)) result.RestoreByMod[owner] = list = new List<ClientRestore>();
-            return list;
+            if (!result.RestoreByMod.TryGetValue(owner, out var restores)) result.RestoreByMod[owner] = restores = new List<ClientRestore>();
+            return restores;
         }
 
         private static void RunFile(CatalogData catalog, string clientPath, string version, string rel,
@@ -369,7 +369,7 @@ namespace Calvomex.ModManager.Services
 
         private static bool Found(string text, string pattern, bool regex)
         {
-            return regex ? System.Text.RegularExpressions.Regex.IsMatch(text, pattern) : text.IndexOf(pattern, StringComparison.Ordinal) >= 0;
+            return regex ? Regex.IsMatch(text, pattern) : text.IndexOf(pattern, StringComparison.Ordinal) >= 0;
         }
 
         private static byte[] Apply(CatalogData catalog, string clientPath, string version, string rel, CatalogAction action,

@@ -15,33 +15,33 @@ namespace Calvomex.ModManager.Services
 
         public static long TotalBytes(string dataDirectory)
         {
-            long n = 0;
+            long total = 0;
             try
             {
                 string root = RootFor(dataDirectory);
                 if (!Directory.Exists(root)) return 0;
-                foreach (string f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                foreach (string file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                 {
-                    try { n += new FileInfo(f).Length; }
+                    try { total += new FileInfo(file).Length; }
                     catch { /* file may have been deleted; skip */ }
                 }
             }
             catch (Exception ex) { Logger.Error("Cache scan failed", ex); }
-            return n;
+            return total;
         }
 
         /// <summary>Deletes everything under the folder, skipping (and logging) files that are in use.</summary>
         public static void ClearDirectory(string directory)
         {
             if (!Directory.Exists(directory)) return;
-            foreach (string f in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
             {
-                try { File.Delete(f); }
-                catch (Exception ex) { Logger.Warn("Cannot delete " + f + ": " + ex.Message); }
+                try { File.Delete(file); }
+                catch (Exception ex) { Logger.Warn("Cannot delete " + file + ": " + ex.Message); }
             }
-            foreach (string d in Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+            foreach (string folder in Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
             {
-                try { Directory.Delete(d); }
+                try { Directory.Delete(folder); }
                 catch (Exception) { /* still holds a file in use */ }
             }
         }

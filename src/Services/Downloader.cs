@@ -213,8 +213,8 @@ namespace Calvomex.ModManager.Services
                             var dt = now - prevTime;
                             if (dt > 0)
                             {
-                                var inst = (done - prevBytes) * 1000.0 / dt;
-                                emaSpeed = emaSpeed <= 0 ? inst : emaSpeed * 0.7 + inst * 0.3;
+                                var instantSpeed = (done - prevBytes) * 1000.0 / dt;
+                                emaSpeed = emaSpeed <= 0 ? instantSpeed : emaSpeed * 0.7 + instantSpeed * 0.3;
                             }
                             prevTime = now;
                             prevBytes = done;
@@ -264,7 +264,7 @@ namespace Calvomex.ModManager.Services
             File.Move(temp, target);
         }
 
-        internal static void VerifySize(string temp, long expectedBytes, string displayName)
+        internal static void VerifySize(string path, long expectedBytes, string displayName)
         {
             if (expectedBytes <= 0)
             {
@@ -274,7 +274,7 @@ namespace Calvomex.ModManager.Services
             long actual;
             try
             {
-                actual = new FileInfo(temp).Length;
+                actual = new FileInfo(path).Length;
             }
             catch
             {
@@ -289,7 +289,7 @@ namespace Calvomex.ModManager.Services
             }
 
             // A mismatched file must not reach the resume path on the next try.
-            try { File.Delete(temp); }
+            try { File.Delete(path); }
             catch { }
             Logger.Stage("VERIFY", "FAIL size mismatch: got " + FormatSize(actual) + ", catalog says " + FormatSize(expectedBytes) + ": " + displayName);
             throw new PackageSizeMismatchException("Downloaded file size does not match the catalog ("

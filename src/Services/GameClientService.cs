@@ -167,7 +167,7 @@ namespace Calvomex.ModManager.Services
 			List<DetectedClient> clients = new List<DetectedClient>();
 			HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-			Calvomex.ModManager.Services.Wgc.WgcApi.Invalidate();
+			WgcApi.Invalidate();
 
 			IEnumerable<DetectedClient> all = DetectWgcPreferences()
 				.Concat(DetectWgc())
@@ -302,10 +302,10 @@ namespace Calvomex.ModManager.Services
 					{
 						continue;
 					}
-					Match versionTag = Regex.Match(line, @"<Path>(.*?)</Path>", RegexOptions.IgnoreCase);
-					if (versionTag.Success)
+					Match pathTag = Regex.Match(line, @"<Path>(.*?)</Path>", RegexOptions.IgnoreCase);
+					if (pathTag.Success)
 					{
-						string last = versionTag.Groups[1].Value.Trim().TrimEnd('/', '\\');
+						string last = pathTag.Groups[1].Value.Trim().TrimEnd('/', '\\');
 						int slash = last.LastIndexOfAny(new[] { '/', '\\' });
 						if (slash >= 0)
 						{
@@ -324,7 +324,7 @@ namespace Calvomex.ModManager.Services
 
 		private static string ReadRegion(string gamePath)
 		{
-			Calvomex.ModManager.Services.Wgc.WgcApi.WgcAccountInfo account = Calvomex.ModManager.Services.Wgc.WgcApi.Query(gamePath);
+			WgcApi.WgcAccountInfo account = WgcApi.Query(gamePath);
 			if (account.Answered && !string.IsNullOrEmpty(account.Realm))
 			{
 				return account.Realm;
@@ -587,7 +587,7 @@ namespace Calvomex.ModManager.Services
 		{
 			try
 			{
-				string product = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).ProductVersion;
+				string product = FileVersionInfo.GetVersionInfo(exe).ProductVersion;
 				if (string.IsNullOrWhiteSpace(product))
 				{
 					return null;
@@ -828,7 +828,7 @@ namespace Calvomex.ModManager.Services
 					return "?";
 				}
 
-				string product = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).ProductVersion;
+				string product = FileVersionInfo.GetVersionInfo(exe).ProductVersion;
 				if (string.IsNullOrWhiteSpace(product))
 				{
 					return "?";

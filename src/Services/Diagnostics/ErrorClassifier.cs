@@ -85,7 +85,7 @@ namespace Calvomex.ModManager.Services.Diagnostics
                 case WebExceptionStatus.KeepAliveFailure:
                     return "NET_CONNECTION";
                 case WebExceptionStatus.ProtocolError:
-                    return exception.Response is System.Net.HttpWebResponse response
+                    return exception.Response is HttpWebResponse response
                         ? "NET_HTTP_" + (int)response.StatusCode
                         : "NET_HTTP";
                 default:
@@ -100,7 +100,7 @@ namespace Calvomex.ModManager.Services.Diagnostics
         public static string Describe(Exception exception, string path = null, string fallback = "UNKNOWN")
         {
             string category = Classify(exception, fallback);
-            string text = category + ": " + ((exception != null ? exception.Message : null) ?? "no message");
+            string text = category + ": " + (exception?.Message ?? "no message");
 
             string hint = Hint(category);
             if (hint != null)

@@ -89,10 +89,10 @@ namespace Calvomex.ModManager.Services.Diagnostics
         {
             public UniqueProcess Process;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MaxAppName)]
             public string ApplicationName;
 
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MaxServiceName)]
             public string ServiceShortName;
 
             public int ApplicationType;

@@ -259,9 +259,8 @@ namespace Calvomex.ModManager.Services
         static ResourceDictionary ParseYaml(IEnumerable<string> lines)
         {
             var dict = new ResourceDictionary();
-            foreach (string rawLine in lines)
+            foreach (string line in lines)
             {
-                string line = rawLine;
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 if (line.TrimStart().StartsWith("#")) continue;
 

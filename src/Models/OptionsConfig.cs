@@ -14,7 +14,7 @@ namespace Calvomex.ModManager.Models
         /// <summary>Legacy: migrated to AccentChoice "System" on load.</summary>
         public bool UseSystemAccent { get; set; }
 
-        public double UiScale { get; set; } = 1.0;
+        public double UiScale { get; set; } = UiScaleService.Minimum;
         public bool AutoHideScrollbars { get; set; }
         public bool ShareStatistics { get; set; }
         public string StatsClientId { get; set; }

@@ -17,7 +17,7 @@ namespace Calvomex.ModManager.Services
         /// <summary>The scale actually applied now, already fitted to this screen.</summary>
         public static double Current { get; private set; } = Minimum;
 
-        private static readonly double[] Steps = { 1.0, 1.25, 1.5, 1.75, Maximum };
+        private static readonly double[] Steps = { Minimum, 1.25, 1.5, 1.75, Maximum };
 
         private static Window _window;
         private static ScaleTransform _transform;

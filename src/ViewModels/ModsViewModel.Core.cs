@@ -26,7 +26,7 @@ namespace Calvomex.ModManager.ViewModels
         int _historyIndex = -1;
         List<ModConflict> _conflicts = new List<ModConflict>();
         readonly List<ModItem> _searchMatches = new List<ModItem>();
-        readonly Queue<double> _recent = new Queue<double>();
+        readonly Queue<double> _stepDurations = new Queue<double>();
         readonly Queue<double> _speedSamples = new Queue<double>();
         List<CatalogMod> _outdated = new List<CatalogMod>();
         List<List<ModItem>> _sharedOptionFamilies = new List<List<ModItem>>();

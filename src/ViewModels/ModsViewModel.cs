@@ -318,7 +318,7 @@ namespace Calvomex.ModManager.ViewModels
                 string prevHighlight = SearchHighlightTerm;
                 if (Set(ref _searchText, value ?? string.Empty))
                 {
-                    if (!string.Equals(_searchText.Trim(), prevTrimmed, System.StringComparison.Ordinal))
+                    if (!string.Equals(_searchText.Trim(), prevTrimmed, StringComparison.Ordinal))
                     {
                         if (SearchJumpMode) UpdateSearchMatches();
                         else if (ShowAllCategories) ApplySearchVisibility();
@@ -328,7 +328,7 @@ namespace Calvomex.ModManager.ViewModels
                     OnPropertyChanged(nameof(IsSearchFiltering));
                     OnPropertyChanged(nameof(AreAllVisibleExpanded));
                     OnPropertyChanged(nameof(SearchMatchCounter));
-                    if (!string.Equals(SearchHighlightTerm, prevHighlight, System.StringComparison.Ordinal))
+                    if (!string.Equals(SearchHighlightTerm, prevHighlight, StringComparison.Ordinal))
                         OnPropertyChanged(nameof(SearchHighlightTerm));
                 }
             }
@@ -505,7 +505,7 @@ namespace Calvomex.ModManager.ViewModels
             _lastSpeed = 0;
             _lastStep = 0;
             _lastStepAt = DateTime.UtcNow;
-            _recent.Clear();
+            _stepDurations.Clear();
             _speedSamples.Clear();
             _runStarted = DateTime.UtcNow;
         }
@@ -535,16 +535,13 @@ namespace Calvomex.ModManager.ViewModels
             if (_stepTotal > 0)
             {
                 // Fraction of the steps behind: the step before this one has finished
-                double steps = (_stepDone - 1.0) * 100.0 / _stepTotal;
-                ProgressValue = Math.Max(0, steps);
-                int stepsPct = (int)ProgressValue;
-                StatusPercent = stepsPct + "%";
+                ProgressValue = Math.Max(0, (_stepDone - 1.0) * 100.0 / _stepTotal);
+                StatusPercent = (int)ProgressValue + "%";
                 StatusSize = _stepDone + " / " + _stepTotal;
             }
             else if (info.Total > 0)
             {
-                int pct = (int)info.Percent;
-                StatusPercent = pct + "%";
+                StatusPercent = (int)info.Percent + "%";
                 ProgressValue = info.Percent;
                 StatusSize = Downloader.FormatSize(info.Done) + " / " + Downloader.FormatSize(info.Total);
             }
@@ -569,17 +566,17 @@ namespace Calvomex.ModManager.ViewModels
                 DateTime now = DateTime.UtcNow;
                 if (_lastStep > 0)
                 {
-                    _recent.Enqueue((now - _lastStepAt).TotalSeconds);
-                    while (_recent.Count > 12) _recent.Dequeue();
+                    _stepDurations.Enqueue((now - _lastStepAt).TotalSeconds);
+                    while (_stepDurations.Count > 12) _stepDurations.Dequeue();
                 }
                 _lastStep = _stepDone;
                 _lastStepAt = now;
             }
-            if (_recent.Count >= 3)
+            if (_stepDurations.Count >= 3)
             {
                 double sum = 0.0;
-                foreach (double d in _recent) sum += d;
-                double perStep = sum / _recent.Count;
+                foreach (double d in _stepDurations) sum += d;
+                double perStep = sum / _stepDurations.Count;
                 double left = perStep * Math.Max(0, _stepTotal - _stepDone);
                 // If this step runs long, its finish moves out
                 double stepElapsed = (DateTime.UtcNow - _lastStepAt).TotalSeconds;
@@ -706,9 +703,9 @@ namespace Calvomex.ModManager.ViewModels
             get
             {
                 if (!HasConflicts) return null;
-                int mods = _conflicts.Select(c => c.Mod).Distinct().Count();
-                return string.Format(System.Windows.Application.Current?.TryFindResource("Mods.ConflictBlock") as string
-                    ?? "Some of your picks rule each other out. Untick one side of each clash to continue. Mods in conflict: {0}", mods);
+                int modCount = _conflicts.Select(c => c.Mod).Distinct().Count();
+                return string.Format(Application.Current?.TryFindResource("Mods.ConflictBlock") as string
+                    ?? "Some of your picks rule each other out. Untick one side of each clash to continue. Mods in conflict: {0}", modCount);
             }
         }
 

@@ -112,8 +112,8 @@ namespace Calvomex.ModManager.ViewModels
         private void ClearGameUpdatedNotice()
         {
             if (string.IsNullOrEmpty(NoticeText)) return;
-            var dropHead = Loc("Mods.GameUpdatedReinstall", "The game was updated to {0} - press Install to reinstall your mods for the new version.").Split('{')[0];
-            if (dropHead.Length > 8 && NoticeText.StartsWith(dropHead, StringComparison.Ordinal)) SetNotice(string.Empty, 0);
+            var noticeHead = Loc("Mods.GameUpdatedReinstall", "The game was updated to {0} - press Install to reinstall your mods for the new version.").Split('{')[0];
+            if (noticeHead.Length > 8 && NoticeText.StartsWith(noticeHead, StringComparison.Ordinal)) SetNotice(string.Empty, 0);
         }
 
         public void SetNotice(string text, int seconds)
@@ -352,10 +352,10 @@ namespace Calvomex.ModManager.ViewModels
             // The same marker on the category rows.
             foreach (var category in Categories)
             {
-                var conflict = category.Groups.SelectMany(g => g.Mods).SelectMany(Flatten).Any(m => m.HasConflict);
-                if (category.HasConflict != conflict)
+                var hasConflict = category.Groups.SelectMany(g => g.Mods).SelectMany(Flatten).Any(m => m.HasConflict);
+                if (category.HasConflict != hasConflict)
                 {
-                    category.HasConflict = conflict;
+                    category.HasConflict = hasConflict;
                     category.NotifyConflictChanged();
                 }
             }
@@ -416,13 +416,13 @@ namespace Calvomex.ModManager.ViewModels
 
                 foreach (var victim in drops)
                 {
-                    foreach (var mirror in other)
+                    foreach (var rival in other)
                     {
-                        if (ReferenceEquals(victim, mirror)) continue;
-                        var key = string.CompareOrdinal(victim.Id, mirror.Id) < 0 ? victim.Id + "|" + mirror.Id : mirror.Id + "|" + victim.Id;
+                        if (ReferenceEquals(victim, rival)) continue;
+                        var key = string.CompareOrdinal(victim.Id, rival.Id) < 0 ? victim.Id + "|" + rival.Id : rival.Id + "|" + victim.Id;
                         if (!seen.Add(key)) continue;
-                        result.Add(new ModConflict(victim, mirror, rule));
-                        result.Add(new ModConflict(mirror, victim, rule));
+                        result.Add(new ModConflict(victim, rival, rule));
+                        result.Add(new ModConflict(rival, victim, rule));
                     }
                 }
             }
@@ -500,7 +500,7 @@ namespace Calvomex.ModManager.ViewModels
                 // Re-set the name once the combo has synced, so it keeps showing the picked selection.
                 var dispatcher = Application.Current?.Dispatcher;
                 if (dispatcher == null) return;
-                dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     _reselecting = true;
                     try { SelectedPreset = null; SelectedPreset = value; }

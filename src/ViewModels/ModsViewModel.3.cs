@@ -400,7 +400,7 @@ namespace Calvomex.ModManager.ViewModels
             {
                 _historyTimer = new System.Windows.Threading.DispatcherTimer
                 {
-                    Interval = TimeSpan.FromMilliseconds(250)
+                    Interval = TimeSpan.FromMilliseconds(HistoryQuietMs)
                 };
                 // The timer is created once and reused. Its tick stops it, so each settled burst
                 // commits once.
@@ -632,9 +632,9 @@ namespace Calvomex.ModManager.ViewModels
         private string BuildFailureText(List<string> failedNames, List<string> tags)
         {
             // A few names read better than a raw count, a list over a crowd does not.
-            string subject = failedNames.Count <= 3
+            string subject = failedNames.Count <= FailedNamesToList
                 ? string.Join(", ", failedNames)
-                : string.Format(Loc("Mods.FailSubjectMany", "{0} mods, for example: {1}"), failedNames.Count, string.Join(", ", failedNames.GetRange(0, 3)));
+                : string.Format(Loc("Mods.FailSubjectMany", "{0} mods, for example: {1}"), failedNames.Count, string.Join(", ", failedNames.GetRange(0, FailedNamesToList)));
 
             // The set ignores case and keeps each cause once, so three network failures still
             // count as one kind.
@@ -659,7 +659,7 @@ namespace Calvomex.ModManager.ViewModels
 
             // When exactly one kind is found it is used. For example, "NET_TIMEOUT" alone gives
             // the network message, while adding "DISK_FULL" gives the generic one.
-            switch (new List<string>(kinds)[0])
+            switch (kinds.First())
             {
                 case "network":
                     return string.Format(Loc("Mods.FailNetwork",

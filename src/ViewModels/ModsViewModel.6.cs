@@ -30,7 +30,7 @@ namespace Calvomex.ModManager.ViewModels
             var all = AllMods().ToList();
 
             // One lookup of every id that appears inside some mods' requires (id -> catalog users).
-            var usersByGroup = new Dictionary<string, List<ModItem>>(StringComparer.OrdinalIgnoreCase);
+            var usersByRequiredId = new Dictionary<string, List<ModItem>>(StringComparer.OrdinalIgnoreCase);
             foreach (var mod in all)
             {
                 if (mod.CatalogModel == null) continue;
@@ -39,9 +39,9 @@ namespace Calvomex.ModManager.ViewModels
                 {
                     foreach (var req in pkg.Requires)
                     {
-                        if (!usersByGroup.TryGetValue(req, out var users))
+                        if (!usersByRequiredId.TryGetValue(req, out var users))
                         {
-                            usersByGroup[req] = users = new List<ModItem>();
+                            usersByRequiredId[req] = users = new List<ModItem>();
                         }
 
                         if (!users.Contains(mod)) users.Add(mod);
@@ -54,7 +54,7 @@ namespace Calvomex.ModManager.ViewModels
                 mod.SharedOptionUsers = null;
                 if (string.IsNullOrEmpty(mod.Id) || mod.HasStandalonePayload || mod.HasActions) continue;
 
-                if (!usersByGroup.TryGetValue(mod.Id, out var users)) continue;
+                if (!usersByRequiredId.TryGetValue(mod.Id, out var users)) continue;
 
                 var othersAsUsers = users
                     .Where(user => !ReferenceEquals(user, mod) && !IsAncestorOf(mod, user) && !IsAncestorOf(user, mod))
@@ -94,9 +94,9 @@ namespace Calvomex.ModManager.ViewModels
                     {
                         if (mod.SharedOptionUsers == null) continue;
 
-                        var cats = new HashSet<string>(mod.SharedOptionUsers.Select(user => user.GroupId ?? string.Empty),
+                        var userGroups = new HashSet<string>(mod.SharedOptionUsers.Select(user => user.GroupId ?? string.Empty),
                             StringComparer.OrdinalIgnoreCase);
-                        if (cats.Count < 2) continue;
+                        if (userGroups.Count < 2) continue;
 
                         group.Mods.Remove(mod);
                         lifted.Add(mod);
@@ -180,34 +180,34 @@ namespace Calvomex.ModManager.ViewModels
             string lang = LocalizationService.CurrentCode;
             for (int i = 0; i < _catalog.Categories.Count && i < Categories.Count; i++)
             {
-                CatalogCategory catCat = _catalog.Categories[i];
-                CategoryItem cat = Categories[i];
-                cat.DisplayNameOverride = CatalogData.PickLoc(catCat.Locs, lang)?.Name ?? catCat.Id;
+                CatalogCategory catalogCategory = _catalog.Categories[i];
+                CategoryItem category = Categories[i];
+                category.DisplayNameOverride = CatalogData.PickLoc(catalogCategory.Locs, lang)?.Name ?? catalogCategory.Id;
 
                 // With several groups a nameless group falls back to the category title;
                 // a single nameless group stays without a name of its own.
-                bool forceHeader = catCat.Groups.Count > 1;
+                bool forceHeader = catalogCategory.Groups.Count > 1;
 
-                for (int j = 0; j < catCat.Groups.Count && j < cat.Groups.Count; j++)
+                for (int j = 0; j < catalogCategory.Groups.Count && j < category.Groups.Count; j++)
                 {
-                    CatalogGroup catGrp = catCat.Groups[j];
-                    ModGroup grp = cat.Groups[j];
-                    string? groupName = CatalogData.PickLoc(catGrp.Locs, lang)?.Name;
+                    CatalogGroup catalogGroup = catalogCategory.Groups[j];
+                    ModGroup group = category.Groups[j];
+                    string? groupName = CatalogData.PickLoc(catalogGroup.Locs, lang)?.Name;
                     if (string.IsNullOrWhiteSpace(groupName))
-                        groupName = forceHeader ? cat.DisplayName : null;
-                    grp.Name = groupName;
-                    string groupLabel = groupName ?? cat.DisplayName;
+                        groupName = forceHeader ? category.DisplayName : null;
+                    group.Name = groupName;
+                    string groupLabel = groupName ?? category.DisplayName;
 
                     // Map each catalog mod onto the category's top-level ModItem with the same id
                     // and apply its translation; children follow in ApplyModLanguage.
-                    var mods = cat.Groups.SelectMany(g => g.Mods)
+                    var mods = category.Groups.SelectMany(g => g.Mods)
                         .Where(item => !string.IsNullOrEmpty(item.Id))
                         .GroupBy(item => item.Id!, StringComparer.OrdinalIgnoreCase)
                         .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-                    foreach (CatalogMod catMod in catGrp.Mods)
+                    foreach (CatalogMod catalogMod in catalogGroup.Mods)
                     {
-                        if (catMod.Id != null && mods.TryGetValue(catMod.Id, out ModItem? item))
-                            ApplyModLanguage(catMod, item, groupLabel, lang);
+                        if (catalogMod.Id != null && mods.TryGetValue(catalogMod.Id, out ModItem? item))
+                            ApplyModLanguage(catalogMod, item, groupLabel, lang);
                     }
                 }
             }
@@ -284,8 +284,7 @@ namespace Calvomex.ModManager.ViewModels
         {
             try
             {
-                char ch = (char)Convert.ToInt32(hex, 16);
-                return ch.ToString();
+                return ((char)Convert.ToInt32(hex, 16)).ToString();
             }
             catch
             {
@@ -440,10 +439,10 @@ namespace Calvomex.ModManager.ViewModels
         /// combo box (count appended when known).</summary>
         public class PresetEntry
         {
-            public PresetEntry(string name, int mods)
+            public PresetEntry(string name, int modCount)
             {
                 Name = name;
-                Display = mods < 0 ? name : $"{name}  ({mods})";
+                Display = modCount < 0 ? name : $"{name}  ({modCount})";
             }
 
             public string Name { get; }

@@ -393,9 +393,7 @@ namespace Calvomex.ModManager.ViewModels
                 return false;
             }
 
-            var closed = false;
-            await Task.Run(() => closed = GameClientService.CloseClient(clientPath));
-            return closed;
+            return await Task.Run(() => GameClientService.CloseClient(clientPath));
         }
 
         private string DetectActiveClientVersion()
@@ -487,11 +485,9 @@ namespace Calvomex.ModManager.ViewModels
                 {
                     Logger.Info("Switching catalog to game version " + clientVersion);
 
-                    var configuration = _configuration;
-                    CatalogData fresh = null;
-                    var service = new CatalogService(configuration);
+                    var service = new CatalogService(_configuration);
 
-                    await Task.Run(() => fresh = service.LoadCatalog(clientVersion));
+                    var fresh = await Task.Run(() => service.LoadCatalog(clientVersion));
 
                     if (fresh != null)
                     {
@@ -523,12 +519,10 @@ namespace Calvomex.ModManager.ViewModels
         {
             try
             {
-                var configuration = _configuration;
                 var clientVersion = DetectActiveClientVersion();
-                CatalogData fresh = null;
-                var service = new CatalogService(configuration);
+                var service = new CatalogService(_configuration);
 
-                await Task.Run(() => fresh = service.LoadCatalog(clientVersion));
+                var fresh = await Task.Run(() => service.LoadCatalog(clientVersion));
 
                 // Without a fresh catalog the last one stays in charge.
                 if (fresh != null)
@@ -765,8 +759,7 @@ namespace Calvomex.ModManager.ViewModels
                 Logger.Info("Disk space short: need ~" + Downloader.FormatSize(missing) + " more (cache free " + Downloader.FormatSize(freeCache) + ", game free " + Downloader.FormatSize(freeGame) + ")");
 
                 var cacheDir = CacheInfo.RootFor(_configuration.DataDirectory); // off the UI thread: the cache can hold hundreds of archives
-                long cacheSize = 0;
-                await Task.Run(() => cacheSize = CacheInfo.TotalBytes(_configuration.DataDirectory));
+                var cacheSize = await Task.Run(() => CacheInfo.TotalBytes(_configuration.DataDirectory));
 
                 if (cacheShort && !gameShort && cacheSize >= missing)
                 {

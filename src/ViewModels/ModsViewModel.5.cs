@@ -395,7 +395,7 @@ namespace Calvomex.ModManager.ViewModels
 
         /// <summary>True when every selection container above this mod that carries a
         /// payload or actions is installed.</summary>
-        private static bool SelectionContainersInstalled(ModItem mod, System.Collections.Generic.ISet<string> installedIds)
+        private static bool SelectionContainersInstalled(ModItem mod, ISet<string> installedIds)
         {
             for (var p = mod.Parent; p != null; p = p.Parent)
             {
@@ -471,7 +471,7 @@ namespace Calvomex.ModManager.ViewModels
             // Tagged with a stamp of the mod's package set: a mod whose files change
             // under the same id shows its NEW tag again after an update.
             string newKey = catalogMod.Id + "|" + catalogMod.AllPackageKey();
-            bool isNewAndUnseen = !_configuration.Config.SeenPackages.Contains(newKey);
+            bool unseen = !_configuration.Config.SeenPackages.Contains(newKey);
             bool unavailable = inheritedUnavailable || !catalogMod.Enabled;
             var item = new ModItem
             {
@@ -479,9 +479,9 @@ namespace Calvomex.ModManager.ViewModels
                 Author = catalogMod.Author,
                 // Own package only — the install closure (with companions) is
                 // summed again in RefreshResolvedSizes once the selection is known.
-                SizeKb = catalogMod.EffectivePackages(new System.Collections.Generic.HashSet<string>(
-                    System.StringComparer.OrdinalIgnoreCase)).Sum(package => package.SizeKb),
-                IsNew = catalogMod.New && isNewAndUnseen,
+                SizeKb = catalogMod.EffectivePackages(new HashSet<string>(
+                    StringComparer.OrdinalIgnoreCase)).Sum(package => package.SizeKb),
+                IsNew = catalogMod.New && unseen,
                 NewKey = newKey,
                 IsUnavailable = unavailable,
                 UnavailableReason = unavailable ? DisabledReasonFor(catalogMod) : null,

@@ -52,13 +52,13 @@ namespace Calvomex.ModManager
             InvalidResponse = 3,
         }
 
-        private readonly System.Collections.Generic.List<string> _deferredPresets = new System.Collections.Generic.List<string>();
+        private readonly List<string> _deferredPresets = new List<string>();
         private CliOptions _cli = new CliOptions();
         public static bool TestMessages { get; private set; }
         public ConfigurationService Configuration { get; private set; }
         private static readonly object PreviewMirrorLock = new object();
         private static bool _previewMirrorRunning;
-        private static Tuple<CatalogService, CatalogData, ViewModels.ModsViewModel> _previewMirrorPending;
+        private static Tuple<CatalogService, CatalogData, ModsViewModel> _previewMirrorPending;
 
         // Tooltips follow the pointer while it rests on their owner, and never take the mouse themselves.
         private static void OnAnyToolTipOpening(object sender, System.Windows.Controls.ToolTipEventArgs e)
@@ -110,8 +110,8 @@ namespace Calvomex.ModManager
             {
                 if (PresentationSource.FromVisual(visual) is System.Windows.Interop.HwndSource src)
                 {
-                    int ex = GetWindowLong(src.Handle, GWL_EXSTYLE);
-                    SetWindowLong(src.Handle, GWL_EXSTYLE, ex | WS_EX_TRANSPARENT | WS_EX_LAYERED);
+                    int exStyle = GetWindowLong(src.Handle, GWL_EXSTYLE);
+                    SetWindowLong(src.Handle, GWL_EXSTYLE, exStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED);
                 }
             }
             catch (Exception ex) { Logger.Error("Click-through window style failed", ex); }
@@ -1025,7 +1025,7 @@ namespace Calvomex.ModManager
                 }
 
                 long bytes = await Task.Run(() => CacheInfo.TotalBytes(Configuration.DataDirectory));
-                long limit = 20L * 1024 * 1024 * 1024;
+                long limit = Brand.CacheWarningBytes;
                 if (bytes < limit)
                     return;
 

@@ -115,14 +115,14 @@ public class MainViewModel : ObservableObject
             CurrentViewModel = Settings;
             OnPropertyChanged(nameof(IsUpdatesTabActive));
         });
-        BackFromSettingsCommand = new RelayCommand(_ => CurrentViewModel = _viewModelBeforeSettings ?? (object)Mods);
+        BackFromSettingsCommand = new RelayCommand(_ => CurrentViewModel = _viewModelBeforeSettings ?? Mods);
         ToggleThemeCommand = new RelayCommand(_ => IsDarkTheme = !IsDarkTheme);
 
         _selectedLanguage = Languages.FirstOrDefault(l => l.Code == configuration.Config.Language) ?? Languages[0];
         _isDarkTheme = configuration.Config.Options.Theme != "Light";
 
         // With an active client the window opens on Mods; otherwise it lands on Clients.
-        CurrentViewModel = Clients.Clients.Any(c => c.IsActive) ? (object)Mods : Clients;
+        CurrentViewModel = Clients.Clients.Any(c => c.IsActive) ? Mods : Clients;
     }
 
     // The settings section key of the Updates tab.

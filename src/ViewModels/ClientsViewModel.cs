@@ -116,11 +116,10 @@ public class ClientsViewModel : ObservableObject
                     continue;
                 }
 
-                GameClientItem row = client;
                 if (dispatcher == null)
-                    row.ForeignCount = foreign;
+                    client.ForeignCount = foreign;
                 else
-                    dispatcher.BeginInvoke(new Action(() => row.ForeignCount = foreign));
+                    dispatcher.BeginInvoke(new Action(() => client.ForeignCount = foreign));
             }
         });
     }
@@ -255,9 +254,9 @@ public class ClientsViewModel : ObservableObject
     {
         try
         {
-            MemoryStatus ms = new();
-            return GlobalMemoryStatusEx(ms)
-                ? (long)Math.Round(ms.TotalPhys / (1024.0 * 1024 * 1024))
+            MemoryStatus status = new();
+            return GlobalMemoryStatusEx(status)
+                ? (long)Math.Round(status.TotalPhys / (1024.0 * 1024 * 1024))
                 : 0;
         }
         catch

@@ -213,7 +213,7 @@ namespace Calvomex.ModManager.ViewModels
                 var choice = parameter as string;
                 if (!string.IsNullOrEmpty(choice))
                     AccentChoice = choice;
-            }, null));
+            }));
 
         public void SetChangelog(List<CatalogUpdateEntry> entries)
         {
@@ -300,10 +300,10 @@ namespace Calvomex.ModManager.ViewModels
 
         public bool HasCustomMods => CustomMods.Count > 0;
 
-        public RelayCommand AddCustomModsCommand => new RelayCommand(_ => AddCustomMods(), null);
-        public RelayCommand RemoveCustomModCommand => new RelayCommand(RemoveCustomMod, null);
-        public RelayCommand ClearAllCustomModsCommand => new RelayCommand(_ => ClearAllCustomMods(), null);
-        public RelayCommand OpenCustomModsCommand => new RelayCommand(_ => OpenCustomModsFolder(), null);
+        public RelayCommand AddCustomModsCommand => new RelayCommand(_ => AddCustomMods());
+        public RelayCommand RemoveCustomModCommand => new RelayCommand(RemoveCustomMod);
+        public RelayCommand ClearAllCustomModsCommand => new RelayCommand(_ => ClearAllCustomMods());
+        public RelayCommand OpenCustomModsCommand => new RelayCommand(_ => OpenCustomModsFolder());
 
         public void RefreshCustomMods()
         {
@@ -499,7 +499,7 @@ namespace Calvomex.ModManager.ViewModels
                     .Replace("{2}", rootFiles.Count.ToString())
                     .Replace("{3}", folderList);
                 if (AppDialog.Show(message, Loc("Settings.CustomModsClearAll", "Clear all custom mods"),
-                        MessageBoxButton.YesNo, MessageBoxImage.Exclamation, null) != MessageBoxResult.Yes)
+                        MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
                     return;
 
                 foreach (var archive in archives)
@@ -535,8 +535,8 @@ namespace Calvomex.ModManager.ViewModels
 
         public Action AfterSettingsImported { get; set; }
 
-        public RelayCommand ExportSettingsCommand => new RelayCommand(_ => ExportSettings(), null);
-        public RelayCommand ImportSettingsCommand => new RelayCommand(_ => ImportSettings(), null);
+        public RelayCommand ExportSettingsCommand => new RelayCommand(_ => ExportSettings());
+        public RelayCommand ImportSettingsCommand => new RelayCommand(_ => ImportSettings());
 
         public bool SettingsTransferDone
         {
@@ -631,7 +631,7 @@ namespace Calvomex.ModManager.ViewModels
 
         public Func<int> RunMarkNewsRead { get; set; }
 
-        public RelayCommand MarkNewsReadCommand => new RelayCommand(_ => MarkNewsRead(), null);
+        public RelayCommand MarkNewsReadCommand => new RelayCommand(_ => MarkNewsRead());
 
         public bool NewsMarkedRead
         {
@@ -722,7 +722,7 @@ namespace Calvomex.ModManager.ViewModels
             set => this.Set(ref _testCatalogResultText, value, nameof(TestCatalogResultText));
         }
 
-        public RelayCommand ApplyTestCatalogCommand => new RelayCommand(_ => ApplyTestCatalog(), null);
+        public RelayCommand ApplyTestCatalogCommand => new RelayCommand(_ => ApplyTestCatalog());
 
         private void ApplyTestCatalog()
         {
@@ -924,11 +924,11 @@ namespace Calvomex.ModManager.ViewModels
 
         public string DataFolder => _configuration.DataDirectory;
 
-        public RelayCommand ClearCacheCommand => new RelayCommand(_ => ClearCache(), null);
-        public RelayCommand CreateReportCommand => new RelayCommand(_ => CreateReport(), null);
-        public RelayCommand OpenReportsCommand => new RelayCommand(_ => OpenReportsFolder(), null);
-        public RelayCommand OpenCacheCommand => new RelayCommand(_ => OpenCacheFolder(), null);
-        public RelayCommand CheckUpdatesCommand => new RelayCommand(_ => CheckForUpdates(), null);
+        public RelayCommand ClearCacheCommand => new RelayCommand(_ => ClearCache());
+        public RelayCommand CreateReportCommand => new RelayCommand(_ => CreateReport());
+        public RelayCommand OpenReportsCommand => new RelayCommand(_ => OpenReportsFolder());
+        public RelayCommand OpenCacheCommand => new RelayCommand(_ => OpenCacheFolder());
+        public RelayCommand CheckUpdatesCommand => new RelayCommand(_ => CheckForUpdates());
 
         // ---- Updates ----
 
@@ -1053,7 +1053,7 @@ namespace Calvomex.ModManager.ViewModels
             var question = Loc("About.ClearCacheConfirm",
                     "Clear the downloaded package cache?\n\n{0} will be deleted.\n\nNothing is lost that cannot be downloaded again, but the mods you install next will have to come from the server instead of from disk.")
                 .Replace("{0}", CacheSize);
-            if (AppDialog.Show(question, Loc("About.ClearCache", "Clear cache"), MessageBoxButton.YesNo, MessageBoxImage.Question, null) != MessageBoxResult.Yes)
+            if (AppDialog.Show(question, Loc("About.ClearCache", "Clear cache"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
             _clearCacheRunning = true;
@@ -1442,7 +1442,7 @@ namespace Calvomex.ModManager.ViewModels
 
         // ---- Game cache ----
 
-        public RelayCommand ClearGameCacheCommand => new RelayCommand(_ => ClearGameCache(), null);
+        public RelayCommand ClearGameCacheCommand => new RelayCommand(_ => ClearGameCache());
 
         private async void ClearGameCache()
         {
@@ -1456,7 +1456,7 @@ namespace Calvomex.ModManager.ViewModels
                     if (AppDialog.Show(
                             Loc("Mods.GameRunning", "The game client is running. Mods cannot be changed while the game is running.\n\nClose the game client now?"),
                             Loc("Clients.RemoveTitle", "Attention"),
-                            MessageBoxButton.YesNo, MessageBoxImage.Exclamation, null) != MessageBoxResult.Yes)
+                            MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
                         return;
                     if (!GameClientService.CloseClient(client.Path))
                         return;

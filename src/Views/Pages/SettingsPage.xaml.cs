@@ -99,19 +99,19 @@ namespace Calvomex.ModManager.Views.Pages
             {
                 return;
             }
-            if (sender is System.Windows.Controls.ListBoxItem row && row.IsSelected)
+            if (sender is ListBoxItem row && row.IsSelected)
             {
                 row.IsSelected = false;
                 e.Handled = true;
             }
         }
 
-        private bool OnCustomModsSection()
+        private bool CustomModsSectionShowing()
             => DataContext is SettingsViewModel vm && vm.SelectedSection == "CustomMods";
 
         private void OnCustomModsDragOver(object sender, DragEventArgs e)
         {
-            e.Effects = OnCustomModsSection() && e.Data.GetDataPresent(DataFormats.FileDrop)
+            e.Effects = CustomModsSectionShowing() && e.Data.GetDataPresent(DataFormats.FileDrop)
                 ? DragDropEffects.Copy
                 : DragDropEffects.None;
             e.Handled = true;
@@ -119,7 +119,7 @@ namespace Calvomex.ModManager.Views.Pages
 
         private void OnCustomModsDrop(object sender, DragEventArgs e)
         {
-            if (!OnCustomModsSection() || !e.Data.GetDataPresent(DataFormats.FileDrop))
+            if (!CustomModsSectionShowing() || !e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 return;
             }
@@ -144,14 +144,14 @@ namespace Calvomex.ModManager.Views.Pages
         // the richtext only holds our last N rows. a new one just gets added on the end
         // instead of redoing the whole log from scratch
 
-        private static System.Windows.Media.SolidColorBrush Frozen(Color color)
+        private static SolidColorBrush Frozen(Color color)
         {
-            System.Windows.Media.SolidColorBrush brush = new System.Windows.Media.SolidColorBrush(color);
+            SolidColorBrush brush = new SolidColorBrush(color);
             brush.Freeze();
             return brush;
         }
 
-        private static readonly System.Windows.Media.SolidColorBrush DoneBrush = Frozen(Color.FromRgb(76, 175, 80));
+        private static readonly SolidColorBrush DoneBrush = Frozen(Color.FromRgb(76, 175, 80));
 
         private void AttachDebugLog()
         {
@@ -571,11 +571,11 @@ namespace Calvomex.ModManager.Views.Pages
             var timeRun = new Run(row.Time.PadRight(15));
             timeRun.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorSecondaryBrush");
             paragraph.Inlines.Add(timeRun);
-            paragraph.Inlines.Add(Plain(row.Text, ResourceKeyForKind(row.Kind), row.Kind == "step" || row.Kind == "done"));
+            paragraph.Inlines.Add(StyledRun(row.Text, ResourceKeyForKind(row.Kind), row.Kind == "step" || row.Kind == "done"));
             return paragraph;
         }
 
-        private Run Plain(string text, string key, bool bold)
+        private Run StyledRun(string text, string key, bool bold)
         {
             var run = new Run(text);
             // no key means the shared frozen "done" colour, everything else comes from the theme

@@ -137,9 +137,9 @@ namespace Calvomex.ModManager.Views.Pages
 
         private double SelectedCeiling()
         {
-            double percentage = Math.Min(SelectedColumnDragMaxWidth,
+            double shareWidth = Math.Min(SelectedColumnDragMaxWidth,
                 Math.Max(SelectedColumnMinWidth, ContentWidth * SelectedColumnDragShare));
-            return Math.Min(SelectedRoom(), percentage);
+            return Math.Min(SelectedRoom(), shareWidth);
         }
 
         private void ApplySelectedWidth()
@@ -1449,10 +1449,10 @@ namespace Calvomex.ModManager.Views.Pages
                 return;
             }
             double width = ActualWidth;
-            double widthGrowth = Math.Max(0, _edgeGesturePageWidth - width);
+            double widthShrink = Math.Max(0, _edgeGesturePageWidth - width);
             _edgeGesturePageWidth = width;
             double breakpoint = CapBreakpoint();
-            if (breakpoint <= 0 || width - widthGrowth >= breakpoint) return;
+            if (breakpoint <= 0 || width - widthShrink >= breakpoint) return;
             FreezeListForWindowGesture(_edgeGestureGrowsHeight);
         }
 

@@ -98,7 +98,7 @@ namespace Calvomex.ModManager.Views.Pages
             };
         }
 
-        private Services.ConfigurationService Configuration
+        private ConfigurationService Configuration
         {
             get { return ((App)System.Windows.Application.Current).Configuration; }
         }
@@ -263,7 +263,7 @@ namespace Calvomex.ModManager.Views.Pages
         {
             if (IsWithinToggleButton(e.OriginalSource as DependencyObject))
                 return;
-            System.Windows.Input.Keyboard.ClearFocus();
+            Keyboard.ClearFocus();
             var row = sender as FrameworkElement;
             if (row == null) return;
             var mod = row.DataContext as ModItem;
@@ -438,7 +438,7 @@ namespace Calvomex.ModManager.Views.Pages
             var accent = (Color)accentObj;
             var clear = Color.FromArgb(0, accent.R, accent.G, accent.B);
             var glow = Color.FromArgb(150, accent.R, accent.G, accent.B);
-            var brush = new System.Windows.Media.SolidColorBrush(clear);
+            var brush = new SolidColorBrush(clear);
             row.Background = brush;
             var pulse = new ColorAnimation
             {
@@ -447,14 +447,14 @@ namespace Calvomex.ModManager.Views.Pages
                 Duration = new Duration(TimeSpan.FromMilliseconds(220)),
                 AutoReverse = true,
                 RepeatBehavior = new RepeatBehavior(2),
-                FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop
+                FillBehavior = FillBehavior.Stop
             };
             pulse.Completed += (sender, e) =>
             {
                 if (row.Background == brush)
                     row.ClearValue(Border.BackgroundProperty);
             };
-            brush.BeginAnimation(System.Windows.Media.SolidColorBrush.ColorProperty, pulse);
+            brush.BeginAnimation(SolidColorBrush.ColorProperty, pulse);
         }
 
         private void OnScrollToGroupRequested(ModGroup group)
@@ -549,7 +549,7 @@ namespace Calvomex.ModManager.Views.Pages
             if ((Keyboard.Modifiers & (ModifierKeys.Alt | ModifierKeys.Control)) != 0)
                 return;
 
-            var focused = System.Windows.Input.Keyboard.FocusedElement;
+            var focused = Keyboard.FocusedElement;
             if (focused is Selector
                 || (focused is TextBoxBase && (e.Key == Key.Home || e.Key == Key.End)))
                 return;
@@ -1225,14 +1225,14 @@ namespace Calvomex.ModManager.Views.Pages
             }
         }
 
-        private System.Windows.Media.MediaPlayer _audioPlayer;
+        private MediaPlayer _audioPlayer;
 
         private void OnPlayAudioRequested(string localPath)
         {
             try
             {
                 if (_audioPlayer == null)
-                    _audioPlayer = new System.Windows.Media.MediaPlayer();
+                    _audioPlayer = new MediaPlayer();
                 _audioPlayer.Stop();
                 _audioPlayer.Open(new Uri(localPath, UriKind.Absolute));
                 _audioPlayer.Play();
@@ -1493,9 +1493,9 @@ namespace Calvomex.ModManager.Views.Pages
                 IntPtr handle = window == null
                     ? IntPtr.Zero
                     : new WindowInteropHelper(window).Handle;
-                System.Windows.Forms.Screen screen = handle == IntPtr.Zero
-                    ? System.Windows.Forms.Screen.PrimaryScreen
-                    : System.Windows.Forms.Screen.FromHandle(handle);
+                WinFormsScreen screen = handle == IntPtr.Zero
+                    ? WinFormsScreen.PrimaryScreen
+                    : WinFormsScreen.FromHandle(handle);
                 double scale = VisualTreeHelper.GetDpi(this).DpiScaleY;
                 return screen.WorkingArea.Height / Math.Max(0.1, scale);
             }

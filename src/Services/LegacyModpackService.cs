@@ -72,7 +72,7 @@ namespace Calvomex.ModManager.Services
                         string components = key.GetValue("Inno Setup: Selected Components") as string;
                         if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(components))
                             continue;
-                        if (!File.Exists(Path.Combine(path, "WorldOfWarships64.exe")))
+                        if (!File.Exists(Path.Combine(path, Brand.GameClientExe)))
                             continue;
 
                         List<string> ids = MapComponents(

@@ -781,17 +781,17 @@ namespace Calvomex.ModManager.Views.Pages
 
         private void UpdateStatusFit()
         {
-            if (ProgressHost == null || StatusOp == null || StatusOpW == null) return;
+            if (ProgressHost == null || OperationText == null || OperationTextOnFill == null) return;
             const double operationReserve = 374 + 32;
             double width = ProgressHost.ActualWidth - operationReserve;
             if (double.IsNaN(width) || width < 60) width = 60;
             var clip = new RectangleGeometry(new Rect(0, 0, width,
                 Math.Max(26, ProgressHost.ActualHeight)));
             clip.Freeze();
-            StatusOp.Width = width;
-            StatusOpW.Width = width;
-            StatusOp.Clip = clip;
-            StatusOpW.Clip = clip;
+            OperationText.Width = width;
+            OperationTextOnFill.Width = width;
+            OperationText.Clip = clip;
+            OperationTextOnFill.Clip = clip;
         }
 
         private void UpdateProgressTextClip()
